@@ -1,0 +1,227 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using System;
+using System.Collections.Generic;
+
+// 基本实体类，所有可序列化对象的父类
+
+namespace Acad_Tool
+{
+    public class Serializable_Entity
+    {
+        public string DxfName { get; set; }
+    }
+
+    public class Serializable_Entity_Collection
+    {
+        public List<Serializable_Circle> Circles { get; set; }
+        public List<Serializable_Line> Lines { get; set; }
+        public List<Serializable_Region> Regions { get; set; }
+
+        public Serializable_Entity_Collection()
+        {
+            Circles = new List<Serializable_Circle>();
+            Lines = new List<Serializable_Line>();
+            Regions = new List<Serializable_Region>();
+        }
+
+        public List<Entity> toEntitys()
+        {
+            List<Entity> list = new List<Entity>();
+            foreach (Serializable_Circle item in Circles)
+            {
+                list.Add(item.toCircle());
+            }
+            foreach (Serializable_Line item in Lines)
+            {
+                list.Add(item.toLine());
+            }
+            foreach (Serializable_Region item in Regions)
+            {
+                list.Add(item.toRegion());
+            }
+            return list;
+        }
+
+    }
+
+    // 可被转换为xml的圆实体
+    public class Serializable_Circle : Serializable_Entity
+    {
+        public Serializable_Point3d Center;
+        public Serializable_Point3d Normal;
+        public double Radius;
+
+        public Serializable_Circle()
+        {
+
+        }
+
+        public Serializable_Circle(Circle circle)
+        {
+            this.Center = new Serializable_Point3d(circle.Center);
+            this.Radius = circle.Radius;
+            //类型转换，向量->点（终点）
+            this.Normal = new Serializable_Point3d(new Point3d(circle.Normal.X, circle.Normal.Y, circle.Normal.Z));
+        }
+
+        // 将xml中的对象转换为AutoCAD中的对象，有利于在AutoCAD中直接操作使用
+        public Circle toCircle()
+        {
+            try
+            {
+                //类型转换，点->向量
+                Circle Temp = new Circle(Center.toPoint3d(), Normal.toPoint3d().GetAsVector(), Radius);
+                return Temp;
+            }
+            catch (Exception ex)
+            {
+                return null;
+            }
+        }
+    }
+
+
+
+    // 可被转换成xml的线
+    public class Serializable_Line : Serializable_Entity
+    {
+        public Serializable_Point3d startP;
+        public Serializable_Point3d endP;
+
+        public Serializable_Line()
+        {
+
+        }
+
+        public Serializable_Line(Line line)
+        {
+            startP = new Serializable_Point3d(line.StartPoint);
+            endP = new Serializable_Point3d(line.EndPoint);
+        }
+
+        // 将xml中的对象转换为AutoCAD中的对象，有利于在AutoCAD中直接操作使用
+        public Line toLine()
+        {
+            try
+            {
+                Line Temp = new Line(startP.toPoint3d(), endP.toPoint3d());
+                return Temp;
+            }
+            catch (Exception ex)
+            {
+                return null;
+            }
+        }
+    }
+
+
+    // 可被转化为xml文件的点
+    public class Serializable_Point3d : Serializable_Entity
+    {
+        public double x;
+        public double y;
+        public double z;
+
+        public Serializable_Point3d()
+        {
+
+        }
+
+        public Serializable_Point3d(Point3d Point)
+        {
+            this.x = Point.X;
+            this.y = Point.Y;
+            this.z = Point.Z;
+        }
+
+        // 将xml中的对象转换为AutoCAD中的对象，有利于在AutoCAD中直接操作使用
+        public Point3d toPoint3d()
+        {
+            Point3d Temp = new Point3d(x, y, z);
+            return Temp;
+        }
+    }
+
+
+    // 可被转换成xml的区域
+    public class Serializable_Region : Serializable_Entity
+    {
+        public List<Serializable_Line> sLines { get; set; }
+        public List<Serializable_Circle> sCircles { get; set; }
+
+        public Serializable_Region()
+        {
+
+        }
+
+        public Serializable_Region(Region reg)
+        {
+            sLines = new List<Serializable_Line>();
+            sCircles = new List<Serializable_Circle>();
+
+            DBObjectCollection dBObjectCollection = new DBObjectCollection();
+            reg.Explode(dBObjectCollection);
+
+            foreach (DBObject curves in dBObjectCollection)
+            {
+                //区域分解后包括直线和圆
+                Curve curve = curves as Curve;
+                if (curve == null)
+                    continue;
+                #region 若为圆
+                //当对象闭合时认为是圆
+                else if (curve.Closed)
+                {
+                    Circle circle = curve as Circle;
+                    if (circle == null)
+                        continue;
+                    sCircles.Add(new Serializable_Circle(circle));
+                }
+                #endregion
+                #region 若为直线
+                else
+                {
+                    Line line = curve as Line;
+                    if (line == null)
+                        continue;
+                    sLines.Add(new Serializable_Line(line));
+                }
+                #endregion
+
+            }
+        }
+
+        // 将xml中的对象转换为AutoCAD中的对象，有利于在AutoCAD中直接操作使用
+        public Region toRegion()
+        {
+            DBObjectCollection result = new DBObjectCollection();
+
+            try
+            {
+                if (sLines != null)
+                {
+                    foreach (var item in sLines)
+                    {
+                        result.Add(item.toLine());
+                    }
+                }
+
+                if (sCircles != null)
+                {
+                    foreach (var item in sCircles)
+                    {
+                        result.Add(item.toCircle());
+                    }
+                }
+                Region reg = Region.CreateFromCurves(result)[0] as Region;
+                return reg;
+            }
+            catch (Exception ex)
+            {
+                return null;
+            }
+        }
+    }
+
+}
