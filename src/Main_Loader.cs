@@ -12,19 +12,16 @@ using System.Linq;
 using Autodesk.AutoCAD.Geometry;
 using System.Windows;
 using Math = System.Math;
-using acBlocks;
 using System.IO;
 using Autodesk.AutoCAD.Internal;
-using Autodesk.AutoCAD.GraphicsInterface;
 using System.Windows.Media.Imaging;
 
 using System.Text.RegularExpressions;
 using System.Linq;
-using Autodesk.AutoCAD.Windows;
 
 namespace Acad_Tool
 {
-    public class Program
+    public partial class Program
     {
 
         [CommandMethod("VROTATE")]

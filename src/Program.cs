@@ -12,7 +12,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices.Filters;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
@@ -32,13 +31,10 @@ using Autodesk.AutoCAD.Colors;
 using Block_Functions;
 using BF = Block_Functions.Block_Handler;
 using static System.Windows.Forms.LinkLabel;
-using Autodesk.AutoCAD.DatabaseServices.Fields;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.Window;
 using static Block_Functions.Block_Handler;
 using Header = System.Collections.Generic.KeyValuePair<string, string>;
-using static Csv_Functions.CSV_Getter;
-using static Csv_Functions.CSV_Setter;
 using static User_Functions.User_Handler;
 using System.Windows.Forms;
 using System.Media;
@@ -46,8 +42,6 @@ using System.Dynamic;
 using static Xrecord_Functions.Xrecord_Handler;
 using static Layer_Functions.Layer_Handler;
 using Math_Functions;
-using MATH = Math_Functions.Math_Handler;
-using CSV = Csv_Functions.CSV_Handler;
 using USR = User_Functions.User_Handler;
 using XREC = Xrecord_Functions.Xrecord_Handler;
 

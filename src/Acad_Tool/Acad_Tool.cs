@@ -17,7 +17,6 @@ using Matrix_Functions;
 using Math_Functions;
 using UI_Functions;
 using User_Functions;
-using User_Functions.Debug;
 using Xrecord_Functions;
 using Layer_Functions;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;

@@ -16,7 +16,7 @@ using CP_Load;
 
 namespace Acad_Tool
 {
-    public class Program
+    public partial class Program
     {
         [CommandMethod("CBC")]
         public void cmd_cbc()

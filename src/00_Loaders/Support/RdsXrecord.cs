@@ -106,7 +106,7 @@ namespace Acad_Tool
             string res = "";
             for (int ii = 0; ii < 5; ii ++)
             {
-                string levelName = string.Format("Level{0}", ii);
+                string levelName = string.Format("Level{0}", ii + 1);
                 if (dict.ContainsKey(levelName))
                 {
                     res = res + dict[levelName];

@@ -4,23 +4,18 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 
-using Acad_Commands;
 using Block_Functions;
 using Entity_Functions;
-using LicenseNS;
 using Matrix_Functions;
 using Polyline_Functions;
 using Layer_Functions;
-using CSV_Functions;
 using Acad_Tool;
-using IOFunction;
 using UI_Functions;
 
 using System.Collections.Generic;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Bravito_T = Acad_Tool.bravitoType;
 using System.Xml.Serialization;
 using System.Windows.Controls;
 using System.Windows.Media.TextFormatting;
@@ -85,7 +80,7 @@ namespace Acad_Tool
                 }
                 else
                 {
-                    moveDistance = secondPoint.TransformBy(transMatrix).X - firstPoint.TransformBy(transMatrix).X;
+                    moveDistance = secondPoint.TransformBy(transMatrix.Inverse()).X - firstPoint.TransformBy(transMatrix.Inverse()).X;
                 }
                 foreach (ObjectId Id in targetIds)
                 {

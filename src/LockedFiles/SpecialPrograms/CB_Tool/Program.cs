@@ -17,8 +17,6 @@ using Fence_Creator;
 using CP_Bag;
 
 using acApp = Autodesk.AutoCAD.ApplicationServices.Application;
-using bgScript = Layer_Script.Functions;
-using bgFunction = Layer_Script.Commands;
 using System.Linq;
 
 namespace Acad_Tool
@@ -483,7 +481,7 @@ namespace Acad_Tool
             group1.Add(objRef);
             Entity_Functions.Entity_Handler.HightlightEntity(group1.ToArray());
 
-            if (!state || objMove == ObjectId.Null)
+            if (!state || objRef == ObjectId.Null)
                 return;
 
             Matrix3d mv = Block_Functions.Block_Handler.GetTransformationMatrix(objMove).Value;

@@ -24,7 +24,7 @@ using Exception = System.Exception;
 
 namespace Acad_Tool
 {
-    public class Program  
+    public partial class Program  
     {
         [CommandMethod("ALLLAYON")]
         public void CmdAllLayOn()  

@@ -1,0 +1,92 @@
+// Stand-in for AutoCAD's managed API (not Autodesk's code): IdMapping, IdPair and DuplicateRecordCloning.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Autodesk.AutoCAD.Runtime;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public enum DuplicateRecordCloning
+    {
+        NotApplicable = 0,
+        Ignore = 1,
+        Replace = 2,
+        XrefMangleName = 3,
+        MangleName = 4,
+        MustBeUnique = 5,
+    }
+
+    public partial struct IdPair
+    {
+        public IdPair(ObjectId key, ObjectId value, bool isCloned, bool isPrimary, bool isOwnerTranslated)
+        {
+            Key = key;
+            Value = value;
+            IsCloned = isCloned;
+            IsPrimary = isPrimary;
+            IsOwnerXlated = isOwnerTranslated;
+        }
+
+        public ObjectId Key { get; set; }
+
+        public ObjectId Value { get; set; }
+
+        public bool IsCloned { get; set; }
+
+        public bool IsPrimary { get; set; }
+
+        public bool IsOwnerXlated { get; set; }
+    }
+
+    public sealed partial class IdMapping : DisposableWrapper, IEnumerable<IdPair>
+    {
+        private readonly List<IdPair> pairs = new List<IdPair>();
+        private readonly Dictionary<ObjectId, int> index = new Dictionary<ObjectId, int>();
+
+        public Database OriginalDatabase { get; internal set; }
+
+        public Database DestinationDatabase { get; internal set; }
+
+        public DuplicateRecordCloning DuplicateRecordCloning { get; internal set; }
+
+        public IdPair this[ObjectId key]
+        {
+            get
+            {
+                int i;
+                if (!index.TryGetValue(key, out i))
+                {
+                    throw new Runtime.Exception(ErrorStatus.KeyNotFound);
+                }
+                return pairs[i];
+            }
+        }
+
+        public void Add(IdPair pair)
+        {
+            int i;
+            if (index.TryGetValue(pair.Key, out i))
+            {
+                pairs[i] = pair;
+                return;
+            }
+            index[pair.Key] = pairs.Count;
+            pairs.Add(pair);
+        }
+
+        public bool Contains(ObjectId key)
+        {
+            return index.ContainsKey(key);
+        }
+
+        public IEnumerator<IdPair> GetEnumerator()
+        {
+            return pairs.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+}

@@ -1,0 +1,68 @@
+// Stand-in for AutoCAD's managed API (not Autodesk's code): PlanarEntity and Plane.
+using System;
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    [Serializable]
+    public abstract partial class PlanarEntity
+    {
+        public abstract Vector3d Normal { get; }
+
+        public abstract CoordinateSystem3d GetCoordinateSystem();
+    }
+
+    [Serializable]
+    public sealed partial class Plane : PlanarEntity
+    {
+        private readonly Point3d _origin;
+        private readonly Vector3d _uAxis;
+        private readonly Vector3d _vAxis;
+        private readonly Vector3d _normal;
+
+        public Plane()
+            : this(Point3d.Origin, Vector3d.ZAxis)
+        {
+        }
+
+        public Plane(Point3d origin, Vector3d normal)
+        {
+            _origin = origin;
+            _normal = normal.GetNormal();
+            _uAxis = _normal.GetPerpendicularVector();
+            _vAxis = _normal.CrossProduct(_uAxis);
+        }
+
+        public Plane(Point3d origin, Vector3d uAxis, Vector3d vAxis)
+        {
+            _origin = origin;
+            _uAxis = uAxis;
+            _vAxis = vAxis;
+            _normal = uAxis.CrossProduct(vAxis).GetNormal();
+        }
+
+        public override Vector3d Normal => _normal;
+
+        public Point3d PointOnPlane => _origin;
+
+        public override CoordinateSystem3d GetCoordinateSystem()
+        {
+            return new CoordinateSystem3d(_origin, _uAxis, _vAxis, _normal);
+        }
+
+        public double DistanceTo(Point3d point)
+        {
+            return Math.Abs(_origin.GetVectorTo(point).DotProduct(_normal));
+        }
+
+        // Coordinates (a, b) of the part of d lying in the plane, d = a*u + b*v + c*n (u, v need not be orthonormal).
+        internal static Vector2d Solve(CoordinateSystem3d cs, Vector3d d)
+        {
+            Vector3d u = cs.Xaxis;
+            Vector3d v = cs.Yaxis;
+            double uu = u.DotProduct(u), uv = u.DotProduct(v), vv = v.DotProduct(v);
+            double du = d.DotProduct(u), dv = d.DotProduct(v);
+            double det = uu * vv - uv * uv;
+            return new Vector2d((du * vv - dv * uv) / det, (dv * uu - du * uv) / det);
+        }
+    }
+}

@@ -1,0 +1,180 @@
+// Stand-in for AutoCAD's managed API (not Autodesk's code): Vector3d.
+using System;
+
+namespace Autodesk.AutoCAD.Geometry
+{
+    [Serializable]
+    public partial struct Vector3d : IEquatable<Vector3d>
+    {
+        private readonly double _x;
+        private readonly double _y;
+        private readonly double _z;
+
+        public Vector3d(double x, double y, double z)
+        {
+            _x = x;
+            _y = y;
+            _z = z;
+        }
+
+        public Vector3d(double[] xyz)
+            : this(xyz[0], xyz[1], xyz[2])
+        {
+        }
+
+        public Vector3d(PlanarEntity plane, Vector2d vector)
+        {
+            CoordinateSystem3d cs = plane.GetCoordinateSystem();
+            Vector3d v = cs.Xaxis * vector.X + cs.Yaxis * vector.Y;
+            _x = v.X;
+            _y = v.Y;
+            _z = v.Z;
+        }
+
+        public static Vector3d XAxis => new Vector3d(1, 0, 0);
+
+        public static Vector3d YAxis => new Vector3d(0, 1, 0);
+
+        public static Vector3d ZAxis => new Vector3d(0, 0, 1);
+
+        public double X => _x;
+
+        public double Y => _y;
+
+        public double Z => _z;
+
+        public double this[int i] => i == 0 ? _x : i == 1 ? _y : i == 2 ? _z : throw new IndexOutOfRangeException();
+
+        public double Length => Math.Sqrt(LengthSqrd);
+
+        public double LengthSqrd => _x * _x + _y * _y + _z * _z;
+
+        public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
+
+        public bool IsZeroLength(Tolerance tol) => Length <= tol.EqualVector;
+
+        public bool IsUnitLength() => IsUnitLength(Tolerance.Global);
+
+        public bool IsUnitLength(Tolerance tol) => Math.Abs(Length - 1.0) <= tol.EqualVector;
+
+        public Vector3d GetNormal() => GetNormal(Tolerance.Global);
+
+        public Vector3d GetNormal(Tolerance tol)
+        {
+            double len = Length;
+            return len <= tol.EqualVector ? this : DivideBy(len);
+        }
+
+        public Vector3d Negate() => new Vector3d(-_x, -_y, -_z);
+
+        public Vector3d Add(Vector3d v) => new Vector3d(_x + v.X, _y + v.Y, _z + v.Z);
+
+        public Vector3d Subtract(Vector3d v) => new Vector3d(_x - v.X, _y - v.Y, _z - v.Z);
+
+        public Vector3d MultiplyBy(double s) => new Vector3d(_x * s, _y * s, _z * s);
+
+        public Vector3d DivideBy(double s) => new Vector3d(_x / s, _y / s, _z / s);
+
+        public double DotProduct(Vector3d v) => _x * v.X + _y * v.Y + _z * v.Z;
+
+        public Vector3d CrossProduct(Vector3d v)
+        {
+            return new Vector3d(_y * v.Z - _z * v.Y, _z * v.X - _x * v.Z, _x * v.Y - _y * v.X);
+        }
+
+        public double GetAngleTo(Vector3d v)
+        {
+            return Math.Atan2(CrossProduct(v).Length, DotProduct(v));
+        }
+
+        public double GetAngleTo(Vector3d v, Vector3d reference)
+        {
+            double angle = GetAngleTo(v);
+            if (CrossProduct(v).DotProduct(reference) < 0.0)
+            {
+                angle = 2.0 * Math.PI - angle;
+            }
+            return angle;
+        }
+
+        public Vector3d RotateBy(double angle, Vector3d axis)
+        {
+            return TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
+        }
+
+        public Vector3d GetPerpendicularVector()
+        {
+            Vector3d n = GetNormal();
+            Vector3d p = Math.Abs(n.X) < 1.0 / 64.0 && Math.Abs(n.Y) < 1.0 / 64.0
+                ? YAxis.CrossProduct(n)
+                : ZAxis.CrossProduct(n);
+            return p.GetNormal();
+        }
+
+        public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
+
+        public bool IsParallelTo(Vector3d v, Tolerance tol)
+        {
+            return GetNormal().CrossProduct(v.GetNormal()).Length <= tol.EqualVector;
+        }
+
+        public bool IsCodirectionalTo(Vector3d v) => IsCodirectionalTo(v, Tolerance.Global);
+
+        public bool IsCodirectionalTo(Vector3d v, Tolerance tol)
+        {
+            return GetNormal().IsEqualTo(v.GetNormal(), tol);
+        }
+
+        public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
+
+        public bool IsPerpendicularTo(Vector3d v, Tolerance tol)
+        {
+            return Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= tol.EqualVector;
+        }
+
+        public Vector3d TransformBy(Matrix3d m)
+        {
+            return new Vector3d(
+                m[0, 0] * _x + m[0, 1] * _y + m[0, 2] * _z,
+                m[1, 0] * _x + m[1, 1] * _y + m[1, 2] * _z,
+                m[2, 0] * _x + m[2, 1] * _y + m[2, 2] * _z);
+        }
+
+        public Vector2d Convert2d(PlanarEntity plane)
+        {
+            return Plane.Solve(plane.GetCoordinateSystem(), this);
+        }
+
+        public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
+
+        public bool IsEqualTo(Vector3d v, Tolerance tol) => Subtract(v).Length <= tol.EqualVector;
+
+        public double[] ToArray() => new[] { _x, _y, _z };
+
+        public static Vector3d operator +(Vector3d a, Vector3d b) => a.Add(b);
+
+        public static Vector3d operator -(Vector3d a, Vector3d b) => a.Subtract(b);
+
+        public static Vector3d operator -(Vector3d v) => v.Negate();
+
+        public static Vector3d operator *(Vector3d v, double s) => v.MultiplyBy(s);
+
+        public static Vector3d operator *(double s, Vector3d v) => v.MultiplyBy(s);
+
+        public static Vector3d operator /(Vector3d v, double s) => v.DivideBy(s);
+
+        public static Vector3d operator *(Matrix3d m, Vector3d v) => v.TransformBy(m);
+
+        public static bool operator ==(Vector3d a, Vector3d b) => a.IsEqualTo(b);
+
+        public static bool operator !=(Vector3d a, Vector3d b) => !a.IsEqualTo(b);
+
+        public bool Equals(Vector3d v) => _x == v.X && _y == v.Y && _z == v.Z;
+
+        public override bool Equals(object obj) => obj is Vector3d v && Equals(v);
+
+        public override int GetHashCode() => _x.GetHashCode() ^ (_y.GetHashCode() * 397) ^ (_z.GetHashCode() * 7919);
+
+        public override string ToString() => "(" + Fmt.D(_x) + "," + Fmt.D(_y) + "," + Fmt.D(_z) + ")";
+    }
+}
