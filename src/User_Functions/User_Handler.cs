@@ -110,7 +110,7 @@ namespace User_Functions
         public static bool TryGetKeywords(string message, HashSet<string> options, string defaultValue, out string value)
         {
             value = null;
-            PromptStringOptions pso = new PromptStringOptions(message + " [" + string.Join("/", options) + "]");
+            PromptStringOptions pso = new PromptStringOptions(message + "[" + string.Join("/", options) + "] ");
             if (defaultValue != null)
             {
                 pso.DefaultValue = defaultValue;

@@ -1,3 +1,4 @@
+// Runner standing in for AutoCAD's host program (not Autodesk's code): links the bundle under its Windows names.
 using System.IO;
 using System.Runtime.InteropServices;
 

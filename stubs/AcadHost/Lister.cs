@@ -1,3 +1,4 @@
+// Runner standing in for AutoCAD's host program (not Autodesk's code): the LIST host command.
 using System;
 using System.Globalization;
 using System.Linq;

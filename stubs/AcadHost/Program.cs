@@ -1,3 +1,4 @@
+// Runner standing in for AutoCAD's host program (not Autodesk's code): console entry point.
 using System;
 
 namespace AcadHost

@@ -1,3 +1,4 @@
+// Runner standing in for AutoCAD's host program (not Autodesk's code): one session holding a drawing and running commands.
 using System;
 using System.Collections.Generic;
 using System.IO;
