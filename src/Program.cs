@@ -673,6 +673,7 @@ namespace Acad_Tool
             if (pir.Status != PromptStatus.OK) return;
 
             int stepNum = pir.Value;
+            Acad_Tool.Properties.Settings.Default.rindex_jump = stepNum;
             Acad_Tool.Properties.Settings.Default.Save();
 
 
