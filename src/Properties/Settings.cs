@@ -44,7 +44,7 @@ namespace Acad_Tool.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("Z")]
+        [DefaultSettingValue("")]
         public string block_flip_axis
         {
             get { return (string)this["block_flip_axis"]; }

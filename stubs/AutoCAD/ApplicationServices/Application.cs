@@ -25,20 +25,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static AcadApplication AcadApplication => acadApplication;
 
         // TILEMODE is the working drawing's current space (1 model space, 0 a paper space layout).
-        public static object GetSystemVariable(string name)
-        {
-            var db = HostApplicationServices.WorkingDatabase;
-            if (name.Equals("TILEMODE", StringComparison.OrdinalIgnoreCase) && db != null)
-            {
-                return (short)(db.CurrentSpaceId == SpaceId(db, BlockTableRecord.ModelSpace) ? 1 : 0);
-            }
-            if (!systemVariables.TryGetValue(name, out object value))
-            {
-                throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput);
-            }
-            return value;
-        }
-
         public static void SetSystemVariable(string name, object value)
         {
             var db = HostApplicationServices.WorkingDatabase;
@@ -72,11 +58,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
             var show = formToShow.GetType().GetMethod("ShowDialog", Type.EmptyTypes);
             return (bool?)show.Invoke(formToShow, null);
         }
-
-        public static void ShowAlertDialog(string message)
-        {
-            EditorInput.Editor.Write("\n" + message + "\n");
-        }
     }
 
     // Stand-in for the COM application object (AcadApplication) that callers reach through Application.
@@ -94,19 +75,9 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
     {
         public static DocumentCollection DocumentManager => ApplicationServices.Application.DocumentManager;
 
-        public static object GetSystemVariable(string name)
-        {
-            return ApplicationServices.Application.GetSystemVariable(name);
-        }
-
         public static void SetSystemVariable(string name, object value)
         {
             ApplicationServices.Application.SetSystemVariable(name, value);
-        }
-
-        public static void ShowAlertDialog(string message)
-        {
-            ApplicationServices.Application.ShowAlertDialog(message);
         }
     }
 }

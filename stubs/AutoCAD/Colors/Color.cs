@@ -72,30 +72,13 @@ namespace Autodesk.AutoCAD.Colors
             return new Color(ColorMethod.ByColor, NearestAci(red, green, blue), red, green, blue);
         }
 
-        public static Color FromColor(System.Drawing.Color color)
-        {
-            return FromRgb(color.R, color.G, color.B);
-        }
-
         public ColorMethod ColorMethod => method;
 
         public short ColorIndex => index;
 
-        public byte Red => red;
-
-        public byte Green => green;
-
-        public byte Blue => blue;
-
         public bool IsByLayer => method == ColorMethod.ByLayer;
 
         public bool IsByBlock => method == ColorMethod.ByBlock;
-
-        public bool IsByAci => method == ColorMethod.ByAci;
-
-        public bool IsByColor => method == ColorMethod.ByColor;
-
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(red, green, blue);
 
         public override string ToString()
         {

@@ -413,16 +413,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return new PromptDoubleResult(result.Item1, result.Item2, result.Item3);
         }
 
-        public PromptDoubleResult GetDistance(string message)
-        {
-            return GetDistance(new PromptDistanceOptions(message));
-        }
-
-        public PromptDoubleResult GetDistance(PromptDistanceOptions options)
-        {
-            return GetDouble(options);
-        }
-
         public PromptIntegerResult GetInteger(string message)
         {
             return GetInteger(new PromptIntegerOptions(message));

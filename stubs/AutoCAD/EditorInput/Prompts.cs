@@ -176,9 +176,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowNone { get; set; }
         public bool AllowArbitraryInput { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool LimitsChecked { get; set; }
     }
 
     public partial class PromptEntityOptions : PromptOptions
@@ -213,11 +210,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
             AllowedClasses.Add(Tuple.Create(type, exactMatch));
         }
-
-        public void RemoveAllowedClass(Type type)
-        {
-            AllowedClasses.RemoveAll(c => c.Item1 == type);
-        }
     }
 
     public abstract partial class PromptNumericalOptions : PromptOptions
@@ -251,19 +243,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         internal override string DefaultText =>
             UseDefaultValue ? DefaultValue.ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
-    }
-
-    public partial class PromptDistanceOptions : PromptDoubleOptions
-    {
-        public PromptDistanceOptions(string message)
-            : base(message)
-        {
-        }
-
-        public Point3d BasePoint { get; set; }
-        public bool UseBasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool Only2d { get; set; }
     }
 
     public partial class PromptIntegerOptions : PromptNumericalOptions
@@ -322,13 +301,10 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; }
-        public string MessageForRemoval { get; set; }
         public bool SingleOnly { get; set; }
         public bool SinglePickInSpace { get; set; }
         public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsFromNonCurrentSpace { get; set; }
         public bool RejectObjectsOnLockedLayers { get; set; }
-        public bool AllowSubSelections { get; set; }
     }
 
     public partial class PromptOpenFileOptions : PromptOptions
@@ -337,12 +313,6 @@ namespace Autodesk.AutoCAD.EditorInput
             : base(message)
         {
         }
-
-        public string Filter { get; set; }
-        public string InitialDirectory { get; set; }
-        public string InitialFileName { get; set; }
-        public string DialogCaption { get; set; }
-        public bool PreferCommandLine { get; set; }
     }
 
     public partial class PromptResult
@@ -380,12 +350,9 @@ namespace Autodesk.AutoCAD.EditorInput
             : base(status, stringResult)
         {
             ObjectId = objectId;
-            PickedPoint = pickedPoint;
         }
 
         public ObjectId ObjectId { get; }
-
-        public Point3d PickedPoint { get; }
     }
 
     public partial class PromptDoubleResult : PromptResult

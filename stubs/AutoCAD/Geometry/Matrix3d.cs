@@ -22,8 +22,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double this[int row, int column] => _m == null ? 0.0 : _m[row * 4 + column];
 
-        public double ElementAt(int row, int column) => this[row, column];
-
         public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
 
         public CoordinateSystem3d CoordinateSystem3d => new CoordinateSystem3d(
@@ -45,19 +43,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Matrix3d PreMultiplyBy(Matrix3d left) => Multiply(left, this);
 
         public Matrix3d PostMultiplyBy(Matrix3d right) => Multiply(this, right);
-
-        public Matrix3d Transpose()
-        {
-            double[] a = new double[16];
-            for (int r = 0; r < 4; r++)
-            {
-                for (int c = 0; c < 4; c++)
-                {
-                    a[c * 4 + r] = this[r, c];
-                }
-            }
-            return new Matrix3d(a);
-        }
 
         public Matrix3d Inverse()
         {
@@ -131,18 +116,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
         }
 
-        public static Matrix3d Scaling(double factor, Point3d center)
-        {
-            double t = 1.0 - factor;
-            return new Matrix3d(new double[]
-            {
-                factor, 0, 0, t * center.X,
-                0, factor, 0, t * center.Y,
-                0, 0, factor, t * center.Z,
-                0, 0, 0, 1
-            });
-        }
-
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
         {
             Vector3d k = axis.GetNormal();
@@ -167,11 +140,6 @@ namespace Autodesk.AutoCAD.Geometry
                 plane.PointOnPlane);
         }
 
-        public static Matrix3d Mirroring(Point3d point)
-        {
-            return FromAxes(-1, 0, 0, 0, -1, 0, 0, 0, -1, point);
-        }
-
         public static Matrix3d AlignCoordinateSystem(
             Point3d fromOrigin, Vector3d fromXAxis, Vector3d fromYAxis, Vector3d fromZAxis,
             Point3d toOrigin, Vector3d toXAxis, Vector3d toYAxis, Vector3d toZAxis)
@@ -188,8 +156,6 @@ namespace Autodesk.AutoCAD.Geometry
         }
 
         public static Matrix3d PlaneToWorld(Vector3d normal) => PlaneToWorld(new Plane(Point3d.Origin, normal));
-
-        public static Matrix3d WorldToPlane(Plane plane) => PlaneToWorld(plane).Inverse();
 
         public static Matrix3d WorldToPlane(Vector3d normal) => PlaneToWorld(normal).Inverse();
 

@@ -53,16 +53,5 @@ namespace Autodesk.AutoCAD.Geometry
         {
             return Math.Abs(_origin.GetVectorTo(point).DotProduct(_normal));
         }
-
-        // Coordinates (a, b) of the part of d lying in the plane, d = a*u + b*v + c*n (u, v need not be orthonormal).
-        internal static Vector2d Solve(CoordinateSystem3d cs, Vector3d d)
-        {
-            Vector3d u = cs.Xaxis;
-            Vector3d v = cs.Yaxis;
-            double uu = u.DotProduct(u), uv = u.DotProduct(v), vv = v.DotProduct(v);
-            double du = d.DotProduct(u), dv = d.DotProduct(v);
-            double det = uu * vv - uv * uv;
-            return new Vector2d((du * vv - dv * uv) / det, (dv * uu - du * uv) / det);
-        }
     }
 }

@@ -22,15 +22,6 @@ namespace Autodesk.AutoCAD.Geometry
         {
         }
 
-        public Point3d(PlanarEntity plane, Point2d point)
-        {
-            CoordinateSystem3d cs = plane.GetCoordinateSystem();
-            Point3d p = cs.Origin + cs.Xaxis * point.X + cs.Yaxis * point.Y;
-            _x = p.X;
-            _y = p.Y;
-            _z = p.Z;
-        }
-
         public static Point3d Origin => new Point3d(0, 0, 0);
 
         public double X => _x;
@@ -66,28 +57,6 @@ namespace Autodesk.AutoCAD.Geometry
                 return new Point3d(x / w, y / w, z / w);
             }
             return new Point3d(x, y, z);
-        }
-
-        public Point3d RotateBy(double angle, Vector3d axis, Point3d center)
-        {
-            return TransformBy(Matrix3d.Rotation(angle, axis, center));
-        }
-
-        public Point3d ScaleBy(double factor, Point3d center)
-        {
-            return TransformBy(Matrix3d.Scaling(factor, center));
-        }
-
-        public Point3d Mirror(Plane plane)
-        {
-            return TransformBy(Matrix3d.Mirroring(plane));
-        }
-
-        public Point2d Convert2d(PlanarEntity plane)
-        {
-            CoordinateSystem3d cs = plane.GetCoordinateSystem();
-            Vector2d uv = Plane.Solve(cs, cs.Origin.GetVectorTo(this));
-            return new Point2d(uv.X, uv.Y);
         }
 
         public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);

@@ -69,15 +69,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Vector2d(m[0, 0] * _x + m[0, 1] * _y, m[1, 0] * _x + m[1, 1] * _y);
         }
 
-        public bool IsParallelTo(Vector2d v) => IsParallelTo(v, Tolerance.Global);
-
-        public bool IsParallelTo(Vector2d v, Tolerance tol)
-        {
-            Vector2d a = GetNormal();
-            Vector2d b = v.GetNormal();
-            return Math.Abs(a.X * b.Y - a.Y * b.X) <= tol.EqualVector;
-        }
-
         public bool IsEqualTo(Vector2d v) => IsEqualTo(v, Tolerance.Global);
 
         public bool IsEqualTo(Vector2d v, Tolerance tol) => Subtract(v).Length <= tol.EqualVector;

@@ -22,15 +22,6 @@ namespace Autodesk.AutoCAD.Geometry
         {
         }
 
-        public Vector3d(PlanarEntity plane, Vector2d vector)
-        {
-            CoordinateSystem3d cs = plane.GetCoordinateSystem();
-            Vector3d v = cs.Xaxis * vector.X + cs.Yaxis * vector.Y;
-            _x = v.X;
-            _y = v.Y;
-            _z = v.Z;
-        }
-
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
 
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
@@ -52,10 +43,6 @@ namespace Autodesk.AutoCAD.Geometry
         public bool IsZeroLength() => IsZeroLength(Tolerance.Global);
 
         public bool IsZeroLength(Tolerance tol) => Length <= tol.EqualVector;
-
-        public bool IsUnitLength() => IsUnitLength(Tolerance.Global);
-
-        public bool IsUnitLength(Tolerance tol) => Math.Abs(Length - 1.0) <= tol.EqualVector;
 
         public Vector3d GetNormal() => GetNormal(Tolerance.Global);
 
@@ -97,11 +84,6 @@ namespace Autodesk.AutoCAD.Geometry
             return angle;
         }
 
-        public Vector3d RotateBy(double angle, Vector3d axis)
-        {
-            return TransformBy(Matrix3d.Rotation(angle, axis, Point3d.Origin));
-        }
-
         public Vector3d GetPerpendicularVector()
         {
             Vector3d n = GetNormal();
@@ -111,38 +93,12 @@ namespace Autodesk.AutoCAD.Geometry
             return p.GetNormal();
         }
 
-        public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
-
-        public bool IsParallelTo(Vector3d v, Tolerance tol)
-        {
-            return GetNormal().CrossProduct(v.GetNormal()).Length <= tol.EqualVector;
-        }
-
-        public bool IsCodirectionalTo(Vector3d v) => IsCodirectionalTo(v, Tolerance.Global);
-
-        public bool IsCodirectionalTo(Vector3d v, Tolerance tol)
-        {
-            return GetNormal().IsEqualTo(v.GetNormal(), tol);
-        }
-
-        public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
-
-        public bool IsPerpendicularTo(Vector3d v, Tolerance tol)
-        {
-            return Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= tol.EqualVector;
-        }
-
         public Vector3d TransformBy(Matrix3d m)
         {
             return new Vector3d(
                 m[0, 0] * _x + m[0, 1] * _y + m[0, 2] * _z,
                 m[1, 0] * _x + m[1, 1] * _y + m[1, 2] * _z,
                 m[2, 0] * _x + m[2, 1] * _y + m[2, 2] * _z);
-        }
-
-        public Vector2d Convert2d(PlanarEntity plane)
-        {
-            return Plane.Solve(plane.GetCoordinateSystem(), this);
         }
 
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);

@@ -15,11 +15,6 @@ namespace Autodesk.AutoCAD.Internal
             Application.DocumentManager.MdiActiveDocument.Editor.SetImpliedSelection(ids);
         }
 
-        public static bool WcMatch(string text, string pattern)
-        {
-            return WcMatchEx(text, pattern, false);
-        }
-
         // AutoCAD wildcards: comma-separated patterns, * ? # @ . [..] [~..], a leading ~ negates, ` escapes.
         public static bool WcMatchEx(string text, string pattern, bool ignoreCase)
         {

@@ -49,15 +49,11 @@ namespace Autodesk.AutoCAD.Runtime
 
         public CommandMethodAttribute(string groupName, string globalName, string localizedNameId, CommandFlags flags)
         {
-            GroupName = groupName;
             GlobalName = globalName;
-            LocalizedNameId = localizedNameId;
             Flags = flags;
         }
 
-        public string GroupName { get; }
         public string GlobalName { get; }
-        public string LocalizedNameId { get; }
         public CommandFlags Flags { get; }
     }
 

@@ -10,8 +10,6 @@ namespace Autodesk.AutoCAD.Runtime
         [NonSerialized]
         private bool isDisposed;
 
-        public bool IsDisposed => isDisposed;
-
         public void Dispose()
         {
             if (isDisposed)
@@ -34,11 +32,6 @@ namespace Autodesk.AutoCAD.Runtime
         public static RXClass GetClass(Type type)
         {
             return RXClass.GetClass(type);
-        }
-
-        public RXClass GetRXClass()
-        {
-            return RXClass.GetClass(GetType());
         }
     }
 

@@ -71,8 +71,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3d Origin { get; set; } = Point3d.Origin;
 
-        public string Comments { get; set; } = "";
-
         public UnitsValue Units { get; set; } = UnitsValue.Undefined;
 
         public bool Explodable { get; set; } = true;
@@ -142,34 +140,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void ClearEntities()
         {
             entities.Clear();
-        }
-
-        // References to this block (direct ones; with nested, also references to blocks holding them).
-        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
-        {
-            ObjectIdCollection result = new ObjectIdCollection();
-            if (Database == null)
-            {
-                return result;
-            }
-            List<DbSlot> blocks = new List<DbSlot> { slot };
-            for (int i = 0; i < blocks.Count; i++)
-            {
-                foreach (DBObject obj in Database.Objects(false))
-                {
-                    BlockReference br = obj as BlockReference;
-                    if (br == null || br.BlockTableRecord.Slot != blocks[i] || br.OwnerId.IsErased)
-                    {
-                        continue;
-                    }
-                    result.Add(br.ObjectId);
-                    if (!directOnly && br.OwnerId.DBObject is BlockTableRecord && !blocks.Contains(br.OwnerId.Slot))
-                    {
-                        blocks.Add(br.OwnerId.Slot);
-                    }
-                }
-            }
-            return result;
         }
 
         // Anonymous blocks whose references name this block as their dynamic block.

@@ -17,13 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             CloneObjects(identifiers, id, mapping, DuplicateRecordCloning.Ignore);
         }
 
-        // Clones objects of this database into an owner of another database; symbol table records they use
-        // (layers, linetypes, block definitions...) are taken from the destination by name or cloned along.
-        public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
-        {
-            CloneObjects(identifiers, id, mapping, cloning);
-        }
-
         // Makes (or redefines) block blockName from the model space of another database.
         public ObjectId Insert(string blockName, Database dataBase, bool preserveSourceDatabase)
         {
@@ -115,9 +108,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw new Runtime.Exception(ErrorStatus.InvalidOwnerObject);
             }
             bool cross = dest != this;
-            mapping.OriginalDatabase = this;
-            mapping.DestinationDatabase = dest;
-            mapping.DuplicateRecordCloning = cloning;
 
             Dictionary<DbSlot, List<DBObject>> owned = new Dictionary<DbSlot, List<DBObject>>();
             foreach (DBObject obj in Objects(false))

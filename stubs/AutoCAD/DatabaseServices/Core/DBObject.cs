@@ -21,9 +21,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         [NonSerialized]
         internal bool writeEnabled;
 
-        [NonSerialized]
-        internal bool newObject;
-
         private ObjectId ownerId;
         private ObjectId extensionDictionary;
         private List<TypedValue> xdata;
@@ -43,10 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public bool IsErased => slot != null && slot.Erased;
-
-        public bool IsWriteEnabled => slot == null || writeEnabled;
-
-        public bool IsNewObject => slot == null || newObject;
 
         public void UpgradeOpen()
         {

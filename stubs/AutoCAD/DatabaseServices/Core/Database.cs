@@ -31,7 +31,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal ObjectId ViewportTable;
         internal ObjectId ViewTable;
         internal ObjectId NamedObjects;
-        internal ObjectId GroupDictionary;
         internal ObjectId LayerZero;
         internal ObjectId ByLayerLinetype;
         internal ObjectId ByBlockLinetype;
@@ -83,12 +82,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId UcsTableId => header.UcsTable;
 
         public ObjectId ViewportTableId => header.ViewportTable;
-
-        public ObjectId ViewTableId => header.ViewTable;
-
-        public ObjectId NamedObjectsDictionaryId => header.NamedObjects;
-
-        public ObjectId GroupDictionaryId => header.GroupDictionary;
 
         public ObjectId LayerZero => header.LayerZero;
 
@@ -187,7 +180,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             slot.Object = obj;
             obj.slot = slot;
             obj.writeEnabled = true;
-            obj.newObject = true;
             Transaction top = TransactionManager.TopTransaction;
             if (top != null)
             {
@@ -264,16 +256,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             header.ViewportTable = viewports.ObjectId;
             header.ViewTable = views.ObjectId;
             header.NamedObjects = nod.ObjectId;
-            header.GroupDictionary = nod.SetAt("ACAD_GROUP", new DBDictionary());
+            nod.SetAt("ACAD_GROUP", new DBDictionary());
             nod.SetAt("ACAD_LAYOUT", new DBDictionary());
 
             header.ByBlockLinetype = linetypes.Add(new LinetypeTableRecord { Name = "ByBlock" });
             header.ByLayerLinetype = linetypes.Add(new LinetypeTableRecord { Name = "ByLayer" });
-            header.ContinuousLinetype = linetypes.Add(new LinetypeTableRecord { Name = "Continuous", AsciiDescription = "Solid line" });
+            header.ContinuousLinetype = linetypes.Add(new LinetypeTableRecord { Name = "Continuous" });
             header.Celtype = header.ByLayerLinetype;
             header.LayerZero = layers.Add(new LayerTableRecord { Name = "0", LinetypeObjectId = header.ContinuousLinetype });
             header.Clayer = header.LayerZero;
-            header.Textstyle = textStyles.Add(new TextStyleTableRecord { Name = "Standard", FileName = "txt" });
+            header.Textstyle = textStyles.Add(new TextStyleTableRecord { Name = "Standard" });
             header.Dimstyle = dimStyles.Add(new DimStyleTableRecord { Name = "Standard" });
             header.RegAppAcad = regApps.Add(new RegAppTableRecord { Name = "ACAD" });
             viewports.Add(new ViewportTableRecord { Name = "*Active" });
@@ -282,7 +274,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
             foreach (DBObject obj in Objects(false))
             {
-                obj.newObject = false;
                 obj.writeEnabled = false;
             }
         }

@@ -23,8 +23,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Key = key;
             Value = value;
             IsCloned = isCloned;
-            IsPrimary = isPrimary;
-            IsOwnerXlated = isOwnerTranslated;
         }
 
         public ObjectId Key { get; set; }
@@ -32,22 +30,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Value { get; set; }
 
         public bool IsCloned { get; set; }
-
-        public bool IsPrimary { get; set; }
-
-        public bool IsOwnerXlated { get; set; }
     }
 
     public sealed partial class IdMapping : DisposableWrapper, IEnumerable<IdPair>
     {
         private readonly List<IdPair> pairs = new List<IdPair>();
         private readonly Dictionary<ObjectId, int> index = new Dictionary<ObjectId, int>();
-
-        public Database OriginalDatabase { get; internal set; }
-
-        public Database DestinationDatabase { get; internal set; }
-
-        public DuplicateRecordCloning DuplicateRecordCloning { get; internal set; }
 
         public IdPair this[ObjectId key]
         {

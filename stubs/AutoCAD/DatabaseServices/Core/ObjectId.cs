@@ -64,8 +64,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool IsErased => Slot != null && Slot.IsErased;
 
-        public bool IsValid => Slot != null && Slot.Object != null;
-
         public Database Database => Slot?.Database;
 
         public Handle Handle => new Handle(Slot == null ? 0 : Slot.Handle);

@@ -106,11 +106,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             items.RemoveAt(index);
         }
 
-        public void CopyTo(ObjectId[] array, int index)
-        {
-            items.CopyTo(array, index);
-        }
-
         void ICollection.CopyTo(Array array, int index)
         {
             ((ICollection)items).CopyTo(array, index);
@@ -217,11 +212,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void RemoveAt(int index)
         {
             items.RemoveAt(index);
-        }
-
-        public void CopyTo(DBObject[] array, int index)
-        {
-            items.CopyTo(array, index);
         }
 
         void ICollection.CopyTo(Array array, int index)

@@ -206,37 +206,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public bool IsLocked { get; set; }
 
-        public bool IsHidden { get; set; }
-
-        public bool IsPlottable { get; set; } = true;
-
         public ObjectId LinetypeObjectId { get; set; }
 
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
-
-        public string Description { get; set; } = "";
     }
 
     [Serializable]
     public sealed partial class LinetypeTableRecord : SymbolTableRecord
     {
-        public string AsciiDescription { get; set; } = "";
-
-        public string Comments
-        {
-            get => AsciiDescription;
-            set => AsciiDescription = value;
-        }
     }
 
     [Serializable]
     public sealed partial class TextStyleTableRecord : SymbolTableRecord
     {
-        public string FileName { get; set; } = "";
-
-        public double TextSize { get; set; }
-
-        public double XScale { get; set; } = 1.0;
     }
 
     [Serializable]
@@ -268,20 +250,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public double Width { get; set; } = 1.0;
 
-        public Point3d Target { get; set; } = Point3d.Origin;
-
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
-
-        public double ViewTwist { get; set; }
     }
 
     [Serializable]
     public sealed partial class ViewportTableRecord : AbstractViewTableRecord
-    {
-    }
-
-    [Serializable]
-    public sealed partial class ViewTableRecord : AbstractViewTableRecord
     {
     }
 

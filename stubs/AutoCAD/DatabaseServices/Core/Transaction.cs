@@ -1,4 +1,4 @@
-// Stand-in for AutoCAD's managed API (not Autodesk's code): Transaction, OpenCloseTransaction and TransactionManager.
+// Stand-in for AutoCAD's managed API (not Autodesk's code): Transaction and TransactionManager.
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Runtime;
 
@@ -91,7 +91,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 if (slot.Object != null)
                 {
-                    slot.Object.newObject = false;
                     slot.Object.writeEnabled = false;
                 }
             }
@@ -104,14 +103,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         protected override void DeleteUnmanagedObject()
         {
             Abort();
-        }
-    }
-
-    public partial class OpenCloseTransaction : Transaction
-    {
-        internal OpenCloseTransaction(TransactionManager manager)
-            : base(manager)
-        {
         }
     }
 
@@ -135,18 +126,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public int NumberOfActiveTransactions => database.Transactions.Count;
-
         public virtual Transaction StartTransaction()
         {
             Transaction tr = new Transaction(this);
-            database.Transactions.Add(tr);
-            return tr;
-        }
-
-        public virtual OpenCloseTransaction StartOpenCloseTransaction()
-        {
-            OpenCloseTransaction tr = new OpenCloseTransaction(this);
             database.Transactions.Add(tr);
             return tr;
         }

@@ -7,14 +7,6 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum DynamicBlockReferencePropertyUnitsType
-    {
-        NoUnits = 0,
-        Angular = 1,
-        Distance = 2,
-        Area = 3,
-    }
-
     [Serializable]
     public partial class BlockReference : Entity
     {
@@ -313,27 +305,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly string propertyName;
         private readonly bool readOnly;
-        private readonly DynamicBlockReferencePropertyUnitsType unitsType;
-        private readonly string description;
         private object value;
 
-        internal DynamicBlockReferenceProperty(string propertyName, object value, bool readOnly,
-            DynamicBlockReferencePropertyUnitsType unitsType, string description)
+        internal DynamicBlockReferenceProperty(string propertyName, object value, bool readOnly)
         {
             this.propertyName = propertyName;
             this.value = value;
             this.readOnly = readOnly;
-            this.unitsType = unitsType;
-            this.description = description;
         }
 
         public string PropertyName => propertyName;
 
         public bool ReadOnly => readOnly;
-
-        public DynamicBlockReferencePropertyUnitsType UnitsType => unitsType;
-
-        public string Description => description;
 
         public object Value
         {

@@ -259,36 +259,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return sum + segs[i].Length * t;
         }
 
-        public double GetParameterAtDistance(double dist)
-        {
-            CurveSeg[] segs = Segments();
-            if (dist < -1e-9 || dist > CurveLength + 1e-9)
-            {
-                throw new Runtime.Exception(ErrorStatus.InvalidInput);
-            }
-            double left = dist;
-            for (int i = 0; i < segs.Length; i++)
-            {
-                double len = segs[i].Length;
-                if (left <= len || i == segs.Length - 1)
-                {
-                    return ToParam(i, len == 0 ? 0 : Math.Min(1, left / len));
-                }
-                left -= len;
-            }
-            return EndParam;
-        }
-
-        public double GetDistAtPoint(Point3d point)
-        {
-            return GetDistanceAtParameter(GetParameterAtPoint(point));
-        }
-
-        public Point3d GetPointAtDist(double value)
-        {
-            return GetPointAtParameter(GetParameterAtDistance(value));
-        }
-
         public Vector3d GetFirstDerivative(double value)
         {
             CurveSeg[] segs = Segments();
@@ -299,24 +269,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d GetFirstDerivative(Point3d point)
         {
             return GetFirstDerivative(GetParameterAtPoint(point));
-        }
-
-        public Point3d GetClosestPointTo(Point3d givenPoint, bool extend)
-        {
-            CurveSeg[] segs = Segments();
-            Point3d best = segs[0].Start;
-            double bestD = double.MaxValue;
-            foreach (CurveSeg s in segs)
-            {
-                Point3d p = s.PointAt(s.ClosestT(givenPoint, extend && segs.Length == 1));
-                double d = p.DistanceTo(givenPoint);
-                if (d < bestD)
-                {
-                    best = p;
-                    bestD = d;
-                }
-            }
-            return best;
         }
 
         public override Extents3d GeometricExtents
@@ -369,8 +321,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public double Length => start.DistanceTo(end);
-
-        public Vector3d Delta => start.GetVectorTo(end);
 
         public Vector3d Normal
         {
@@ -441,14 +391,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => radius;
             set => radius = value;
         }
-
-        public double Diameter
-        {
-            get => 2 * radius;
-            set => radius = value / 2;
-        }
-
-        public double Circumference => 2 * Math.PI * radius;
 
         public double Thickness
         {

@@ -91,10 +91,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => visible = value;
         }
 
-        public ObjectId BlockId => OwnerId;
-
-        public string BlockName => (OwnerId.DBObject as BlockTableRecord)?.Name ?? "";
-
         internal bool IsHighlighted => highlighted;
 
         public void Highlight()

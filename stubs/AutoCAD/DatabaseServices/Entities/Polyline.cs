@@ -80,8 +80,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public bool HasBulges => bulges.Exists(b => b != 0);
-
         public double ConstantWidth
         {
             get
@@ -114,14 +112,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             endWidths.Insert(index, endWidth);
         }
 
-        public void RemoveVertexAt(int index)
-        {
-            points.RemoveAt(index);
-            bulges.RemoveAt(index);
-            startWidths.RemoveAt(index);
-            endWidths.RemoveAt(index);
-        }
-
         public Point2d GetPoint2dAt(int index) => points[index];
 
         public Point3d GetPoint3dAt(int index)
@@ -130,19 +120,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return new Point3d(p.X, p.Y, elevation).TransformBy(Ecs);
         }
 
-        public void SetPointAt(int index, Point2d pt) => points[index] = pt;
-
         public double GetBulgeAt(int index) => bulges[index];
-
-        public void SetBulgeAt(int index, double bulge) => bulges[index] = bulge;
-
-        public double GetStartWidthAt(int index) => startWidths[index];
-
-        public double GetEndWidthAt(int index) => endWidths[index];
-
-        public void SetStartWidthAt(int index, double startWidth) => startWidths[index] = startWidth;
-
-        public void SetEndWidthAt(int index, double endWidth) => endWidths[index] = endWidth;
 
         public override Point3d StartPoint => GetPoint3dAt(0);
 
@@ -207,7 +185,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private List<Point3d> points = new List<Point3d>();
         private bool closed;
-        private Poly3dType polyType = Poly3dType.SimplePoly;
 
         public Polyline3d()
         {
@@ -215,7 +192,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
         {
-            polyType = type;
             foreach (Point3d p in vertices)
             {
                 points.Add(p);
@@ -230,12 +206,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal override bool IsClosedCurve => closed;
-
-        public Poly3dType PolyType
-        {
-            get => polyType;
-            set => polyType = value;
-        }
 
         public double Length => CurveLength;
 

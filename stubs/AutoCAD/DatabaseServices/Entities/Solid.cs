@@ -155,19 +155,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public double Area => loop == null ? 0 : Math.Abs(loop.SignedArea());
 
-        public double Perimeter
-        {
-            get
-            {
-                double sum = 0;
-                foreach (CurveSeg s in loop.Segments())
-                {
-                    sum += s.Length;
-                }
-                return sum;
-            }
-        }
-
         public Vector3d Normal => loop == null ? Vector3d.ZAxis : loop.Normal;
 
         public bool IsNull => loop == null;

@@ -94,12 +94,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => position = value;
         }
 
-        public Point3d AlignmentPoint
-        {
-            get => alignmentPoint;
-            set => alignmentPoint = value;
-        }
-
         public Vector3d Normal
         {
             get => normal;
@@ -137,51 +131,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public string TextStyleName => (textStyleId.DBObject as SymbolTableRecord)?.Name ?? "Standard";
-
-        public TextHorizontalMode HorizontalMode
-        {
-            get => horizontalMode;
-            set => horizontalMode = value;
-        }
-
-        public TextVerticalMode VerticalMode
-        {
-            get => verticalMode;
-            set => verticalMode = value;
-        }
-
-        public AttachmentPoint Justify
-        {
-            get
-            {
-                switch (horizontalMode)
-                {
-                    case TextHorizontalMode.TextAlign:
-                        return AttachmentPoint.BaseAlign + (int)verticalMode;
-                    case TextHorizontalMode.TextFit:
-                        return AttachmentPoint.BaseFit + (int)verticalMode;
-                    case TextHorizontalMode.TextMid:
-                        return AttachmentPoint.BaseMid + (int)verticalMode;
-                    default:
-                        int row = 3 - (int)verticalMode;
-                        return (AttachmentPoint)(1 + row * 3 + (int)horizontalMode);
-                }
-            }
-            set
-            {
-                int j = (int)value;
-                if (j <= 12)
-                {
-                    horizontalMode = (TextHorizontalMode)((j - 1) % 3);
-                    verticalMode = (TextVerticalMode)(3 - (j - 1) / 3);
-                }
-                else
-                {
-                    horizontalMode = j <= 16 ? TextHorizontalMode.TextAlign : j <= 20 ? TextHorizontalMode.TextFit : TextHorizontalMode.TextMid;
-                    verticalMode = (TextVerticalMode)((j - 13) % 4);
-                }
-            }
-        }
 
         public override void SetDatabaseDefaults(Database db)
         {
@@ -371,12 +320,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get => width;
             set => width = value;
-        }
-
-        public AttachmentPoint Attachment
-        {
-            get => attachment;
-            set => attachment = value;
         }
 
         public ObjectId TextStyleId
