@@ -235,18 +235,6 @@ namespace Acad_Tool.Tests
             }
         }
 
-        private static ObjectId AddTo(ObjectId btrId, Entity ent)
-        {
-            using (Transaction tr = btrId.Database.TransactionManager.StartTransaction())
-            {
-                BlockTableRecord btr = (BlockTableRecord)tr.GetObject(btrId, OpenMode.ForWrite);
-                ObjectId id = btr.AppendEntity(ent);
-                tr.AddNewlyCreatedDBObject(ent, true);
-                tr.Commit();
-                return id;
-            }
-        }
-
         // A straight bravito conveyor 1000 long along X (centre line CP4 -> CP2) with the given attributes.
         private static ObjectId Line(Database db, Point3d pos, params string[] values)
         {

@@ -30,15 +30,9 @@ namespace Acad_Tool.Tests
         private static void Block(Database db, string name, params Entity[] ents)
         {
             ObjectId def = DefineBlock(db, name);
-            using (Transaction tr = db.TransactionManager.StartTransaction())
+            foreach (Entity ent in ents)
             {
-                BlockTableRecord btr = (BlockTableRecord)tr.GetObject(def, OpenMode.ForWrite);
-                foreach (Entity ent in ents)
-                {
-                    btr.AppendEntity(ent);
-                    tr.AddNewlyCreatedDBObject(ent, true);
-                }
-                tr.Commit();
+                AddTo(def, ent);
             }
         }
 

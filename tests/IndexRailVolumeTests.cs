@@ -375,18 +375,6 @@ namespace Acad_Tool.Tests
             return p;
         }
 
-        private static ObjectId AddTo(ObjectId blockId, Entity ent)
-        {
-            using (Transaction tr = blockId.Database.TransactionManager.StartTransaction())
-            {
-                BlockTableRecord btr = (BlockTableRecord)tr.GetObject(blockId, OpenMode.ForWrite);
-                ObjectId id = btr.AppendEntity(ent);
-                tr.AddNewlyCreatedDBObject(ent, true);
-                tr.Commit();
-                return id;
-            }
-        }
-
         private static List<Entity> Contents(ObjectId blockId)
         {
             return Get<BlockTableRecord>(blockId).Cast<ObjectId>().Select(id => Get<Entity>(id)).ToList();
