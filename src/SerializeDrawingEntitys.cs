@@ -93,7 +93,7 @@ namespace Acad_Tool
     public class SolidCreator
     {
 
-        protected Solid3d CreateSolidFromPoints(int height, List<Tuple<Point2d, Double>> points_and_budges)
+        protected Solid3d CreateSolidFromPoints(double height, List<Tuple<Point2d, Double>> points_and_budges)
         {
             if (points_and_budges.Count < 3)
                 return null;

@@ -96,6 +96,13 @@ namespace Acad_Tool.Tests
                 Assert.Equal(("CB_STRAIGHT", "CB"), (previous.Name, previous.Layer));
                 AssertPoint(new Point3d(500, -500, 0), previous.Position);
                 Assert.Equal(Math.PI / 2, previous.Rotation, 6);
+
+                Block(s.Database, "CB_BEND", Pline(CLine, 0, 0, 1000, 0, 1000, 1000));
+                ObjectId bend = Insert(s.Database, "CB_BEND", new Point3d(3000, 8000, 0));
+                s.Run("CBP", H(bend));
+                BlockReference beforeBend = Added(s.Database, a, previous.ObjectId, bend);
+                AssertPoint(new Point3d(2000, 9000, 0), beforeBend.Position);
+                Assert.Equal(3 * Math.PI / 2, beforeBend.Rotation, 6);
             }
         }
 
@@ -342,7 +349,7 @@ namespace Acad_Tool.Tests
                 AssertPoint(new Point3d(200, 300, 0), Get<BlockReference>(m2).Position);
 
                 ObjectId flat = Insert(s.Database, "REF", new Point3d(0, 0, 0));
-                Assert.Contains("Lines are Parallel", s.Run("AX", H(m1), "100,100", H(flat)));
+                Assert.Contains("Unable to Resolve Move Distance : Lines are Parallel", s.Run("AX", H(m1), "100,100", H(flat)));
                 AssertPoint(new Point3d(100, 100, 0), Get<BlockReference>(m1).Position);
             }
         }
@@ -397,6 +404,7 @@ namespace Acad_Tool.Tests
                 AssertPoint(new Point3d(1000, 1100, 0), copies[0].Position);
                 Assert.Equal(Math.PI / 2, copies[0].Rotation, 6);
                 AssertPoint(new Point3d(-400, 0, 0), copies[1].Position);
+                AssertPoint(new Point3d(1010, 1100, 0), Get<AttributeReference>(copies[0].AttributeCollection[0]).Position);
                 Assert.Equal("X", Att(copies[1].ObjectId, "TAG"));
             }
         }

@@ -182,7 +182,14 @@ namespace Acad_Tool.Tests
             {
                 ObjectId first = Insert(s.Database, "Steel-Stair_H1000_Angle45_W800", new Point3d(0, 0, 0));
                 ObjectId second = Insert(s.Database, "Steel-Stair_H1000_Angle45_W800", new Point3d(2000, 0, 0));
+                Layer_Functions.Layer_Handler.GetLayer(s.Database, "BGH_BLK_DET_INCLINE-MARK");
+                ObjectId marked = Insert(s.Database, "Steel-Stair_H500_Angle30_W600", new Point3d(5000, 0, 0));
+                for (int i = 0; i < 2; i++)
+                {
+                    AddTo(Get<BlockReference>(marked).BlockTableRecord, new Line(Point3d.Origin, new Point3d(10, 0, 0)) { Layer = "BGH_BLK_DET_INCLINE-MARK" });
+                }
                 s.Run("INCASTA");
+                Assert.Equal(2, Contents(marked).OfType<Line>().Count(l => l.Layer != "0")); // its marks are found, whatever the case
                 List<Line> marks = Contents(first).OfType<Line>().Where(l => l.Layer != "0").ToList();
                 Assert.Equal(2, marks.Count);
                 Assert.Equal(new Point3d(0, 400, 0), marks[0].StartPoint);

@@ -21,7 +21,7 @@ namespace Acad_Tool.Tests
             using (Session s = new Session())
             {
                 Database db = s.Database;
-                ObjectId closed = Add(db, Pline("WALL", 30, 0, true, 0, 0, 0, 100, 0, 0, 100, 50, 0, 0, 50, 0));
+                ObjectId closed = Add(db, Pline("WALL", 12.5, 0, true, 0, 0, 0, 100, 0, 0, 100, 50, 0, 0, 50, 0));
                 ObjectId thin = Add(db, Pline("WALL", 0, 0, true, 0, 0, 0, 100, 0, 0, 100, 50, 0));
                 ObjectId open = Add(db, Pline("WALL", 30, 0, false, 0, 0, 0, 100, 0, 0, 100, 50, 0));
                 ObjectId inner = DefineBlock(db, "INNER");
@@ -37,7 +37,7 @@ namespace Acad_Tool.Tests
                 Assert.False(open.IsErased);
                 Solid3d wall = ModelSpace<Solid3d>(db).Single();
                 Assert.Equal("WALL", wall.Layer);
-                Assert.Equal(150000, wall.MassProperties.Volume, 0);
+                Assert.Equal(62500, wall.MassProperties.Volume, 0); // the thickness as it is, not rounded
                 List<Entity> limits = Contents(inner);
                 Assert.DoesNotContain(limits, e => e is Polyline);
                 double[] volumes = limits.OfType<Solid3d>().Select(x => x.MassProperties.Volume).OrderBy(v => v).ToArray();
@@ -336,6 +336,8 @@ namespace Acad_Tool.Tests
                 Assert.All(positions, p => Assert.Equal(50, p.Z));
                 Assert.Equal(3, ModelSpace<BlockReference>(s.Database).Count(b => b.Name == "EXTRA"));
                 Assert.All(ModelSpace<BlockReference>(s.Database).Where(b => b.Name == "EL"), b => Assert.Equal("7", Att(b.ObjectId, "NO")));
+                Assert.Equal(new[] { 100.0, 1100, 2100 }, ModelSpace<BlockReference>(s.Database).Where(b => b.Name == "EL")
+                    .Select(b => Get<AttributeReference>(b.AttributeCollection[0]).Position.X).OrderBy(x => x));
             }
         }
 

@@ -59,6 +59,7 @@ namespace Acad_Tool.Tests
                 BlockReference copy = ModelSpace<BlockReference>(s.Database).Single(b => b.Name == "INNER");
                 Assert.True(copy.Position.IsEqualTo(new Point3d(100, 10, 0)));
                 Assert.True(copy.BlockTransform.CoordinateSystem3d.Xaxis.IsEqualTo(-Vector3d.XAxis));
+                Assert.Empty(ModelSpace<Line>(s.Database)); // nothing exploded
             }
         }
 
@@ -148,7 +149,7 @@ namespace Acad_Tool.Tests
         }
 
         [Fact]
-        public void Ucsalignxy_aligns_the_blocks_with_the_world_ucs()
+        public void Ucsalignxy_aligns_the_blocks_with_the_current_ucs_in_place()
         {
             using (Session s = new Session())
             {
@@ -160,9 +161,9 @@ namespace Acad_Tool.Tests
                     tr.Commit();
                 }
 
-                s.Run("UCSALIGNXY", H(a));
+                s.Run("UCS 1000,0,0 1000,1,0 999,0,0", "UCSALIGNXY", H(a));
 
-                AssertFrame(a, new Point3d(100, 50, 20), Vector3d.XAxis, Vector3d.YAxis);
+                AssertFrame(a, new Point3d(100, 50, 20), Vector3d.YAxis, -Vector3d.XAxis);
             }
         }
 

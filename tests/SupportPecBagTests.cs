@@ -91,7 +91,8 @@ namespace Acad_Tool.Tests
             {
                 ObjectId conv = Conveyor(s.Database, "BB_STRAIGHT", "ConveyorModelStraight", 4000, Point3d.Origin, 0, "PECCOUNT=");
                 ObjectId plain = Insert(s.Database, "EL", new Point3d(0, 5000, 0));
-                string output = s.Run("CPPEC", "500", Hs(conv, plain));
+                ObjectId line = Add(s.Database, new Line(Point3d.Origin, new Point3d(10, 0, 0)));
+                string output = s.Run("CPPEC", "500", Hs(line, conv, plain));
 
                 Assert.Equal("500", Att(conv, "PECCOUNT"));
                 Assert.Equal("500", Xrecord_Functions.Xrecord_Handler.GetXrecord(conv, "PEC").AsArray()[0].Value);
@@ -99,6 +100,7 @@ namespace Acad_Tool.Tests
                 Assert.Equal(new[] { new Point3d(500, -600, 40), new Point3d(500, 600, 40) }, marks.OfType<Circle>().Select(c => c.Center));
                 Assert.Contains("pec added successfully : " + H(conv), output);
                 Assert.Contains("insert error, missing attribute : " + H(plain), output);
+                Assert.Contains("insert error, missing attribute : " + H(line), output);
             }
         }
 

@@ -97,17 +97,13 @@ namespace Acad_Tool
                             continue;
                         Point3d start = pl.StartPoint;
                         Point3d end = pl.EndPoint;
-                        if (reverse)
-                        {
-                            start = pl.EndPoint;
-                            end = pl.StartPoint;
-                        }
                         double param = pl.GetParameterAtPoint(end);
                         Vector3d direction = pl.GetFirstDerivative(param);
                         double angle = new Vector3d(1, 0, 0).GetAngleTo(direction, new Vector3d(0, 0, 1));
                         Matrix3d rotMat = Matrix3d.Rotation(angle, new Vector3d(0, 0, 1), new Point3d(0, 0, 0));
                         Matrix3d disMat = Matrix3d.Displacement(start.GetVectorTo(end));
-                        return rotMat.PreMultiplyBy(disMat);
+                        Matrix3d forward = rotMat.PreMultiplyBy(disMat);
+                        return reverse ? forward.Inverse() : forward;
                     }
 
                     return Matrix3d.Identity;

@@ -244,7 +244,7 @@ namespace Acad_Tool
                 entId.Database.DeepCloneObjects(entIds, ownerId, map, false);
                 foreach (IdPair pair in map)
                 {
-                    if (pair.IsCloned)
+                    if (pair.IsCloned && pair.IsPrimary)
                     {
                         Entity cloned = trans.GetObject(pair.Value, OpenMode.ForRead) as Entity;
                         if (cloned != null)

@@ -1,5 +1,4 @@
 using Autodesk.AutoCAD.DatabaseServices;
-using Block_Functions;
 using User_Functions;
 
 namespace Copy_Nested
@@ -24,7 +23,27 @@ namespace Copy_Nested
                         continue;
                     }
 
-                    Block_Handler.explode_block_reference_to_owner(tr, id, false, true);
+                    BlockReference host = (BlockReference)tr.GetObject(id, OpenMode.ForRead);
+                    BlockTableRecord definition = (BlockTableRecord)tr.GetObject(host.BlockTableRecord, OpenMode.ForRead);
+                    ObjectIdCollection nested = new ObjectIdCollection();
+                    foreach (ObjectId entId in definition)
+                    {
+                        if (entId.ObjectClass.DxfName == "INSERT")
+                        {
+                            nested.Add(entId);
+                        }
+                    }
+
+                    IdMapping map = new IdMapping();
+                    id.Database.DeepCloneObjects(nested, host.OwnerId, map, false);
+                    foreach (IdPair pair in map)
+                    {
+                        if (pair.IsCloned && pair.IsPrimary)
+                        {
+                            Entity copy = (Entity)tr.GetObject(pair.Value, OpenMode.ForWrite);
+                            copy.TransformBy(host.BlockTransform);
+                        }
+                    }
                     count++;
                 }
 

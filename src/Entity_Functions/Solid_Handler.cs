@@ -15,7 +15,7 @@ namespace Entity_Functions
 
         public static Solid3d CreateSolidFromPoints(double height, List<Tuple<Point2d, double>> pointsAndBulges)
         {
-            return new Creator().Create((int)Math.Round(height), pointsAndBulges);
+            return new Creator().Create(height, pointsAndBulges);
         }
 
         public static bool TryCreateCylinder(Circle circle, double height, double taper, out Solid3d solid)
@@ -39,7 +39,7 @@ namespace Entity_Functions
 
         private sealed class Creator : SolidCreator
         {
-            public Solid3d Create(int height, List<Tuple<Point2d, double>> pointsAndBulges)
+            public Solid3d Create(double height, List<Tuple<Point2d, double>> pointsAndBulges)
             {
                 return CreateSolidFromPoints(height, pointsAndBulges);
             }

@@ -1,6 +1,7 @@
 // Runner standing in for AutoCAD's host program (not Autodesk's code): one session holding a drawing and running commands.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -8,6 +9,7 @@ using System.Text;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
 namespace AcadHost
@@ -130,6 +132,10 @@ namespace AcadHost
                     editor.SetImpliedSelection(new ObjectId[0]);
                     SaveAs(argument);
                 }
+                else if (name.Equals("UCS", StringComparison.OrdinalIgnoreCase))
+                {
+                    editor.CurrentUserCoordinateSystem = Ucs(argument);
+                }
                 else if (line.Equals("LIST", StringComparison.OrdinalIgnoreCase))
                 {
                     editor.SetImpliedSelection(new ObjectId[0]);
@@ -170,6 +176,26 @@ namespace AcadHost
             path = Path.GetFullPath(path.Trim('"'));
             Database.SaveAs(path, DwgVersion.Current);
             Write("Saved " + path + "\n");
+        }
+
+        // The host's UCS command: an origin, a point on +X and a point on the XY plane (+Y side); none for world.
+        private static Matrix3d Ucs(string argument)
+        {
+            var points = argument.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(p => p.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray())
+                .Select(v => new Point3d(v[0], v[1], v.Length > 2 ? v[2] : 0)).ToArray();
+            if (points.Length == 0)
+            {
+                return Matrix3d.Identity;
+            }
+            if (points.Length != 3)
+            {
+                throw new ArgumentException("UCS takes an origin, a point on +X and a point on the XY plane");
+            }
+            var x = points[0].GetVectorTo(points[1]).GetNormal();
+            var z = x.CrossProduct(points[0].GetVectorTo(points[2])).GetNormal();
+            return Matrix3d.AlignCoordinateSystem(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis,
+                points[0], x, z.CrossProduct(x), z);
         }
 
         // AutoCAD makes one object of a command class per document for its instance commands.

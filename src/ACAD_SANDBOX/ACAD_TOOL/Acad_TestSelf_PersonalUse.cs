@@ -591,8 +591,8 @@ namespace Acad_Tool
 
                     Point3d oldOrigin = blockRef.Position.TransformBy(cUcs.Inverse());
                     blockRef.TransformBy(blockRef.BlockTransform.Inverse());
-                    blockRef.TransformBy(cUcs.Inverse());
                     blockRef.TransformBy(Matrix3d.Displacement(oldOrigin.GetAsVector()));
+                    blockRef.TransformBy(cUcs);
                 }
                 trans.Commit();
             }

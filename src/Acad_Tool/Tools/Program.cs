@@ -346,7 +346,7 @@ namespace Acad_Tool
                         foreach (ObjectId entId in block)
                         {
                             Entity ent = tr.GetObject(entId, OpenMode.ForWrite) as Entity;
-                            if (ent.Layer == device_layer)
+                            if (ent.Layer.Trim().ToUpper() == device_layer.Trim().ToUpper())
                             {
                                 detect_existence = true;
                                 break;

@@ -316,7 +316,7 @@ namespace Acad_Tool
 
                     if(!status)
                     {
-                        ed.WriteMessage(String.Format("\ninsert error, missing attribute : {0}", block_ref.Handle));
+                        ed.WriteMessage(String.Format("\ninsert error, missing attribute : {0}", id.Handle));
                         continue;
                     }
 

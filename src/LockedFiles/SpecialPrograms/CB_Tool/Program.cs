@@ -216,7 +216,7 @@ namespace Acad_Tool
 
             if (!isInversable)
             {
-                throw new System.Exception("Lines are Parallel");
+                throw new Autodesk.AutoCAD.Runtime.Exception(ErrorStatus.InvalidInput, "Lines are Parallel");
             }
 
             var finalPos = inversematrix.Multiply(new Vector2d(lc1, lc2));

@@ -23,6 +23,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Key = key;
             Value = value;
             IsCloned = isCloned;
+            IsPrimary = isPrimary;
         }
 
         public ObjectId Key { get; set; }
@@ -30,6 +31,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Value { get; set; }
 
         public bool IsCloned { get; set; }
+
+        public bool IsPrimary { get; set; }
     }
 
     public sealed partial class IdMapping : DisposableWrapper, IEnumerable<IdPair>
