@@ -1,7 +1,6 @@
 // Runner standing in for AutoCAD's host program (not Autodesk's code): one session holding a drawing and running commands.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -181,16 +180,18 @@ namespace AcadHost
         // The host's UCS command: an origin, a point on +X and a point on the XY plane (+Y side); none for world.
         private static Matrix3d Ucs(string argument)
         {
-            var points = argument.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(p => p.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray())
-                .Select(v => new Point3d(v[0], v[1], v.Length > 2 ? v[2] : 0)).ToArray();
-            if (points.Length == 0)
+            var words = argument.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0)
             {
                 return Matrix3d.Identity;
             }
-            if (points.Length != 3)
+            var points = new Point3d[3];
+            for (int i = 0; i < points.Length; i++)
             {
-                throw new ArgumentException("UCS takes an origin, a point on +X and a point on the XY plane");
+                if (words.Length != points.Length || !Editor.TryParsePoint(words[i], out points[i]))
+                {
+                    throw new ArgumentException("UCS takes an origin, a point on +X and a point on the XY plane");
+                }
             }
             var x = points[0].GetVectorTo(points[1]).GetNormal();
             var z = x.CrossProduct(points[0].GetVectorTo(points[2])).GetNormal();
