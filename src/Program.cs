@@ -211,7 +211,7 @@ namespace Acad_Tool
                 if (pec.pec_sync(pid))
                 {
                     USR.WriteLine(
-                        "\nsync successful : {msg}");
+                        "\nsync successful : " + handle);
                 }
                 else
                 {
@@ -384,13 +384,11 @@ namespace Acad_Tool
                             transaction.AddNewlyCreatedDBObject(solidObject, true);
                         }
                     }
-                }
-                catch
-                {
-                }
-                finally
-                {
                     transaction.Commit();
+                }
+                catch (System.Exception ex)
+                {
+                    USR.WriteLine(ex.Message);
                 }
             }
         }
@@ -416,7 +414,7 @@ namespace Acad_Tool
 
             Vector2d normalDir = bulge * crossProd1 > 0 ? leftNormal : rightNormal;
             double maxAngle = 4 * Math.Atan(bulge);
-            double radius = Math.Abs((pt1.GetDistanceTo(pt2) / 2) / Math.Tan(maxAngle / 2));
+            double radius = (pt1.GetDistanceTo(pt2) / 2) / Math.Tan(Math.Abs(maxAngle) / 2);
             Point2d center = midpt + (normalDir.GetNormal() * radius);
             return center;
         }
@@ -757,7 +755,7 @@ namespace Acad_Tool
             colorCode = colorCode.Value % 256;
 
             // 선택된 xref 색상 변경
-            Regex regx = new Regex(blkName + ".*");
+            Regex regx = new Regex("^" + Regex.Escape(blkName) + @"\|");
             Color new_color = Color.FromColorIndex(
                 ColorMethod.ByAci, (short)colorCode.Value);
 

@@ -48,6 +48,31 @@ namespace Acad_Tool.Tests
         }
 
         [Fact]
+        public void Processpolyline_puts_a_wide_arc_over_a_semicircle_round_its_own_centre()
+        {
+            using (Session s = new Session())
+            {
+                Add(s.Database, Pline("LIMIT", 20, 10, false, 0, 0, 2, 100, 0, 0));
+                s.Run("PROCESSPOLYLINE");
+                // radius 62.5 (chord 100, bulge 2), sweep 4 atan 2, width 10, height 20
+                Assert.Equal(4 * Math.Atan(2) * 62.5 * 10 * 20, ModelSpace<Solid3d>(s.Database).Single().MassProperties.Volume, 0);
+            }
+        }
+
+        [Fact]
+        public void Processpolyline_reports_a_failure_and_commits_nothing()
+        {
+            using (Session s = new Session())
+            {
+                Add(s.Database, Pline("WALL", 10, 0, true, 0, 0, 0, 100, 0, 0, 100, 50, 0));
+                Add(s.Database, Pline("WALL", 10, 0, true, 0, 0, 0, 100, 0, 0));
+                string output = s.Run("PROCESSPOLYLINE");
+                Assert.Contains("Object reference not set", output);
+                Assert.Empty(ModelSpace<Solid3d>(s.Database)); // the first wall's solid is not committed
+            }
+        }
+
+        [Fact]
         public void Plusnsetting_stores_the_tag_and_increment()
         {
             using (Session s = new Session())
@@ -210,16 +235,20 @@ namespace Acad_Tool.Tests
             {
                 Database db = s.Database;
                 ObjectId xref = Xref(db, "XR", Path.GetTempFileName());
-                foreach (string layer in new[] { "XR|WALL", "XR|DOOR", "OTHER" })
+                ObjectId paren = Xref(db, "X(1)", Path.GetTempFileName());
+                foreach (string layer in new[] { "XR|WALL", "XR|DOOR", "OTHER", "NOT_XR|WALL", "XR2|WALL", "X(1)|WALL" })
                 {
                     Layer_Functions.Layer_Handler.GetLayer(db, layer);
                 }
 
-                s.Run("REFC", H(xref), "257");
+                s.Run("REFC", H(xref), "257", "REFC", H(paren), "3");
 
                 Assert.Equal(1, LayerColor(db, "XR|WALL"));
                 Assert.Equal(1, LayerColor(db, "XR|DOOR"));
                 Assert.Equal(7, LayerColor(db, "OTHER"));
+                Assert.Equal(7, LayerColor(db, "NOT_XR|WALL"));
+                Assert.Equal(7, LayerColor(db, "XR2|WALL"));
+                Assert.Equal(3, LayerColor(db, "X(1)|WALL"));
             }
         }
 
