@@ -83,6 +83,35 @@ namespace Acad_Tool
 
 
 
+    // 可被转换为xml的圆弧
+    public class Serializable_Arc : Serializable_Circle
+    {
+        public double StartAngle;
+        public double EndAngle;
+
+        public Serializable_Arc()
+        {
+
+        }
+
+        public Serializable_Arc(Arc arc)
+        {
+            this.Center = new Serializable_Point3d(arc.Center);
+            this.Radius = arc.Radius;
+            this.Normal = new Serializable_Point3d(new Point3d(arc.Normal.X, arc.Normal.Y, arc.Normal.Z));
+            this.StartAngle = arc.StartAngle;
+            this.EndAngle = arc.EndAngle;
+        }
+
+        // 将xml中的对象转换为AutoCAD中的对象，有利于在AutoCAD中直接操作使用
+        public Arc toArc()
+        {
+            return new Arc(Center.toPoint3d(), Normal.toPoint3d().GetAsVector(), Radius, StartAngle, EndAngle);
+        }
+    }
+
+
+
     // 可被转换成xml的线
     public class Serializable_Line : Serializable_Entity
     {
@@ -149,6 +178,7 @@ namespace Acad_Tool
     {
         public List<Serializable_Line> sLines { get; set; }
         public List<Serializable_Circle> sCircles { get; set; }
+        public List<Serializable_Arc> sArcs { get; set; }
 
         public Serializable_Region()
         {
@@ -159,13 +189,14 @@ namespace Acad_Tool
         {
             sLines = new List<Serializable_Line>();
             sCircles = new List<Serializable_Circle>();
+            sArcs = new List<Serializable_Arc>();
 
             DBObjectCollection dBObjectCollection = new DBObjectCollection();
             reg.Explode(dBObjectCollection);
 
             foreach (DBObject curves in dBObjectCollection)
             {
-                //区域分解后包括直线和圆
+                //区域分解后包括直线、圆弧和圆
                 Curve curve = curves as Curve;
                 if (curve == null)
                     continue;
@@ -179,6 +210,12 @@ namespace Acad_Tool
                     sCircles.Add(new Serializable_Circle(circle));
                 }
                 #endregion
+                #region 若为圆弧
+                else if (curve is Arc arc)
+                {
+                    sArcs.Add(new Serializable_Arc(arc));
+                }
+                #endregion
                 #region 若为直线
                 else
                 {
@@ -189,6 +226,10 @@ namespace Acad_Tool
                 }
                 #endregion
 
+            }
+            foreach (DBObject obj in dBObjectCollection)
+            {
+                obj.Dispose();
             }
         }
 
@@ -214,7 +255,19 @@ namespace Acad_Tool
                         result.Add(item.toCircle());
                     }
                 }
+
+                if (sArcs != null)
+                {
+                    foreach (var item in sArcs)
+                    {
+                        result.Add(item.toArc());
+                    }
+                }
                 Region reg = Region.CreateFromCurves(result)[0] as Region;
+                foreach (DBObject obj in result)
+                {
+                    obj?.Dispose();
+                }
                 return reg;
             }
             catch (Exception ex)

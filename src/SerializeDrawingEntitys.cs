@@ -95,7 +95,7 @@ namespace Acad_Tool
 
         protected Solid3d CreateSolidFromPoints(double height, List<Tuple<Point2d, Double>> points_and_budges)
         {
-            if (points_and_budges.Count < 3)
+            if (points_and_budges.Count < 2)
                 return null;
             else
             {
@@ -118,6 +118,7 @@ namespace Acad_Tool
                     Solid3d solid = new Solid3d();
 
                     solid.Extrude(region, height, 0);
+                    region.Dispose();
 
 
                     return solid;
@@ -126,6 +127,10 @@ namespace Acad_Tool
                 catch
                 {
                     return null;
+                }
+                finally
+                {
+                    poly.Dispose();
                 }
             }
         }
@@ -146,7 +151,7 @@ namespace Acad_Tool
                 btr.UpgradeOpen();
                 btr.AppendEntity(solidClone);
                 tran.AddNewlyCreatedDBObject(solidClone, true);
-
+                tran.Commit();
             }
             catch
             {
@@ -154,7 +159,7 @@ namespace Acad_Tool
             }
             finally
             {
-                tran.Commit();
+                tran.Dispose();
             }
             return true;
         }
@@ -173,7 +178,7 @@ namespace Acad_Tool
         public static string SerializeObjectToString<T>(this T toSerialize)
         {
             XmlSerializer xmlSerializer = new XmlSerializer(toSerialize.GetType());
-            using (TextWriter textWriter = new StreamWriter(@"D:\cp4_attributes.xml"))
+            using (TextWriter textWriter = new StringWriter())
             {
                 xmlSerializer.Serialize(textWriter, toSerialize);
                 return textWriter.ToString();

@@ -48,14 +48,17 @@ namespace Acad_Tool.Tests
         }
 
         [Fact]
-        public void Processpolyline_puts_a_wide_arc_over_a_semicircle_round_its_own_centre()
+        public void Processpolyline_extrudes_arcs_over_a_semicircle_and_two_vertex_rounds()
         {
             using (Session s = new Session())
             {
                 Add(s.Database, Pline("LIMIT", 20, 10, false, 0, 0, 2, 100, 0, 0));
+                Add(s.Database, Pline("ROUND", 20, 0, true, 0, 0, 1, 100, 0, 1));
                 s.Run("PROCESSPOLYLINE");
+                List<Solid3d> solids = ModelSpace<Solid3d>(s.Database);
                 // radius 62.5 (chord 100, bulge 2), sweep 4 atan 2, width 10, height 20
-                Assert.Equal(4 * Math.Atan(2) * 62.5 * 10 * 20, ModelSpace<Solid3d>(s.Database).Single().MassProperties.Volume, 0);
+                Assert.Equal(4 * Math.Atan(2) * 62.5 * 10 * 20, solids.Single(x => x.Layer == "LIMIT").MassProperties.Volume, 0);
+                Assert.Equal(Math.PI * 50 * 50 * 20, solids.Single(x => x.Layer == "ROUND").MassProperties.Volume, 0);
             }
         }
 
@@ -65,9 +68,9 @@ namespace Acad_Tool.Tests
             using (Session s = new Session())
             {
                 Add(s.Database, Pline("WALL", 10, 0, true, 0, 0, 0, 100, 0, 0, 100, 50, 0));
-                Add(s.Database, Pline("WALL", 10, 0, true, 0, 0, 0, 100, 0, 0));
+                Add(s.Database, Pline("WALL", 10, 0, true, 0, 0, 0));
                 string output = s.Run("PROCESSPOLYLINE");
-                Assert.Contains("Object reference not set", output);
+                Assert.Contains("Index was out of range", output); // the second vertex it reads
                 Assert.Empty(ModelSpace<Solid3d>(s.Database)); // the first wall's solid is not committed
             }
         }
@@ -310,6 +313,40 @@ namespace Acad_Tool.Tests
                 Assert.True(defs["CP_4_EH"].IsEqualTo(new Point3d(0, -75, 0)));
                 Assert.True(defs["CP_2"].IsEqualTo(new Point3d(500, 0, 0)));
                 Assert.True(defs["CP_2_EH"].IsEqualTo(new Point3d(500, -75, 0)));
+            }
+        }
+
+        [Fact]
+        public void Parse_attributes_and_polylines_print_the_xml_and_the_code()
+        {
+            using (Session s = new Session())
+            {
+                ObjectId att = Add(s.Database, new AttributeDefinition(new Point3d(10, 0, 0), "", "CP_4", "", ObjectId.Null));
+                ObjectId pl = Add(s.Database, Pline("0", 0, 0, true, 0, 0, 0, 100, 0, 0, 100, 50, 0));
+                Queue<string> input = new Queue<string>(new[] { H(att), "0,0", H(pl) });
+                Editor.Input = () => input.Count > 0 ? input.Dequeue() : null;
+                new Program().cmdParseAttributes();
+                new Program().cmdParsePolyline();
+                Assert.Contains("<tag>CP_4</tag>", s.Output);
+                Assert.Contains("poly.Closed = true;", s.Output);
+            }
+        }
+
+        [Fact]
+        public void Serializable_region_keeps_the_arcs_of_its_boundary()
+        {
+            Polyline pl = Pline("0", 0, 0, true, 0, 0, 0, 100, 0, 1, 100, 50, 0, 0, 50, 0);
+            Region region = (Region)Region.CreateFromCurves(new DBObjectCollection { pl })[0];
+            Assert.Equal(region.Area, new Serializable_Region(region).toRegion().Area, 6);
+        }
+
+        [Fact]
+        public void Find_near_cp_element_in_a_drawing_without_blocks_finds_none()
+        {
+            using (Session s = new Session())
+            {
+                MethodInfo find = typeof(Program).Assembly.GetType("Acad_Tool.bgFunction").GetMethod("FindNearCPElement");
+                Assert.Equal(ObjectId.Null, find.Invoke(null, new object[] { Point3d.Origin, 80d }));
             }
         }
 

@@ -41,7 +41,7 @@ namespace Acad_Tool
             }
             else
             {
-                return null;
+                return new ObjectId[0];
             }
         }
 
@@ -184,7 +184,7 @@ namespace Acad_Tool
         {
             bool b_result = false;
 
-            Regex regex_Rule = new Regex(".*" + layerSuffixIdentifier);
+            Regex regex_Rule = new Regex(Regex.Escape(layerSuffixIdentifier) + "$");
             try
             {
                using (Transaction trans = dba.DocumentManager.MdiActiveDocument.TransactionManager.StartTransaction())
@@ -379,6 +379,8 @@ namespace Acad_Tool
                 Region region = Region.CreateFromCurves(dBObjectColl)[0] as Region;
                 Solid3d solid = new Solid3d();
                 solid.Extrude(region, height, 0);
+                region.Dispose();
+                poly.Dispose();
 
                 return solid;
             }

@@ -28,6 +28,7 @@ namespace Entity_Functions
                 Region region = (Region)Region.CreateFromCurves(curves)[0];
                 solid = new Solid3d();
                 solid.Extrude(region, height, taper);
+                region.Dispose();
                 return true;
             }
             catch (System.Exception)

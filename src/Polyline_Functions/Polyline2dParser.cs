@@ -21,6 +21,10 @@ namespace Polyline_Functions
                         code.Append(string.Format(CultureInfo.InvariantCulture,
                             "\npoly.AddVertexAt({0}, new Point2d({1}, {2}), {3}, 0, 0);", i, pt.X, pt.Y, pline.GetBulgeAt(i)));
                     }
+                    if (pline.Closed)
+                    {
+                        code.Append("\npoly.Closed = true;");
+                    }
                 }
 
                 tr.Commit();
