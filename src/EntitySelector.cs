@@ -8,10 +8,12 @@ namespace Acad_Tool
     public class EntitySelector
     {
         public string attribute { get; set; }
+        public string value { get; set; }
 
         public EntitySelector()
         {
             this.attribute = "";
+            this.value = "";
         }
 
         public bool selectByAttribute(ObjectId id, Transaction tr)
@@ -22,7 +24,7 @@ namespace Acad_Tool
             try
             {
                 string value = Block_Handler.GetAttribute(id, this.attribute);
-                return (value.Trim().ToLower().Equals(this.attribute.Trim().ToLower()));
+                return (value.Trim().ToLower().Equals(this.value.Trim().ToLower()));
             }
             catch(Exception e)
             {

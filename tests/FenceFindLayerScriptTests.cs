@@ -275,6 +275,19 @@ namespace Acad_Tool.Tests
         }
 
         [Fact]
+        public void Fb_reports_a_pattern_that_is_not_a_regular_expression()
+        {
+            using (Session s = new Session())
+            {
+                Insert(s.Database, "EL", new Point3d(0, 0, 0));
+                string output = s.Run("FB", "EL[", "FB", "^el$");
+                Assert.Contains("Invalid pattern", output);
+                Assert.DoesNotContain("; error:", output);
+                Assert.Contains("1 block(s) found.", output);
+            }
+        }
+
+        [Fact]
         public void Layf_freezes_the_matching_layers()
         {
             using (Session s = new Session())

@@ -56,7 +56,7 @@ namespace Attribute_Incrementor
                     continue;
                 }
 
-                int number = int.Parse(match.Value) + Settings.Default.plusn_increment;
+                long number = long.Parse(match.Value) + Settings.Default.plusn_increment;
                 string newValue = value.Substring(0, match.Index) + number.ToString("D" + match.Length) + value.Substring(match.Index + match.Length);
                 Attribute_Handler.SetAttribute(id, tag, newValue);
                 count++;

@@ -15,8 +15,9 @@ namespace Block_Functions
             using (Transaction tr = id.Database.TransactionManager.StartTransaction())
             {
                 BlockReference br = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
+                string name = br == null ? "" : br.Name;
                 tr.Commit();
-                return br == null ? "" : br.Name;
+                return name;
             }
         }
 

@@ -18,7 +18,7 @@ namespace Compiler_Functions
         {
             clauses = new List<Clause>();
             error = null;
-            string[] lines = (script ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = (script ?? "").Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
 
             for (int i = 0; i < lines.Length; i++)
             {

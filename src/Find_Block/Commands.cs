@@ -31,7 +31,17 @@ namespace Find_Block
                 return;
             }
 
-            Regex filter = new Regex(pattern, RegexOptions.IgnoreCase);
+            Regex filter;
+            try
+            {
+                filter = new Regex(pattern, RegexOptions.IgnoreCase);
+            }
+            catch (ArgumentException e)
+            {
+                User_Handler.WriteLine("Invalid pattern : " + e.Message);
+                return;
+            }
+
             List<ObjectId> found = new List<ObjectId>();
             foreach (ObjectId id in Block_Handler.GetBlocksInModelSpace())
             {

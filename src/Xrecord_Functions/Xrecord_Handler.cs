@@ -19,8 +19,9 @@ namespace Xrecord_Functions
                     return null;
                 }
                 Xrecord xrec = (Xrecord)tr.GetObject(dict.GetAt(key), OpenMode.ForRead);
+                ResultBuffer data = xrec.Data;
                 tr.Commit();
-                return xrec.Data;
+                return data;
             }
         }
 
@@ -53,10 +54,12 @@ namespace Xrecord_Functions
 
         public static void CopyXrecord(ObjectId from, ObjectId to, string key)
         {
-            ResultBuffer data = GetXrecord(from, key);
-            if (data != null)
+            using (ResultBuffer data = GetXrecord(from, key))
             {
-                SetXrecord(to, key, data);
+                if (data != null)
+                {
+                    SetXrecord(to, key, data);
+                }
             }
         }
     }

@@ -39,7 +39,7 @@ namespace Acad_Tool
                     string name = item;
                     int name_post = 0;
                     name = string.Format("{0}_{1}", item, name_post);
-                    while (illegals.Contains(name) || res.Contains(name))
+                    while (illegals.Contains(name) || res.Contains(name) || data.Contains(name))
                     {
                         name_post++;
                         name = string.Format("{0}_{1}", item, name_post);

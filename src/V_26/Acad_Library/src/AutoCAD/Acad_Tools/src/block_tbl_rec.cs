@@ -27,7 +27,7 @@ namespace OldLib
             if (entities.Length == 0) return new_blkref_id;
             using (Transaction tr=db.TransactionManager.StartTransaction())
             {
-                BlockTable bt = tr.GetObject(HostApplicationServices.WorkingDatabase.BlockTableId, OpenMode.ForRead) as BlockTable;    //Open the Block table for read
+                BlockTable bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;    //Open the Block table for read
 
                 if (bt.Has(name))               // this Block already there
                 {
@@ -64,7 +64,7 @@ namespace OldLib
             if (entities.Length == 0) return new_blkref_id;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                BlockTable bt = tr.GetObject(HostApplicationServices.WorkingDatabase.BlockTableId, OpenMode.ForRead) as BlockTable;    //Open the Block table for read
+                BlockTable bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;    //Open the Block table for read
 
                 if (bt.Has(name))               // this Block already there
                 {
@@ -109,7 +109,7 @@ namespace OldLib
 
             try
             {
-                BlockTable bt = tr.GetObject(HostApplicationServices.WorkingDatabase.BlockTableId, OpenMode.ForRead) as BlockTable;
+                BlockTable bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
                 BlockTableRecord btrec = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
 
                 BlockReference blkRef = new BlockReference(Point3d.Origin, btrId);
@@ -119,6 +119,7 @@ namespace OldLib
                 blkRefId = btrec.AppendEntity(blkRef);
                 tr.AddNewlyCreatedDBObject(blkRef, true);
                 SyncAttributeReferences(blkRefId);                         //Sync attributes from the BlockTableRecord definition
+                tr.Commit();
             }
             catch
             {
@@ -127,7 +128,7 @@ namespace OldLib
 
             finally
             {
-                tr.Commit();
+                tr.Dispose();                                              // aborts the insertion when it failed
             }
 
             return blkRefId;
@@ -140,7 +141,7 @@ namespace OldLib
             Database db = brfId.Database;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                BlockReference blkRef = tr.GetObject(brfId, OpenMode.ForRead) as BlockReference;
+                BlockReference blkRef = tr.GetObject(brfId, OpenMode.ForWrite) as BlockReference;
 
                 // Get all Attributes from the BlockReference
                 if (blkRef == null)
@@ -240,7 +241,7 @@ namespace OldLib
                         AttributeReference attRef = tr.GetObject(attId, OpenMode.ForRead) as AttributeReference;
                         if (attRef != null)
                         {
-                            output.Add(attRef.Tag, attRef.TextString);
+                            output[attRef.Tag] = attRef.TextString;
                         }
                     }
                     tr.Commit();
@@ -441,7 +442,10 @@ namespace OldLib
                     if (blkRef == null) throw new ArgumentNullException("block in null");
                     addAttributeFromBlockRec(blkRef.BlockTableRecord, tagName, layername);
                 }
-                catch { }
+                catch (System.Exception ex)
+                {
+                    ed.WriteMessage("\n" + ex.Message);
+                }
                 finally
                 {
                     SyncAttributeReference(id);
@@ -518,16 +522,11 @@ namespace OldLib
                     if (blkRef == null) throw new ArgumentNullException("blk ref is null");
                     delAttributeFromBlockRec(blkRef.BlockTableRecord, tagName);
                     SyncAttributeReference(id);
-
-                }
-                catch { }
-
-
-                finally
-                {
-
                     tr.Commit();
-
+                }
+                catch (System.Exception ex)
+                {
+                    ed.WriteMessage("\n" + ex.Message);           // not committed: the deletion is undone
                 }
             }
         }
@@ -563,14 +562,11 @@ namespace OldLib
 
                         }
                     }
-                }
-                catch { }
-
-
-                finally
-                {
-
                     tr.Commit();
+                }
+                catch (System.Exception ex)
+                {
+                    ed.WriteMessage("\n" + ex.Message);           // not committed: the erasing is undone
                 }
             }
         }
@@ -993,9 +989,15 @@ namespace OldLib
 
             db.ObjectAppended += handler1;
             db.ObjectAppended += handler2;
-            blkRef.ExplodeToOwnerSpace();
-            db.ObjectAppended -= handler1;
-            db.ObjectAppended -= handler2;
+            try
+            {
+                blkRef.ExplodeToOwnerSpace();
+            }
+            finally
+            {
+                db.ObjectAppended -= handler1;
+                db.ObjectAppended -= handler2;
+            }
 
             foreach (ObjectId newId in toExplode)
             {
@@ -1066,7 +1068,7 @@ namespace OldLib
 
             using (Transaction tr = block_ref_id.Database.TransactionManager.StartTransaction())
             {
-                BlockReference block_ref = tr.GetObject(block_ref_id, OpenMode.ForRead) as BlockReference;
+                BlockReference block_ref = tr.GetObject(block_ref_id, OpenMode.ForRead, true) as BlockReference;
                 if (block_ref != null)
                 {
                     foreach (ObjectId ex_id in exploded_ids)
@@ -1200,7 +1202,9 @@ namespace OldLib
                             }
 
                             subblk.UpgradeOpen();
-                            subblk.ScaleFactors = sc0;
+                            Point3d o = btr.Origin;         // scale about the block's base point, as the reference's own scale did
+                            subblk.TransformBy(Matrix_Handler.BuildMatrix(Vector3d.XAxis * sc0.X, Vector3d.YAxis * sc0.Y, Vector3d.ZAxis * sc0.Z,
+                                new Point3d(o.X - o.X * sc0.X, o.Y - o.Y * sc0.Y, o.Z - o.Z * sc0.Z)));
                         }
                     }
                 }
@@ -1315,7 +1319,7 @@ namespace OldLib
                 }
                 tr.Commit();
             }
-            return true;
+            return output != null;
         }
 
 
