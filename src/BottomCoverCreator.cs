@@ -136,7 +136,7 @@ namespace Acad_Tool
             {
                 double slop = Unit_Handler.deg_to_rad(info.Slope); double bendlenf = info.Radius * 2 * Math.Sin(slop / 2);
                 double b = info.StartStation + info.AdjustSlopeLength + info.XtraBendLengthElevation;
-                double shiftx = (b * Math.Cos(slop) + Math.Cos(slop / 2) * bendlenf) + info.XtraBendLengthHorizontal + info.AdjustHorizontalLength;
+                double shiftx = (b * Math.Cos(slop) + Math.Cos(slop / 2) * bendlenf) + info.XtraBendLengthHorizontal + info.AdjustHorizontalLength - info.MotorPlacement;
                 double shifty = b * Math.Sin(slop) + Math.Sin(slop / 2) * bendlenf;
                 Matrix3d trans_shift = Matrix3d.Displacement(new Vector3d(shiftx, 0, shifty));
                 Matrix3d t1 = transmat.PostMultiplyBy(trans_shift);

@@ -139,6 +139,26 @@ namespace Acad_Tool.Tests
         }
 
         [Fact]
+        public void Autoindex_goes_past_a_conveyor_without_an_index_attribute()
+        {
+            using (Session s = new Session())
+            {
+                Settings()["index_config"] = "";
+                ObjectId first = Line(s.Database, new Point3d(0, 0, 0), "AREA_FUNCTION=F1", "AREA_FUNCTION_INDEX=005", "REF_DESC=");
+                ObjectId def = DefineBlock(s.Database, "BB_NOINDEX", "AREA_FUNCTION", "REF_DESC");
+                Polyline centre = new Polyline { Layer = Layer_Handler.GetLayer(s.Database, "TELROLOR_BLK_DET_Center lines") };
+                centre.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                centre.AddVertexAt(1, new Point2d(1000, 0), 0, 0, 0);
+                AddTo(def, centre);
+                ObjectId second = Insert(s.Database, "BB_NOINDEX", new Point3d(1000, 0, 0), 0, "AREA_FUNCTION=X", "REF_DESC=");
+                ObjectId third = Line(s.Database, new Point3d(2000, 0, 0), "AREA_FUNCTION=Y", "AREA_FUNCTION_INDEX=000", "REF_DESC=");
+                Assert.Contains("1 conveyor line(s) indexed.", s.Run("AUTOINDEX", "5"));
+                Assert.Equal("F1", Att(second, "AREA_FUNCTION"));
+                Assert.Equal("000", Att(third, "AREA_FUNCTION_INDEX"));
+            }
+        }
+
+        [Fact]
         public void Attcolor_colours_blocks_by_distinct_attribute_values()
         {
             using (Session s = new Session())

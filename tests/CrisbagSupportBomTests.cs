@@ -328,6 +328,16 @@ namespace Acad_Tool.Tests
                     new BlockReference(Point3d.Origin, DefineBlock(s.Database, "BB_DriveStation_T5_W600_L500_A")));
                 ObjectId conveyor = Insert(s.Database, "CONV", new Point3d(0, 0, 1000));
                 ObjectId support = Insert(s.Database, "SUP_STD_W600_R0_H835", new Point3d(500, 0, 835));
+                Assert.Contains("Invalid position for support", s.Run("CPRP", H(support), "2000")); // a hanger at most 500 long
+                Assert.False(support.IsErased);
+
+                OnLayer(support, Layer_Functions.Layer_Handler.GetLayer(s.Database, "LOCKED"));
+                LayerTableRecord locked = Get<LayerTableRecord>(Get<BlockReference>(support).LayerId);
+                locked.IsLocked = true;
+                Assert.Contains("eOnLockedLayer", s.Run("CPRP", H(support), "100"));
+                Assert.Equal(new[] { conveyor, support }, ModelSpace<BlockReference>(s.Database).Select(b => b.ObjectId));
+
+                locked.IsLocked = false;
                 s.Run("CPRP", H(support), "100");
                 Assert.True(support.IsErased);
                 BlockReference rebuilt = Added(s.Database, conveyor);

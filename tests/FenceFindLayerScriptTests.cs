@@ -159,6 +159,22 @@ namespace Acad_Tool.Tests
             }
         }
 
+        // INCA runs cmd_inca_bb (the runner keeps the first INCA), so Tools/Program.cs's cmdINCA is called directly.
+        [Fact]
+        public void Cmdinca_marks_a_shared_definition_once()
+        {
+            using (Session s = new Session())
+            {
+                ObjectId a = Conveyor(s.Database, "BB_CONV", "ConveyorModelStraight", 1000, Point3d.Origin);
+                ObjectId b = Conveyor(s.Database, "BB_CONV", "ConveyorModelStraight", 1000, new Point3d(0, 2000, 0));
+                Edit<BlockReference>(a, br => br.TransformBy(Matrix3d.Rotation(-0.2, Vector3d.YAxis, br.Position)));
+                Edit<BlockReference>(b, br => br.TransformBy(Matrix3d.Rotation(-0.2, Vector3d.YAxis, br.Position)));
+                new Program().cmdINCA();
+                Assert.Equal(2, Contents(a).OfType<Line>().Count(l => l.Layer != "0"));
+                Assert.True(Inclined(a) && Inclined(b));
+            }
+        }
+
         [Fact]
         public void Incd_erases_the_marks_and_clears_the_flag()
         {

@@ -69,6 +69,19 @@ namespace Acad_Tool.Tests
             }
         }
 
+        // 6000 between the end supports: two spans of 3000, the middle support once.
+        [Fact]
+        public void Cpsp_places_each_support_once_when_the_span_is_a_multiple_of_3000()
+        {
+            using (Session s = new Session())
+            {
+                ObjectId conv = BBConveyor(s.Database, 6700, Matrix3d.Displacement(new Vector3d(0, 0, 1000)));
+                string output = s.Run("CPSP", H(conv), "0");
+                BlockReference[] sups = ModelSpace<BlockReference>(s.Database).Where(b => b.ObjectId != conv).OrderBy(b => b.Position.X).ToArray();
+                Assert.Equal(new[] { 350.0, 3350.0, 6350.0 }, sups.Select(b => b.Position.X));
+            }
+        }
+
         [Fact]
         public void Checkvolume_prints_each_solids_handle_and_volume()
         {
@@ -101,6 +114,9 @@ namespace Acad_Tool.Tests
                 Assert.Contains("pec added successfully : " + H(conv), output);
                 Assert.Contains("insert error, missing attribute : " + H(plain), output);
                 Assert.Contains("insert error, missing attribute : " + H(line), output);
+
+                s.Run("CPPEC", "-1000", H(conv));
+                Assert.Equal("-1000,500", Att(conv, "PECCOUNT"));
             }
         }
 
@@ -140,6 +156,23 @@ namespace Acad_Tool.Tests
                 Assert.Equal(new[] { "1.000", "3.000", "1.000", "3.000", "A = +30.0" }, CpxTags.Select(t => Att(conv, t.TrimEnd('='))));
                 Assert.Equal(new[] { "", "", "", "", "A = -10.0" }, CpxTags.Select(t => Att(plain, t.TrimEnd('='))));
                 Assert.Contains("1 Equipment updated.", output);
+            }
+        }
+
+        [Fact]
+        public void Cpx_reads_a_noseover_whose_bend_ends_the_centre_line()
+        {
+            using (Session s = new Session())
+            {
+                ObjectId def = DefineBlock(s.Database, "BB_NOSE", CpxTags.Select(t => t.TrimEnd('=')).ToArray());
+                Polyline line = new Polyline { Layer = "TELROLOR_BLK_DET_Center lines" };
+                line.AddVertexAt(0, new Point2d(0, 0), 0, 0, 0);
+                line.AddVertexAt(1, new Point2d(1000, 0), -0.1, 0, 0);
+                line.AddVertexAt(2, new Point2d(1500, -100), 0, 0, 0);
+                AddTo(def, line);
+                ObjectId conv = Insert(s.Database, "BB_NOSE", Point3d.Origin, 0, CpxTags);
+                Assert.Contains("1 Equipment updated.", s.Run("CPX"));
+                Assert.Equal("A = -22.8", Att(conv, "MODULE_DATA"));
             }
         }
 
@@ -212,6 +245,23 @@ namespace Acad_Tool.Tests
                 Extents3d ext = cover.GeometricExtents;
                 Assert.Equal(new Point3d(106.5, -313, 833), ext.MinPoint);
                 Assert.Equal(new Point3d(2893.5, 313, 834), ext.MaxPoint);
+            }
+        }
+
+        [Fact]
+        public void Cpbc_puts_the_drive_cover_of_an_incline_noseover_before_the_motor()
+        {
+            using (Session s = new Session())
+            {
+                ObjectId conv = Insert(s.Database, "T22", Point3d.Origin);
+                SetXrecordText(conv, bravitoInfo.bravito_key, "<ConveyorModel i:type=\"ConveyorModelNoseOver\"><Name>T22</Name><Length>6900</Length><Width>600</Width>"
+                    + "<Slope>0</Slope><StartStation>750</StartStation><AdjustSlopeLength>1000</AdjustSlopeLength><AdjustHorizontalLength>3000</AdjustHorizontalLength>"
+                    + "<FixedHorizontalLength>1000</FixedHorizontalLength><MotorPlacement>500</MotorPlacement></ConveyorModel>");
+                s.Run("CPBC", H(conv));
+                // segments along X: 106.5-1750, 1750-4249, the drive cover 4250-5749 (lower), 5750-6893.5
+                Extents3d drive = ModelSpace<Solid3d>(s.Database).Single(c => c.GeometricExtents.MinPoint.Z < -300).GeometricExtents;
+                Assert.Equal(4250, drive.MinPoint.X, 6);
+                Assert.Equal(5749, drive.MaxPoint.X, 6);
             }
         }
     }

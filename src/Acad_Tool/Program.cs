@@ -471,11 +471,11 @@ namespace Acad_Tool
                         vp.Width = 100;                         // Viewport width
                         vp.Height = 100;                        // Viewport height
                         vp.ViewDirection = blkRef.BlockTransform.CoordinateSystem3d.Xaxis;
-                        vp.On = true;
 
                         // Add the viewport to the paperspace
                         btr.AppendEntity(vp);
                         txn.AddNewlyCreatedDBObject(vp, true);
+                        vp.On = true;
                     }
                 }
                 txn.Commit();
@@ -522,19 +522,19 @@ namespace Acad_Tool
 
                         Dictionary<Point3d, int> singlon = parser.get_singlon_pt(floorLevel);
                         Dictionary<Point3d, ObjectId> defs = builder.build_support_definition(db, singlon);
+                        if (defs == null || defs.Count == 0)
+                            continue;
                         builder.place_support_references(defs, parser.mat);
 
                         BlockReference support = txn.GetObject(id, OpenMode.ForWrite) as BlockReference;
                         support.Erase();
                     }
+                    txn.Commit();
                 }
                 catch (System.Exception e)
                 {
                     string msg = e.Message;
-                }
-                finally
-                {
-                    txn.Commit();
+                    User_Handler.WriteLine(msg);
                 }
             }
         }

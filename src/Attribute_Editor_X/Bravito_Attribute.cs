@@ -77,8 +77,9 @@ namespace Acad_Tool
                     tr.Commit();
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + e.Message);
             }
             return dict;
         }
@@ -240,7 +241,7 @@ namespace Acad_Tool
             string num;
             int intTryParseNum;
             Regex regNum = new Regex(@"[0-9]+");
-            if (!regNum.IsMatch(preNum)) return false;
+            if (preNum == null || !regNum.IsMatch(preNum)) return false;
 
             num = regNum.Match(preNum).Value;
             bool result = Int32.TryParse(num, out intTryParseNum);
@@ -250,7 +251,7 @@ namespace Acad_Tool
             //Reuse the same char as the current ID
             Regex reg = new Regex(@"[A-Z a-z]{3}");
             string sign = "";
-            if (reg.IsMatch(thisOrigin))
+            if (thisOrigin != null && reg.IsMatch(thisOrigin))
             {
                 sign = reg.Match(thisOrigin).Value;
             }

@@ -39,6 +39,8 @@ namespace Acad_Tool
                 LayerTableRecord device_layer_record = tr.GetObject(lt[device_layer], OpenMode.ForWrite) as LayerTableRecord;
                 device_layer_record.Color = Autodesk.AutoCAD.Colors.Color.FromRgb(91, 91, 91);
 
+                List<ObjectId> inclineMarkList = new List<ObjectId>();
+
                 foreach (ObjectId id in ms)
                 {
                     ResultBuffer xrecord = Xrecord_Functions.Xrecord_Handler.GetXrecord(id, "Inclined");
@@ -66,6 +68,15 @@ namespace Acad_Tool
                         Vector3d backward_vec = new Vector3d(0, 0, backward_vec_len);
 
                         BlockReference br = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
+
+                        // the definition is shared: its slope lines are already there
+                        if (inclineMarkList.Contains(br.BlockTableRecord))
+                        {
+                            ResultBuffer mark_result = new ResultBuffer();
+                            mark_result.Add(new TypedValue((int)DxfCode.Bool, true));
+                            Xrecord_Functions.Xrecord_Handler.SetXrecord(id, "Inclined", mark_result);
+                            continue;
+                        }
 
                         if (b_info.BravitoType == Bravito_T.ConveyorModelNoseOver)
                         {
@@ -112,6 +123,7 @@ namespace Acad_Tool
                             block.AppendEntity(middle_slope_line);
                             tr.AddNewlyCreatedDBObject(right_slope_line, true);
                             tr.AddNewlyCreatedDBObject(middle_slope_line, true);
+                            inclineMarkList.Add(br.BlockTableRecord);
                         }
                         else if (b_info.BravitoType == Bravito_T.ConveyorModelStraight)
                         {
@@ -151,6 +163,7 @@ namespace Acad_Tool
                             block.AppendEntity(middle_slope_line);
                             tr.AddNewlyCreatedDBObject(right_slope_line, true);
                             tr.AddNewlyCreatedDBObject(middle_slope_line, true);
+                            inclineMarkList.Add(br.BlockTableRecord);
                         }
                         else
                         {
@@ -480,6 +493,7 @@ namespace Acad_Tool
                 catch
                 {
                     ed.WriteMessage("\nError Creating Configuration Directory.");
+                    return;
                 }
             }
 
@@ -513,6 +527,7 @@ namespace Acad_Tool
                 catch
                 {
                     ed.WriteMessage("\nError Creating Confiuration Files.");
+                    return;
                 }
             }
 

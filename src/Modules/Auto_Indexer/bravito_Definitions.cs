@@ -157,7 +157,7 @@ namespace Acad_Tool
                 }
             }
             xml_string = string.Format("<{0}> {1} </{0}>", root, children);
-            xml_string = Regex.Replace(xml_string, @"\s+", string.Empty);
+            xml_string = Regex.Replace(xml_string, @">\s+<", "><");
             xml_string = root_if + xml_string;
             return xml_string;
         }
@@ -175,7 +175,7 @@ namespace Acad_Tool
             ResultBuffer rbuffer = new ResultBuffer();
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
-                Xrecord xRecord = new Xrecord();
+                Xrecord xRecord = null;
                 Entity entity = trans.GetObject(id, OpenMode.ForRead) as Entity;
                 if (entity != null)
                 {
@@ -203,7 +203,7 @@ namespace Acad_Tool
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
-                    Xrecord xRecord = new Xrecord();
+                    Xrecord xRecord = null;
                     Entity entity = trans.GetObject(id, OpenMode.ForRead) as Entity;
                     if (entity == null) { return false; }
                     ObjectId extId = entity.ExtensionDictionary;

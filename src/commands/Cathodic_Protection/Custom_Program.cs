@@ -68,7 +68,7 @@ namespace Acad_Tool
 
                             if (blockregx.IsMatch(name))
                             {
-                                String val = Block_Handler.GetDynamicProperty(id, "Incline/Delcine");
+                                String val = Block_Handler.GetDynamicProperty(id, "Incline/Decline");
                                 double num;
                                 bool convert = Double.TryParse(val, out num);
                                 FileInfo blockfile = ConveyorSUP.GetSupportFileInfo(br.Position, floorlevel.Value, convert ? num : 0);
@@ -165,6 +165,8 @@ namespace Acad_Tool
                 catch (System.Exception e)
                 {
                     string m = e.Message;
+                    ed.WriteMessage("\n" + m);
+                    return;
                 }
 
                 trans.Commit();
@@ -304,7 +306,8 @@ namespace Acad_Tool
                 foreach(ObjectId id in user_selection)
                 {
                     BlockReference block_ref = trans.GetObject(id, OpenMode.ForRead) as BlockReference;
-                    List<int> actual_list = new List<int>();
+                    List<int> actual_list;
+                    pec.try_get_pec_list(id, out actual_list);
 
                     //add user supplied distance to the actual distance list
                     actual_list.Add(distance);
@@ -477,7 +480,7 @@ namespace Acad_Tool
 
                         if (bravito.BravitoType == Bravito_T.ConveyorModelNoseOver)
                         {
-                            Attribute_Handler.SetAttribute(id, "MODULE_DATA", String.Format("{0:0.000}", bravito.Slope.ToString()));
+                            Attribute_Handler.SetAttribute(id, "MODULE_DATA", String.Format("{0:0.000}", bravito.Slope));
                         }
                         else
                         {

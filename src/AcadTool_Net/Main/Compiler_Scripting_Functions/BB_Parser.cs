@@ -274,7 +274,7 @@ namespace Acad_Tool
             {
                 Match m = rx.Match(block.Item1);
                 if (!m.Success) continue;
-                conType = int.Parse(m.Groups[1].Value);
+                conType = m.Groups[1].Value == "" ? 0 : int.Parse(m.Groups[1].Value);
                 conWidth = int.Parse(m.Groups[2].Value);
                 driveLength = int.Parse(m.Groups[3].Value);
                 driveInsertionPoint = block.Item2;
@@ -301,7 +301,7 @@ namespace Acad_Tool
                 else
                 {
                     elevationChangeStart = pline.GetPoint3dAt(i + 1);
-                    elevationChangeEnd = pline.GetPoint3dAt(i + 2);
+                    elevationChangeEnd = pline.GetPoint3dAt(Math.Min(i + 2, pline.NumberOfVertices - 1));
                 }
             }
         }

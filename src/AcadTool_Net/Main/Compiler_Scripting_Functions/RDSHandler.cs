@@ -89,8 +89,9 @@ namespace Acad_Tool
                     xrecord.Data = resBuf;
                     User_Handler.WriteLine("xrecord overwritten successful.");
                 }
-                catch
+                catch (System.Exception ex)
                 {
+                    User_Handler.WriteLine("Error " + ex.Message);
                 }
                 finally
                 {

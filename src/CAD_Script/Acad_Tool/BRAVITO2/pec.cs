@@ -49,6 +49,8 @@ namespace Acad_Tool
             TypedValue[] arr = buffer.AsArray();
             object val = arr[0].Value;
             string tempString = val.ToString();
+            List<int> pec_list;
+            if (try_get_pec_list(id, out pec_list)) att_value = string.Join(",", pec_list.Distinct().Where(d => validate_pec_dist(id, d))); // as pec_sync stores it
             return (tempString.Trim().ToUpper() != att_value.Trim().ToUpper()); // if is the same return false
         }
 
@@ -124,6 +126,10 @@ namespace Acad_Tool
                         btr.AppendEntity(ent);
                         tr.AddNewlyCreatedDBObject(ent, true);
                     }
+                }
+                foreach (Entity ent in pec_entities)
+                {
+                    ent.Dispose();
                 }
                 tr.Commit();
             }

@@ -86,7 +86,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
-            return TransactionManager.Open(this, mode, openErased);
+            return TransactionManager.Open(this, mode, openErased, forceOpenOnLockedLayer);
         }
 
         public bool Equals(ObjectId other)

@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public virtual DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
         {
-            return TransactionManager.Open(id, mode, openErased);
+            return TransactionManager.Open(id, mode, openErased, forceOpenOnLockedLayer);
         }
 
         public virtual void AddNewlyCreatedDBObject(DBObject obj, bool add)
@@ -179,7 +179,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         // The one live instance behind an id (the stand-in hands out no copies).
-        internal static DBObject Open(ObjectId id, OpenMode mode, bool openErased)
+        internal static DBObject Open(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer = false)
         {
             if (id.IsNull)
             {
@@ -196,6 +196,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             if (mode == OpenMode.ForWrite && !obj.writeEnabled)
             {
+                // as AutoCAD: an entity on a locked layer opens for write only when forced
+                if (!forceOpenOnLockedLayer && obj is Entity entity && entity.LayerId.DBObject is LayerTableRecord layer && layer.IsLocked)
+                {
+                    throw new Exception(ErrorStatus.OnLockedLayer);
+                }
                 obj.writeEnabled = true;
                 id.Slot.Database.TransactionManager.TopTransaction?.Opened.Add(obj);
             }

@@ -141,10 +141,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => viewDirection = value;
         }
 
+        // AutoCAD turns a viewport on only once it is in the database
         public bool On
         {
             get => on;
-            set => on = value;
+            set => on = Database != null ? value : throw new Runtime.Exception(Runtime.ErrorStatus.NotInDatabase);
         }
 
         public override void TransformBy(Matrix3d transform)

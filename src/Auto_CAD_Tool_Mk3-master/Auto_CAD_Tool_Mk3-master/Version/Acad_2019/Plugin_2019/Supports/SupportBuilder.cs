@@ -161,15 +161,13 @@ namespace Acad_Tool
                         {
                         }
                     }
+                    trans.Commit();
                 }
                 catch (Exception e)
                 {
                     string k = e.Message;
+                    User_Handler.WriteLine(k);
                     return null;
-                }
-                finally
-                {
-                    trans.Commit();
                 }
             }
             return dictionary_return;
@@ -540,7 +538,7 @@ namespace Acad_Tool
             Vector3d normal = start.GetVectorTo(end).GetNormal();
             double total_length = start.DistanceTo(end) - head - tail;
             int divider = (int)Math.Ceiling(total_length / (double)(seg_length));
-            int seg_cnt = (int)Math.Round(total_length / (double)(seg_length) - 0.5);
+            int seg_cnt = divider - 1;
             double support_dis = total_length / (double)(divider);
 
             // first support
