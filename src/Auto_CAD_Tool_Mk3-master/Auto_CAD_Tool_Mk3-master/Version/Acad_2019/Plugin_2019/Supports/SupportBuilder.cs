@@ -113,7 +113,7 @@ namespace Acad_Tool
                             {
                                 User_Handler.WriteLine("Invalid position for support");
                             }
-                            if (pt_heights[pt] >= 270)
+                            else if (pt_heights[pt] >= 270)
                             {
                                 build_std_support(pt, dictionary_return, pt_heights, con_matrix);
                             }
