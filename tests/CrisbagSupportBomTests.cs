@@ -351,6 +351,9 @@ namespace Acad_Tool.Tests
                 ObjectId flat = Insert(s.Database, "REF", new Point3d(0, 0, 0));
                 Assert.Contains("Unable to Resolve Move Distance : Lines are Parallel", s.Run("AX", H(m1), "100,100", H(flat)));
                 AssertPoint(new Point3d(100, 100, 0), Get<BlockReference>(m1).Position);
+
+                s.Run("UCS 0,0,0 0,1,0 -1,0,0", "AX", "*cancel*");
+                Assert.True(Matrix3d.Rotation(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin).IsEqualTo(s.Document.Editor.CurrentUserCoordinateSystem));
             }
         }
 
@@ -363,6 +366,9 @@ namespace Acad_Tool.Tests
                 ObjectId m = Insert(s.Database, "EL", new Point3d(500, 100, 0));
                 s.Run("AY", H(m), "500,100", H(reference));
                 AssertPoint(new Point3d(500, 500, 0), Get<BlockReference>(m).Position);
+
+                s.Run("UCS 0,0,0 0,1,0 -1,0,0", "AY", H(m), "*cancel*");
+                Assert.True(Matrix3d.Rotation(Math.PI / 2, Vector3d.ZAxis, Point3d.Origin).IsEqualTo(s.Document.Editor.CurrentUserCoordinateSystem));
             }
         }
 

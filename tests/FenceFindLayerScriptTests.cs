@@ -89,6 +89,12 @@ namespace Acad_Tool.Tests
                 Assert.True(ext.MinPoint.IsEqualTo(new Point3d(7, 10, 0)), ext.ToString());
                 Assert.True(ext.MaxPoint.IsEqualTo(new Point3d(10, 110, 100)), ext.ToString());
                 Assert.Equal(3 * 100 * 100, box.MassProperties.Volume, 6);
+
+                s.Run("UCS 0,0,0 0,1,0 -1,0,0");
+                Matrix3d ucs = s.Document.Editor.CurrentUserCoordinateSystem;
+                Assert.Contains("Program Exited", s.Run("FPP", "10,10,0", "10,10,500"));
+                Assert.True(ucs.IsEqualTo(s.Document.Editor.CurrentUserCoordinateSystem));
+                Assert.Single(ModelSpace<Solid3d>(s.Database));
             }
         }
 

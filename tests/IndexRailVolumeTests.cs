@@ -119,6 +119,18 @@ namespace Acad_Tool.Tests
                 Assert.Equal("TELROLOR_DET_HANDRAIL", rail.Layer);
                 Assert.Equal(900.0, Xrecord_Functions.Xrecord_Handler.GetXrecord(rail.ObjectId, "Handrail").AsArray()[1].Value);
                 Assert.Equal(900, rail.GeometricExtents.MaxPoint.Z, 6);
+
+                using (Transaction tr = s.Database.TransactionManager.StartTransaction())
+                {
+                    tr.GetObject(path, OpenMode.ForWrite).Erase();
+                    tr.Commit();
+                }
+                string saved = Path.GetTempFileName();
+                s.Database.SaveAs(saved, DwgVersion.Current);
+                using (Session reopened = new Session(saved))
+                {
+                    Assert.Contains("path no longer exists", reopened.Run("RAILEDIT", H(rail.ObjectId)));
+                }
             }
         }
 

@@ -111,6 +111,12 @@ namespace Acad_Tool.Tests
 
                 Assert.Equal(new Point3d(200, 50, 5), Get<BlockReference>(block).Position);
                 Assert.Equal(new Point3d(110, 50, 5), Get<Line>(line).EndPoint);
+
+                s.Run("UCS 0,0,0 0,1,0 -1,0,0");
+                Matrix3d ucs = s.Document.Editor.CurrentUserCoordinateSystem;
+                Assert.DoesNotContain("error", s.Run("SM", "0,0,0", "10,0,0", "*cancel*", "SM", "*cancel*"));
+                Assert.True(ucs.IsEqualTo(s.Document.Editor.CurrentUserCoordinateSystem));
+                Assert.Equal(new Point3d(200, 50, 5), Get<BlockReference>(block).Position);
             }
         }
 

@@ -132,6 +132,12 @@ namespace Acad_Tool
 
 
                 var selected_dis = sp.DistanceTo(ref_p);
+                if (sp.IsEqualTo(ref_p))
+                {
+                    ed.WriteMessage("\nInvliad Selection, Program Exited\n");
+                    ed.CurrentUserCoordinateSystem = current;
+                    return;
+                }
 
                 var box = new Solid3d();
 
@@ -274,7 +280,7 @@ namespace Acad_Tool
 
                     bref.ScaleFactors = new Scale3d(1, 1, 1);
 
-                    bref.TransformBy(Matrix3d.Displacement(tm.CoordinateSystem3d.Origin.GetAsVector() * -1));
+                    bref.TransformBy(bref.BlockTransform.Inverse());
 
                     bref.TransformBy(newt);
                 }
@@ -316,6 +322,11 @@ namespace Acad_Tool
 
                     cache.Add(bref.Name);
                     var def = tr.GetObject(bref.BlockTableRecord, OpenMode.ForWrite) as BlockTableRecord;
+                    if (bt.Has(def.Name.Replace(' ', '-')))
+                    {
+                        User_Handler.WriteLine("Block \"" + def.Name + "\" not renamed, \"" + def.Name.Replace(' ', '-') + "\" already exists");
+                        continue;
+                    }
                     def.Name = def.Name.Replace(' ', '-');
                 }
                 tr.Commit();
@@ -346,6 +357,7 @@ namespace Acad_Tool
                 ltr.Color = Color.FromRgb(91, 91, 91);
 
                 BB_Parser parser = new();
+                HashSet<ObjectId> marked = new();
 
                 foreach (var id in ms)
                 {
@@ -447,6 +459,11 @@ namespace Acad_Tool
                         new TypedValue((int)DxfCode.Bool, true)
                     });
 
+
+                    if (!marked.Add(bref.BlockTableRecord))
+                    {
+                        continue;
+                    }
 
                     var l1 = new Line(left, mid);
                     var l2 = new Line(right, mid);

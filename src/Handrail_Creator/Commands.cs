@@ -49,7 +49,7 @@ namespace Handrail_Creator
 
             TypedValue[] values = data.AsArray();
             Database db = railId.Database;
-            ObjectId pathId = db.GetObjectId(false, new Handle(Convert.ToInt64((string)values[0].Value, 16)), 0);
+            db.TryGetObjectId(new Handle(Convert.ToInt64((string)values[0].Value, 16)), out ObjectId pathId);
             if (pathId.IsNull || pathId.IsErased)
             {
                 USR.WriteLine("The handrail path no longer exists.");

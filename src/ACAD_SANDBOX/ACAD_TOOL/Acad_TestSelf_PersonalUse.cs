@@ -188,9 +188,14 @@ namespace Acad_Tool
 
 
             PromptPointResult result1 = editor.GetPoint("Select First Point :");
-            if (result1.Status != PromptStatus.OK) return;
+            if (result1.Status != PromptStatus.OK)
+            {
+                editor.CurrentUserCoordinateSystem = ucs;
+                return;
+            }
 
             PromptPointResult result2 = editor.GetPoint("Select Second Point :");
+            editor.CurrentUserCoordinateSystem = ucs;
             if (result2.Status != PromptStatus.OK) return;
 
             Point3d pt_i = result1.Value;
@@ -199,7 +204,7 @@ namespace Acad_Tool
             matrix = Matrix3d.Displacement(transPath);
 
             PromptSelectionResult psr = editor.GetSelection(PSO);
-            if (psr.Status != PromptStatus.OK) throw new System.Exception();
+            if (psr.Status != PromptStatus.OK) return;
             ObjectId[] ids = psr.Value.GetObjectIds();
 
             Entity_Handler.TransformEntity(ids, matrix, false);

@@ -56,7 +56,7 @@ namespace Acad_Tool
         public void SetSeparator(char inner_s, char outter_s)
         {
             string chars = inner_s.ToString() + outter_s.ToString();
-            if (legalmatch.IsMatch(chars.ToString()))
+            if (chars.Any(ch => legalmatch.IsMatch(ch.ToString())))
             {
                 throw new ArgumentException();
             }
@@ -84,7 +84,7 @@ namespace Acad_Tool
                     {
                         continue;
                     }
-                    if (l.Trim().Substring(0,2) == comment_string)
+                    if (l.Trim().StartsWith(comment_string))
                     {
                        continue; 
                     } //skip the comment out
@@ -92,11 +92,15 @@ namespace Acad_Tool
                     l = l.Trim();  //remove leading and tailing white space
                     string[] option_value = l.Split(delimiter);
                     string[] cm_op = option_value[0].Split(' ');
+                    if (option_value.Length < 2 || cm_op.Length < 2)
+                    {
+                        throw new ArgumentNullException("\nInvalid line in Configuration file");
+                    }
                     string command = cm_op[0].Trim(),
                            option = cm_op[1].Trim(),
                            value = option_value[1].Trim();
                
-                    if (!legalmatch.IsMatch(command) || !legalmatch.IsMatch(option))
+                    if (!legalmatch.IsMatch(command) || !legalmatch.IsMatch(option) || value.IndexOfAny(new[] { inner_seprator, outer_seprator }) >= 0)
                     {
                         throw new ArgumentNullException("\nInvalid Character in Configuration file");
                     }

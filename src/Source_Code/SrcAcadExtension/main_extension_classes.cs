@@ -71,6 +71,7 @@ namespace Acad_Tool
             try
             {
                 PromptSelectionResult selResult = ed.GetSelection(selOptions);
+                if (selResult.Status != PromptStatus.OK) return;
                 ObjectId[] targetIds = selResult.Value.GetObjectIds();
                 Matrix3d transMatrix = Matrix_Handler.GetTransMatrix(targetIds[0]);
                 double moveDistance;
@@ -281,9 +282,9 @@ namespace Acad_Tool
                 // Apply transform to itemCol entities
                 Entity_Functions.Entity_Handler.MoveEntity(itemCol.ToArray(), moveVec);
             }
-            catch
+            catch (System.Exception ex)
             {
-
+                User_Functions.User_Handler.WriteLine($"Error : {ex.Message}");
             }
             finally
             {
@@ -343,9 +344,9 @@ namespace Acad_Tool
                     }
                 }
             }
-            catch
+            catch (System.Exception ex)
             {
-
+                User_Functions.User_Handler.WriteLine($"Error : {ex.Message}");
             }
             finally
             {

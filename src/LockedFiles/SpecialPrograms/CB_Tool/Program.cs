@@ -48,6 +48,7 @@ namespace Acad_Tool
             var selectionRes = ed.GetSelection(selOptions, selFilter);
             if (selectionRes.Status != PromptStatus.OK)
             {
+                ed.CurrentUserCoordinateSystem = tempWCS;
                 return;
             }
             var foundIds = selectionRes.Value.GetObjectIds();
@@ -59,6 +60,7 @@ namespace Acad_Tool
             var mergeRes = ed.GetPoint(optPnt1);
             if (mergeRes.Status != PromptStatus.OK)
             {
+                ed.CurrentUserCoordinateSystem = tempWCS;
                 return;
             }
             var mp = mergeRes.Value;
@@ -70,6 +72,7 @@ namespace Acad_Tool
             var refEntRes = ed.GetSelection(selOptions, selFilter);
             if (refEntRes.Status != PromptStatus.OK)
             {
+                ed.CurrentUserCoordinateSystem = tempWCS;
                 return;
             }
 
@@ -132,6 +135,7 @@ namespace Acad_Tool
             var selectionRes = ed.GetSelection(selOptions, selFilter);
             if (selectionRes.Status != PromptStatus.OK)
             {
+                ed.CurrentUserCoordinateSystem = tempWCS;
                 return;
             }
             var foundIds = selectionRes.Value.GetObjectIds();
@@ -143,6 +147,7 @@ namespace Acad_Tool
             var mergeRes = ed.GetPoint(optPnt1);
             if (mergeRes.Status != PromptStatus.OK)
             {
+                ed.CurrentUserCoordinateSystem = tempWCS;
                 return;
             }
             var mp = mergeRes.Value;
@@ -154,6 +159,7 @@ namespace Acad_Tool
             var refEntRes = ed.GetSelection(selOptions, selFilter);
             if (refEntRes.Status != PromptStatus.OK)
             {
+                ed.CurrentUserCoordinateSystem = tempWCS;
                 return;
             }
 
@@ -326,6 +332,8 @@ namespace Acad_Tool
                         solid3D.RecordHistory = true;
 
                         solid3D.Extrude(reg, lin.Length, 0);
+                        circ.Dispose();
+                        reg.Dispose();
                         solid3D.Layer = lin.Layer;
 
                         btr.UpgradeOpen();
@@ -482,7 +490,10 @@ namespace Acad_Tool
             Entity_Functions.Entity_Handler.HightlightEntity(group1.ToArray());
 
             if (!state || objRef == ObjectId.Null)
+            {
+                Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
                 return;
+            }
 
             Matrix3d mv = Block_Functions.Block_Handler.GetTransformationMatrix(objMove).Value;
             Matrix3d mf = Block_Functions.Block_Handler.GetTransformationMatrix(objRef).Value;
@@ -519,7 +530,10 @@ namespace Acad_Tool
             state = User_Functions.User_Handler.TryGetEntity("Please select block to copy from : ", typeof(BlockReference), out ObjectId objBaseRef);
 
             if (!state || objBaseRef == ObjectId.Null)
+            {
+                Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
                 return;
+            }
 
             group1.Add(objBaseRef);
             Entity_Functions.Entity_Handler.HightlightEntity(group1.ToArray());
@@ -528,7 +542,10 @@ namespace Acad_Tool
             state = User_Functions.User_Handler.TrySelectEntities("Please select block to copy to : ", out ObjectId[] objAttachs);
 
             if (!state || objAttachs == null || objAttachs.Count() == 0)
+            {
+                Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
                 return;
+            }
 
             Matrix3d mr = Block_Functions.Block_Handler.GetTransformationMatrix(objBaseRef).Value;
             var db = HostApplicationServices.WorkingDatabase;

@@ -227,6 +227,7 @@ namespace Acad_Tool
 
             if (result.Status != PromptStatus.OK)  
             {
+                Entity_Handler.UnhighlightEntity(new ObjectId[] { peo1.ObjectId });
                 return;
             }
 
@@ -313,9 +314,6 @@ namespace Acad_Tool
             }
             string userInput = result.StringResult.Trim();
 
-            // unlock all layers
-            Layer_Handler.UnlockAllLayers(db);
-
             HashSet<string> validOptions = new HashSet<string>()
             {
                 keyWord1,
@@ -327,6 +325,9 @@ namespace Acad_Tool
                 User_Handler.WriteLine("Invalid Options.");
                 return;
             }
+
+            // unlock all layers
+            Layer_Handler.UnlockAllLayers(db);
 
             int nextIndex = 1;
 
@@ -681,6 +682,11 @@ namespace Acad_Tool
             
                     }
                     
+                }
+
+                foreach (string name in lockedLayers)
+                {
+                    (tx.GetObject(layerTable[name], OpenMode.ForWrite) as LayerTableRecord).IsLocked = true;
                 }
                 
                 // Commit the transaction and dispose resources
