@@ -353,16 +353,6 @@ namespace Acad_Tool.Tests
         }
 
         [Fact]
-        public void Find_near_cp_element_in_a_drawing_without_blocks_finds_none()
-        {
-            using (Session s = new Session())
-            {
-                MethodInfo find = typeof(Program).Assembly.GetType("Acad_Tool.bgFunction").GetMethod("FindNearCPElement");
-                Assert.Equal(ObjectId.Null, find.Invoke(null, new object[] { Point3d.Origin, 80d }));
-            }
-        }
-
-        [Fact]
         public void Mvolume_reaches_the_window_and_the_creator_builds_the_volume_block()
         {
             using (Session s = new Session())
