@@ -12,7 +12,7 @@ using static Acad_Tool.Tests.Drawing;
 
 namespace Acad_Tool.Tests
 {
-    // Jobs of src/LISP/programs/Acad_Tool/src/Program.cs: attribute and layer commands.
+    // Jobs of src/Acad_Tool/Program.AttributesAndLayers.cs: attribute and layer commands.
     public class AttributeLayerTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using static Acad_Tool.Tests.Drawing;
 
 namespace Acad_Tool.Tests
 {
-    // Jobs of src/Acad_Tool/Program.cs and src/LockedFiles/SpecialPrograms/CB_Tool/Program.cs.
+    // Jobs of src/Acad_Tool/Program.cs and src/Acad_Tool/Program.Crisbag.cs.
     public class CrisbagSupportBomTests
     {
         private const string CLine = "TELROLOR_BLK_DET_C-LINE";
