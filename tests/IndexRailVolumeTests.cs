@@ -12,7 +12,7 @@ using static Acad_Tool.Tests.Drawing;
 
 namespace Acad_Tool.Tests
 {
-    // Jobs of src/Program.cs and main_extension_classes.cs: indexing, rails, routes, volumes.
+    // Jobs of src/Program.cs and Program.MoveAndIndex.cs: indexing, rails, routes, volumes.
     public class IndexRailVolumeTests
     {
         [Fact]
