@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Runtime;
 using Block_Functions;
 using System.IO;
-using Life = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace Acad_Tool
 {
