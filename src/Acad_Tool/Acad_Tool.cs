@@ -20,7 +20,6 @@ using User_Functions;
 using Xrecord_Functions;
 using Layer_Functions;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using ExceptionService = Autodesk.AutoCAD.Runtime.Exception;
 
 
 #endregion
@@ -76,7 +75,7 @@ namespace Acad_Tool
                         Utils.SelectObjects(ids.ToArray());
                         tr.Commit();
                     }
-                    catch (ExceptionService ex)
+                    catch (Autodesk.AutoCAD.Runtime.Exception ex)
                     {
                         ed.WriteMessage("\nError : " + ex.Message);
                     }
