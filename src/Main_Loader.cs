@@ -17,7 +17,6 @@ using Autodesk.AutoCAD.Internal;
 using System.Windows.Media.Imaging;
 
 using System.Text.RegularExpressions;
-using System.Linq;
 
 namespace Acad_Tool
 {
