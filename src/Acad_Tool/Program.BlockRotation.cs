@@ -122,7 +122,7 @@ namespace Acad_Tool
 
         public void rotate_blocks(ObjectId[] ids, double degrees, Vector3d axis_vector)
         {
-            double num = Unit_Handler.deg_to_rad(degrees);
+            double radians = Unit_Handler.deg_to_rad(degrees);
             using (Transaction transaction = HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
             {
                 foreach (ObjectId objectId in ids)
@@ -136,8 +136,7 @@ namespace Acad_Tool
                             if (transformationMatrix != null)
                             {
                                 Point3d position = blockReference.Position;
-                                Vector3d vector3d = axis_vector.TransformBy(transformationMatrix.Value);
-                                Matrix3d matrix3d = Matrix3d.Rotation(num, axis_vector, position);
+                                Matrix3d matrix3d = Matrix3d.Rotation(radians, axis_vector, position);
                                 blockReference.UpgradeOpen();
                                 blockReference.TransformBy(matrix3d);
                             }
