@@ -25,10 +25,10 @@ namespace Acad_Tool
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
                     BlockTable acBlkTbl1 = trans.GetObject(db.BlockTableId,OpenMode.ForRead) as BlockTable;
-                    BlockTableRecord bCelsp1 = trans.GetObject(acBlkTbl1[BlockTableRecord.ModelSpace],
+                    BlockTableRecord modelSpace = trans.GetObject(acBlkTbl1[BlockTableRecord.ModelSpace],
                                                 OpenMode.ForWrite) as BlockTableRecord;
                     List<Entity> entities = new List<Entity>(); 
-                    foreach (ObjectId id in bCelsp1)
+                    foreach (ObjectId id in modelSpace)
                     {
                         if(id.ObjectClass.DxfName == "CIRCLE")
                         {
@@ -61,7 +61,7 @@ namespace Acad_Tool
                     }
                     foreach (var ent in entities)
                     {
-                        bCelsp1.AppendEntity(ent);
+                        modelSpace.AppendEntity(ent);
                         trans.AddNewlyCreatedDBObject(ent, true);
                     }
                     trans.Commit();
