@@ -4,7 +4,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 using System;
-using acApp = Autodesk.AutoCAD.ApplicationServices.Application;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -25,7 +24,7 @@ namespace Acad_Tool
 
         [CommandMethod("VROTATE")]
 
-        public void cmdVROATATE()
+        public void cmdVROTATE()
         {
             Document doc = uiAcad.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
@@ -36,7 +35,6 @@ namespace Acad_Tool
             }
 
             ObjectId selectedObj = bgFunction.GetOneBlkRefId("\nPlease Select the Start Conveyor : ");
-            Entity_Functions.Entity_Handler entity_Handler = new Entity_Functions.Entity_Handler();
             if (selectedObj == ObjectId.Null)
                 return;
 

@@ -89,8 +89,8 @@ namespace Acad_Tool
                     Point3d moveDestPoint = new Point3d(moveDistance, 0, 0);
                     Vector3d distVector = basePoint.GetVectorTo(moveDestPoint);
                     distVector = distVector.TransformBy(transMatrix);
-                    Matrix3d moveMatirx = Matrix3d.Displacement(distVector);
-                    Entity_Handler.TransformEntity(new ObjectId[] { Id }, moveMatirx);
+                    Matrix3d moveMatrix = Matrix3d.Displacement(distVector);
+                    Entity_Handler.TransformEntity(new ObjectId[] { Id }, moveMatrix);
                 }
                 return;
             }
