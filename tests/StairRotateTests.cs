@@ -8,7 +8,7 @@ using static Acad_Tool.Tests.Drawing;
 
 namespace Acad_Tool.Tests
 {
-    // Jobs of src/ACAD_SANDBOX/ACAD_TOOL/Acad_TestSelf_PersonalUse.cs and FB of Custom_Program.cs.
+    // Jobs of src/ACAD_SANDBOX/ACAD_TOOL/Acad_TestSelf_PersonalUse.cs and FB of src/Acad_Tool/Program.CpCommands.cs.
     public class StairRotateTests
     {
         [Fact]

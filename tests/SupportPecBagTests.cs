@@ -10,7 +10,7 @@ using static Acad_Tool.Tests.Drawing;
 
 namespace Acad_Tool.Tests
 {
-    // Jobs of src/commands/Cathodic_Protection/Custom_Program.cs: supports, volumes, PEC, fence, CPX, bags, covers.
+    // Jobs of src/Acad_Tool/Program.CpCommands.cs: supports, volumes, PEC, fence, CPX, bags, covers.
     public class SupportPecBagTests
     {
         private static readonly string[] CpxTags = { "CP_4=", "CP_2=", "CP_4_EH=", "CP_2_EH=", "MODULE_DATA=" };
