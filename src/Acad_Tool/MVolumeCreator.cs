@@ -93,7 +93,7 @@ namespace Acad_Tool
             List<Tuple<Point2d, double>> my_list = new List<Tuple<Point2d, double>>();
             int flag = isLeft ? 1 : -1;
             double con_width = info.Width;
-            if (info.BravitoType == (string)Bravito_T.ConveyorModelStraight)
+            if (info.BravitoType == Bravito_T.ConveyorModelStraight)
             {
                 Point2d start = new Point2d(0, flag * (con_width / 2 + 150));
                 Point2d end = start + new Vector2d(0, flag * width);
@@ -104,7 +104,7 @@ namespace Acad_Tool
                 my_list.Add(new Tuple<Point2d, double>(start2, 0));
                 my_list.Add(new Tuple<Point2d, double>(end2, 0));
             }
-            else if (info.BravitoType == (string)Bravito_T.ConveyorModelNoseOver)
+            else if (info.BravitoType == Bravito_T.ConveyorModelNoseOver)
             {
                 distance = info.AdjustHorizontalLength + info.FixedHorizontalLength + info.XtraBendLengthHorizontal + (info.Slope < 0 ? info.StartStation : info.EndStation);
                 distance += Math.Abs((info.FixedSlopeLength + info.AdjustSlopeLength + info.XtraBendLengthElevation + (info.Slope < 0 ? info.EndStation : info.StartStation)) * Math.Cos(Unit_Handler.deg_to_rad(info.Slope)));
@@ -118,7 +118,7 @@ namespace Acad_Tool
                 my_list.Add(new Tuple<Point2d, double>(start2, 0));
                 my_list.Add(new Tuple<Point2d, double>(end2, 0));
             }
-            else if (info.BravitoType == (string)Bravito_T.ConveyorModelCurve)
+            else if (info.BravitoType == Bravito_T.ConveyorModelCurve)
             {
                 // Calculate needed parameters
                 double angle = Unit_Handler.deg_to_rad(info.Angle);

@@ -93,7 +93,7 @@ namespace Acad_Tool
             Autodesk.AutoCAD.EditorInput.Editor editor = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             bravitoInfo info = bravitoInfo.getBravitoInfo(id);
             if (info == null) { editor.WriteMessage("\nnon bravito block is not supported for pec modelling"); return; }
-            if (info.BravitoType != (string)Bravito_T.ConveyorModelStraight) { editor.WriteMessage("\nnon straight conveyor is not supported for pec modelling"); return; }
+            if (info.BravitoType != Bravito_T.ConveyorModelStraight) { editor.WriteMessage("\nnon straight conveyor is not supported for pec modelling"); return; }
             double conv_length = info.Length;
 
             List<int> pec_list;

@@ -150,7 +150,7 @@ namespace Acad_Tool
                 }
                 else
                 {
-                    string preFix = Block_Functions.Block_Handler.GetAttribute(id, (string)Area_Function_Index);
+                    string preFix = Block_Functions.Block_Handler.GetAttribute(id, Area_Function_Index);
                     if (preFix == null) return;
 
                     Regex regNum = new Regex(@"[0-9]+");
@@ -168,9 +168,9 @@ namespace Acad_Tool
 
                 }
             }
-            Block_Functions.Attribute_Handler.SetAttribute(id, (string)Area_Function_Index, area_function_index);
-            Block_Functions.Attribute_Handler.SetAttribute(id, (string)Ref_Desc, areaFunction + "." + area_function_index);
-            Block_Functions.Attribute_Handler.SetAttribute(id, (string)Reference_Designation, areaFunction + "." + area_function_index);
+            Block_Functions.Attribute_Handler.SetAttribute(id, Area_Function_Index, area_function_index);
+            Block_Functions.Attribute_Handler.SetAttribute(id, Ref_Desc, areaFunction + "." + area_function_index);
+            Block_Functions.Attribute_Handler.SetAttribute(id, Reference_Designation, areaFunction + "." + area_function_index);
         }
 
         public static void syncRefDesc(ObjectId id, bool addPrefix)
