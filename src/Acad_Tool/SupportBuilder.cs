@@ -165,8 +165,7 @@ namespace Acad_Tool
                 }
                 catch (Exception e)
                 {
-                    string k = e.Message;
-                    User_Handler.WriteLine(k);
+                    User_Handler.WriteLine(e.Message);
                     return null;
                 }
             }
@@ -537,26 +536,26 @@ namespace Acad_Tool
 
             Vector3d normal = start.GetVectorTo(end).GetNormal();
             double total_length = start.DistanceTo(end) - head - tail;
-            int divider = (int)Math.Ceiling(total_length / (double)(seg_length));
+            int divider = (int)Math.Ceiling(total_length / seg_length);
             int seg_cnt = divider - 1;
-            double support_dis = total_length / (double)(divider);
+            double support_dis = total_length / divider;
 
             // first support
             if (place_start)
             {
-                result.Add(start + normal * (double)(head));
+                result.Add(start + normal * head);
             }
 
             // intermediate supports
             for (int i = 1; i <= seg_cnt; i++)
             {
-                result.Add(start + normal * (double)(head) + normal * (double)(i) * support_dis);
+                result.Add(start + normal * head + normal * i * support_dis);
             }
 
             // last support
             if (place_end)
             {
-                result.Add(end - normal * (double)(tail));
+                result.Add(end - normal * tail);
             }
 
             return result;
@@ -596,9 +595,7 @@ namespace Acad_Tool
                 conTypes.Add(4);
                 conTypes.Add(5);
 
-                List<int> conTypes_list = conTypes;
-
-                if (conTypes_list.Contains(bravitoParser.conType))
+                if (conTypes.Contains(bravitoParser.conType))
                 {
                     array_fill(mats, Matrix3d.Displacement(new Vector3d(0, 0, -255)));
                 }
