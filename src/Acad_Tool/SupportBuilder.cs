@@ -215,9 +215,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, -25);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             // other block references
             var trans = Matrix3d.Identity;
             trans = Matrix3d.Displacement(new Vector3d(0, segment, 0));
@@ -306,9 +306,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, -25);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             var trans = Matrix3d.Identity;
 
             if (!add_block_reference(db, "SUP_STD_EYE_SOCKET", ents, 2, pre_trans: Matrix3d.Displacement(new Vector3d(0, segment, 0)), post_trans: final_rot_matrix))
@@ -368,9 +368,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, -25);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             var trans = Matrix3d.Identity;
 
             if (!add_block_reference(db, "SUP_STD_EYE_SOCKET", ents, 2, pre_trans: Matrix3d.Displacement(new Vector3d(0, segment, 0)), post_trans: final_rot_matrix))
@@ -429,9 +429,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, 115);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             var trans = Matrix3d.Identity;
 
             var total_height = pt_heights[p] + get_rotation_compensation(insert_point.Z, rotation_radian);
@@ -640,11 +640,11 @@ namespace Acad_Tool
         {
             var e = new List<Entity>();
             filename = Path.Combine(std_dir, string.Format("{0}.dwg", filename));
-            ObjectId degree45_id = load_defintion_from_file(filename);
+            ObjectId block_def_id = load_defintion_from_file(filename);
 
-            if (degree45_id == ObjectId.Null) return false;
+            if (block_def_id == ObjectId.Null) return false;
 
-            BlockReference blockReference = new BlockReference(new Point3d(), degree45_id);
+            BlockReference blockReference = new BlockReference(new Point3d(), block_def_id);
             blockReference.SetDatabaseDefaults(db);
             if (pre_trans.HasValue) blockReference.TransformBy(pre_trans.Value);
 
