@@ -78,7 +78,7 @@ namespace Acad_Tool
         public static bravitoInfo getBravitoInfo(ObjectId id)
         {
             ResultBuffer data = null;
-            ResultBuffer bravito_type = GetXrecord(id, "Bravito_Conveyor_Data");
+            ResultBuffer bravito_type = GetXrecord(id, bravito_key);
             ResultBuffer bb_type = GetXrecord(id, "Bravito_BBConveyor_Data");
             if (bravito_type == null && bb_type == null) { return null; }
             data = bravito_type == null ? bb_type : bravito_type;
