@@ -164,8 +164,7 @@ namespace Acad_Tool
                 }
                 catch (System.Exception e)
                 {
-                    string m = e.Message;
-                    ed.WriteMessage("\n" + m);
+                    ed.WriteMessage("\n" + e.Message);
                     return;
                 }
 

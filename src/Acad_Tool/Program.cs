@@ -345,7 +345,6 @@ namespace Acad_Tool
             }
             catch (System.Exception ex)
             {
-                string msg = ex.Message;
                 User_Handler.WriteLine("You do not have access to Help document, consult helpdesk@support.example ");
                 User_Handler.WriteLine(ex.Message);
                 
@@ -533,8 +532,7 @@ namespace Acad_Tool
                 }
                 catch (System.Exception e)
                 {
-                    string msg = e.Message;
-                    User_Handler.WriteLine(msg);
+                    User_Handler.WriteLine(e.Message);
                 }
             }
         }

@@ -21,8 +21,6 @@ namespace Acad_Tool
             Editor ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor;
             using (Transaction transaction = db.TransactionManager.StartTransaction())
             {
-                Xrecord xrecord = new Xrecord();
-
                 Entity entity = transaction.GetObject(id, OpenMode.ForRead, false) as Entity;
                 if (!(entity == null || entity.ExtensionDictionary == ObjectId.Null))
                 {
@@ -148,7 +146,7 @@ namespace Acad_Tool
 
         private static RdsXrecord deserializeRds(byte[] xmlBytes)
         {
-            using (MemoryStream mStream = new MemoryStream(xmlBytes.ToArray()))
+            using (MemoryStream mStream = new MemoryStream(xmlBytes))
             {
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(RdsXrecord));
                 RdsXrecord result = (RdsXrecord)xmlSerializer.Deserialize(mStream);
