@@ -165,8 +165,7 @@ namespace Acad_Tool
                 }
                 catch (Exception e)
                 {
-                    string k = e.Message;
-                    User_Handler.WriteLine(k);
+                    User_Handler.WriteLine(e.Message);
                     return null;
                 }
             }
@@ -216,9 +215,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, -25);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             // other block references
             var trans = Matrix3d.Identity;
             trans = Matrix3d.Displacement(new Vector3d(0, segment, 0));
@@ -307,9 +306,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, -25);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             var trans = Matrix3d.Identity;
 
             if (!add_block_reference(db, "SUP_STD_EYE_SOCKET", ents, 2, pre_trans: Matrix3d.Displacement(new Vector3d(0, segment, 0)), post_trans: final_rot_matrix))
@@ -369,9 +368,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, -25);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             var trans = Matrix3d.Identity;
 
             if (!add_block_reference(db, "SUP_STD_EYE_SOCKET", ents, 2, pre_trans: Matrix3d.Displacement(new Vector3d(0, segment, 0)), post_trans: final_rot_matrix))
@@ -430,9 +429,9 @@ namespace Acad_Tool
 
             // rotation
             var insert_point = new Point3d(0, 0, 115);
-            var world_z = new Vector3d(0, 1, 0);
+            var world_y = new Vector3d(0, 1, 0);
             double rotation_radian = calculate_inclination(rot_matrix, false);
-            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_z, insert_point);
+            var final_rot_matrix = Matrix3d.Rotation(rotation_radian, world_y, insert_point);
             var trans = Matrix3d.Identity;
 
             var total_height = pt_heights[p] + get_rotation_compensation(insert_point.Z, rotation_radian);
@@ -537,26 +536,26 @@ namespace Acad_Tool
 
             Vector3d normal = start.GetVectorTo(end).GetNormal();
             double total_length = start.DistanceTo(end) - head - tail;
-            int divider = (int)Math.Ceiling(total_length / (double)(seg_length));
+            int divider = (int)Math.Ceiling(total_length / seg_length);
             int seg_cnt = divider - 1;
-            double support_dis = total_length / (double)(divider);
+            double support_dis = total_length / divider;
 
             // first support
             if (place_start)
             {
-                result.Add(start + normal * (double)(head));
+                result.Add(start + normal * head);
             }
 
             // intermediate supports
             for (int i = 1; i <= seg_cnt; i++)
             {
-                result.Add(start + normal * (double)(head) + normal * (double)(i) * support_dis);
+                result.Add(start + normal * head + normal * i * support_dis);
             }
 
             // last support
             if (place_end)
             {
-                result.Add(end - normal * (double)(tail));
+                result.Add(end - normal * tail);
             }
 
             return result;
@@ -596,9 +595,7 @@ namespace Acad_Tool
                 conTypes.Add(4);
                 conTypes.Add(5);
 
-                List<int> conTypes_list = conTypes;
-
-                if (conTypes_list.Contains(bravitoParser.conType))
+                if (conTypes.Contains(bravitoParser.conType))
                 {
                     array_fill(mats, Matrix3d.Displacement(new Vector3d(0, 0, -255)));
                 }
@@ -643,11 +640,11 @@ namespace Acad_Tool
         {
             var e = new List<Entity>();
             filename = Path.Combine(std_dir, string.Format("{0}.dwg", filename));
-            ObjectId degree45_id = load_defintion_from_file(filename);
+            ObjectId block_def_id = load_defintion_from_file(filename);
 
-            if (degree45_id == ObjectId.Null) return false;
+            if (block_def_id == ObjectId.Null) return false;
 
-            BlockReference blockReference = new BlockReference(new Point3d(), degree45_id);
+            BlockReference blockReference = new BlockReference(new Point3d(), block_def_id);
             blockReference.SetDatabaseDefaults(db);
             if (pre_trans.HasValue) blockReference.TransformBy(pre_trans.Value);
 
