@@ -37,7 +37,7 @@ namespace Acad_Tool
 
             if (result.Status == PromptStatus.OK)
             {
-                return result.Value.GetObjectIds() as ObjectId[];
+                return result.Value.GetObjectIds();
             }
             else
             {
