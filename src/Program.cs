@@ -15,7 +15,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
-using ESGRU = Entity_Functions.Entity_Handler;
+using ENT = Entity_Functions.Entity_Handler;
 
 
 using Microsoft.Win32;
@@ -705,7 +705,7 @@ namespace Acad_Tool
                 return;
             }
 
-            ESGRU.HightlightEntity(filteredIds.ToArray());
+            ENT.HightlightEntity(filteredIds.ToArray());
 
             // 작업 중지여부 검토
             PromptKeywordOptions pko_q =
