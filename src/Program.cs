@@ -52,7 +52,6 @@ using PromptStatus = Autodesk.AutoCAD.EditorInput.PromptStatus;
 using DLR = System.Windows.Forms.DialogResult;
 using DynamicBlockReferenceProperty = Autodesk.AutoCAD.DatabaseServices.DynamicBlockReferenceProperty;
 using Exception = System.Exception;
-using World = Autodesk.AutoCAD.Geometry.Plane;
 
 namespace Acad_Tool
 {
@@ -685,7 +684,6 @@ namespace Acad_Tool
         private void funcRindex(ObjectId id, int stepNum, Editor ed)
         {
             ObjectId start_id = id;
-            var entityHandler = new Entity_Functions.Entity_Handler();
 
             // selection 예외 처리
             if (id == ObjectId.Null)
