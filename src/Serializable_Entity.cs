@@ -71,8 +71,7 @@ namespace Acad_Tool
             try
             {
                 //类型转换，点->向量
-                Circle Temp = new Circle(Center.toPoint3d(), Normal.toPoint3d().GetAsVector(), Radius);
-                return Temp;
+                return new Circle(Center.toPoint3d(), Normal.toPoint3d().GetAsVector(), Radius);
             }
             catch (Exception ex)
             {
@@ -134,8 +133,7 @@ namespace Acad_Tool
         {
             try
             {
-                Line Temp = new Line(startP.toPoint3d(), endP.toPoint3d());
-                return Temp;
+                return new Line(startP.toPoint3d(), endP.toPoint3d());
             }
             catch (Exception ex)
             {
@@ -167,8 +165,7 @@ namespace Acad_Tool
         // 将xml中的对象转换为AutoCAD中的对象，有利于在AutoCAD中直接操作使用
         public Point3d toPoint3d()
         {
-            Point3d Temp = new Point3d(x, y, z);
-            return Temp;
+            return new Point3d(x, y, z);
         }
     }
 
