@@ -63,8 +63,7 @@ namespace Acad_Tool
                 AttributeDefinition temp = new AttributeDefinition();
 
                 temp.Height = height;
-                Point3d tempp = new Point3d(position[0], position[1], position[2]);
-                temp.Position = tempp;
+                temp.Position = new Point3d(position[0], position[1], position[2]);
                 temp.Constant = isconstant;
                 temp.Rotation = rotation;
 
