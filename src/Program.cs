@@ -306,7 +306,7 @@ namespace Acad_Tool
                             double plineZ = polyline.Elevation;
                             double bulge = polyline.GetBulgeAt(0);
 
-                            double[] arcCenterPointDistance = new double[4];
+                            double[] bulges = new double[4];
 
                             var pointList = new List<Tuple<Point2d, double>>();
                             if (polyline.Closed)
@@ -332,15 +332,15 @@ namespace Acad_Tool
                                     Point2d p2 = pt2.Add(dir * (polyline.ConstantWidth / 2));
                                     Point2d p3 = pt2.Add(dir * -(polyline.ConstantWidth / 2));
                                     Point2d p4 = pt1.Add(dir * -(polyline.ConstantWidth / 2));
-                                    arcCenterPointDistance[0] = 0;
-                                    arcCenterPointDistance[1] = 0;
-                                    arcCenterPointDistance[2] = 0;
-                                    arcCenterPointDistance[3] = 0;
+                                    bulges[0] = 0;
+                                    bulges[1] = 0;
+                                    bulges[2] = 0;
+                                    bulges[3] = 0;
                                     pointList = new List<Tuple<Point2d, double>>() {
-                                    new Tuple<Point2d, double>(p1, arcCenterPointDistance[0]),
-                                    new Tuple<Point2d, double>(p2, arcCenterPointDistance[1]),
-                                    new Tuple<Point2d, double>(p3, arcCenterPointDistance[2]),
-                                    new Tuple<Point2d, double>(p4, arcCenterPointDistance[3])
+                                    new Tuple<Point2d, double>(p1, bulges[0]),
+                                    new Tuple<Point2d, double>(p2, bulges[1]),
+                                    new Tuple<Point2d, double>(p3, bulges[2]),
+                                    new Tuple<Point2d, double>(p4, bulges[3])
                                     };
                                 }
                                 //호인 경우
@@ -354,15 +354,15 @@ namespace Acad_Tool
                                     Point2d p2 = pt2.Add((pt2.GetVectorTo(arcCenter).GetNormal() * (polyline.ConstantWidth / 2)));
                                     Point2d p3 = pt2.Add(-(pt2.GetVectorTo(arcCenter).GetNormal() * (polyline.ConstantWidth / 2)));
                                     Point2d p4 = pt1.Add(-(pt1.GetVectorTo(arcCenter).GetNormal() * (polyline.ConstantWidth / 2)));
-                                    arcCenterPointDistance[0] = bulge;
-                                    arcCenterPointDistance[1] = 0;
-                                    arcCenterPointDistance[2] = -(bulge);
-                                    arcCenterPointDistance[3] = 0;
+                                    bulges[0] = bulge;
+                                    bulges[1] = 0;
+                                    bulges[2] = -(bulge);
+                                    bulges[3] = 0;
                                     pointList = new List<Tuple<Point2d, double>>() {
-                                    new Tuple<Point2d, double>(p1, arcCenterPointDistance[0]),
-                                    new Tuple<Point2d, double>(p2, arcCenterPointDistance[1]),
-                                    new Tuple<Point2d, double>(p3, arcCenterPointDistance[2]),
-                                    new Tuple<Point2d, double>(p4, arcCenterPointDistance[3])
+                                    new Tuple<Point2d, double>(p1, bulges[0]),
+                                    new Tuple<Point2d, double>(p2, bulges[1]),
+                                    new Tuple<Point2d, double>(p3, bulges[2]),
+                                    new Tuple<Point2d, double>(p4, bulges[3])
                                     };
                                 }
                             }

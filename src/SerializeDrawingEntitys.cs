@@ -93,9 +93,9 @@ namespace Acad_Tool
     public class SolidCreator
     {
 
-        protected Solid3d CreateSolidFromPoints(double height, List<Tuple<Point2d, Double>> points_and_budges)
+        protected Solid3d CreateSolidFromPoints(double height, List<Tuple<Point2d, Double>> points_and_bulges)
         {
-            if (points_and_budges.Count < 2)
+            if (points_and_bulges.Count < 2)
                 return null;
             else
             {
@@ -103,9 +103,9 @@ namespace Acad_Tool
                 try
                 {
 
-                    for (int i = 0; i < points_and_budges.Count; i++)
+                    for (int i = 0; i < points_and_bulges.Count; i++)
                     {
-                        poly.AddVertexAt(i, points_and_budges[i].Item1, points_and_budges[i].Item2, 0, 0);
+                        poly.AddVertexAt(i, points_and_bulges[i].Item1, points_and_bulges[i].Item2, 0, 0);
                     }
                     poly.Closed = true;
 
@@ -195,8 +195,8 @@ namespace Acad_Tool
             {
                 using (StreamReader ReadFileStream = new StreamReader(xmlFileName))
                 {
-                    var BeformatXML = new XmlSerializer(typeof(T));
-                    returnObject = (T)BeformatXML.Deserialize(ReadFileStream);
+                    var serializer = new XmlSerializer(typeof(T));
+                    returnObject = (T)serializer.Deserialize(ReadFileStream);
                 }
             }
             catch

@@ -91,23 +91,23 @@ namespace Acad_Tool
                 return null;
 
             List<ObjectId> removeList = new List<ObjectId>();
-            ObjectId handle = id;
+            ObjectId current = id;
 
             Transaction trans = HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction();
             using (trans)
             {
-                while (handle != ObjectId.Null)
+                while (current != ObjectId.Null)
                 {
-                    Comparer_ObjectId comparer = new Comparer_ObjectId(handle);
+                    Comparer_ObjectId comparer = new Comparer_ObjectId(current);
                     bravitoConnectedNode.Sort(comparer.CompareDistance);
 
-                    handle = ObjectId.Null;
+                    current = ObjectId.Null;
 
 
                     removeList.Clear();
                     foreach (ObjectId anId in bravitoConnectedNode)
                     {
-                        BlockReference speficConveyor = trans.GetObject(anId, OpenMode.ForRead) as BlockReference;
+                        BlockReference specificConveyor = trans.GetObject(anId, OpenMode.ForRead) as BlockReference;
                         if (!Bravito_Attribute.GetCP4(anId, out Point3d entPoint))
                         {
                             removeList.Add(id);
@@ -123,7 +123,7 @@ namespace Acad_Tool
                                 Point = outPoint;
                                 result.Add(anId);
                                 removeList.Add(anId);
-                                handle = anId;
+                                current = anId;
 
                             }
 
@@ -160,9 +160,9 @@ namespace Acad_Tool
                 {
                     if (bravitoInfo.HasBravitoRecord(anId))
                     {
-                        BlockReference speficConveyor = trans.GetObject(anId, OpenMode.ForRead) as BlockReference;
+                        BlockReference specificConveyor = trans.GetObject(anId, OpenMode.ForRead) as BlockReference;
 
-                        if (startP.DistanceTo(speficConveyor.Position) < dist)
+                        if (startP.DistanceTo(specificConveyor.Position) < dist)
 
                         {
                             result = anId;
@@ -359,7 +359,7 @@ namespace Acad_Tool
         /// </summary>
         /// <param name="height">拉伸高度</param>
         /// <param name="pts">点数组（右掌坐标系九十度反顺时针拉伸高度）</param>
-        public static Solid3d CreateSolidPromPoints (int height, Point3d[] pts)
+        public static Solid3d CreateSolidFromPoints (int height, Point3d[] pts)
         {
             Point3dCollection col = new Point3dCollection();
 

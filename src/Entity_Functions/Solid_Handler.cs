@@ -10,7 +10,7 @@ namespace Entity_Functions
     {
         public static Solid3d CreateSolidFromPoints(int height, Point3d[] pts)
         {
-            return bgFunction.CreateSolidPromPoints(height, pts);
+            return bgFunction.CreateSolidFromPoints(height, pts);
         }
 
         public static Solid3d CreateSolidFromPoints(double height, List<Tuple<Point2d, double>> pointsAndBulges)

@@ -78,7 +78,7 @@ namespace Acad_Tool
                         Point3d end_f = collector1.Add(end_e.Add(new Vector3d(-25, 0, -35)));
 
 
-                        Solid3d frame = bgFunction.CreateSolidPromPoints(44, collector1.toArray());
+                        Solid3d frame = bgFunction.CreateSolidFromPoints(44, collector1.toArray());
                         entities.Add(frame);
 
                         Plane plane = new Plane(new Point3d((_width / 2 + 40), 0, 0), new Vector3d(1, 0, 0));
@@ -94,7 +94,7 @@ namespace Acad_Tool
                         Point3d base_end_c = collector2.Add(base_end_b.Add(new Vector3d(0, 0, 40)));
                         Point3d base_end_d = collector2.Add(base_end_c.Add(new Vector3d(0, -20, 0)));
 
-                        Solid3d base_solid = bgFunction.CreateSolidPromPoints(_width + 120, collector2.toArray());
+                        Solid3d base_solid = bgFunction.CreateSolidFromPoints(_width + 120, collector2.toArray());
                         entities.Add(base_solid);
 
                         Polyline arc = new Polyline();
