@@ -15,7 +15,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 
-using ESGRU = Entity_Functions.Entity_Handler;
+using ENT = Entity_Functions.Entity_Handler;
 
 
 using Microsoft.Win32;
@@ -52,7 +52,6 @@ using PromptStatus = Autodesk.AutoCAD.EditorInput.PromptStatus;
 using DLR = System.Windows.Forms.DialogResult;
 using DynamicBlockReferenceProperty = Autodesk.AutoCAD.DatabaseServices.DynamicBlockReferenceProperty;
 using Exception = System.Exception;
-using World = Autodesk.AutoCAD.Geometry.Plane;
 
 namespace Acad_Tool
 {
@@ -307,7 +306,7 @@ namespace Acad_Tool
                             double plineZ = polyline.Elevation;
                             double bulge = polyline.GetBulgeAt(0);
 
-                            double[] arcCenterPointDistance = new double[4];
+                            double[] bulges = new double[4];
 
                             var pointList = new List<Tuple<Point2d, double>>();
                             if (polyline.Closed)
@@ -333,15 +332,15 @@ namespace Acad_Tool
                                     Point2d p2 = pt2.Add(dir * (polyline.ConstantWidth / 2));
                                     Point2d p3 = pt2.Add(dir * -(polyline.ConstantWidth / 2));
                                     Point2d p4 = pt1.Add(dir * -(polyline.ConstantWidth / 2));
-                                    arcCenterPointDistance[0] = 0;
-                                    arcCenterPointDistance[1] = 0;
-                                    arcCenterPointDistance[2] = 0;
-                                    arcCenterPointDistance[3] = 0;
+                                    bulges[0] = 0;
+                                    bulges[1] = 0;
+                                    bulges[2] = 0;
+                                    bulges[3] = 0;
                                     pointList = new List<Tuple<Point2d, double>>() {
-                                    new Tuple<Point2d, double>(p1, arcCenterPointDistance[0]),
-                                    new Tuple<Point2d, double>(p2, arcCenterPointDistance[1]),
-                                    new Tuple<Point2d, double>(p3, arcCenterPointDistance[2]),
-                                    new Tuple<Point2d, double>(p4, arcCenterPointDistance[3])
+                                    new Tuple<Point2d, double>(p1, bulges[0]),
+                                    new Tuple<Point2d, double>(p2, bulges[1]),
+                                    new Tuple<Point2d, double>(p3, bulges[2]),
+                                    new Tuple<Point2d, double>(p4, bulges[3])
                                     };
                                 }
                                 //호인 경우
@@ -355,15 +354,15 @@ namespace Acad_Tool
                                     Point2d p2 = pt2.Add((pt2.GetVectorTo(arcCenter).GetNormal() * (polyline.ConstantWidth / 2)));
                                     Point2d p3 = pt2.Add(-(pt2.GetVectorTo(arcCenter).GetNormal() * (polyline.ConstantWidth / 2)));
                                     Point2d p4 = pt1.Add(-(pt1.GetVectorTo(arcCenter).GetNormal() * (polyline.ConstantWidth / 2)));
-                                    arcCenterPointDistance[0] = bulge;
-                                    arcCenterPointDistance[1] = 0;
-                                    arcCenterPointDistance[2] = -(bulge);
-                                    arcCenterPointDistance[3] = 0;
+                                    bulges[0] = bulge;
+                                    bulges[1] = 0;
+                                    bulges[2] = -(bulge);
+                                    bulges[3] = 0;
                                     pointList = new List<Tuple<Point2d, double>>() {
-                                    new Tuple<Point2d, double>(p1, arcCenterPointDistance[0]),
-                                    new Tuple<Point2d, double>(p2, arcCenterPointDistance[1]),
-                                    new Tuple<Point2d, double>(p3, arcCenterPointDistance[2]),
-                                    new Tuple<Point2d, double>(p4, arcCenterPointDistance[3])
+                                    new Tuple<Point2d, double>(p1, bulges[0]),
+                                    new Tuple<Point2d, double>(p2, bulges[1]),
+                                    new Tuple<Point2d, double>(p3, bulges[2]),
+                                    new Tuple<Point2d, double>(p4, bulges[3])
                                     };
                                 }
                             }
@@ -685,7 +684,6 @@ namespace Acad_Tool
         private void funcRindex(ObjectId id, int stepNum, Editor ed)
         {
             ObjectId start_id = id;
-            var entityHandler = new Entity_Functions.Entity_Handler();
 
             // selection 예외 처리
             if (id == ObjectId.Null)
@@ -705,7 +703,7 @@ namespace Acad_Tool
                 return;
             }
 
-            ESGRU.HightlightEntity(filteredIds.ToArray());
+            ENT.HightlightEntity(filteredIds.ToArray());
 
             // 작업 중지여부 검토
             PromptKeywordOptions pko_q =
