@@ -376,13 +376,12 @@ namespace OldLib
                 {
                     foreach (ObjectId id1 in blkRec)
                     {
-                        AttributeDefinition attr_def =
+                        AttributeDefinition ad2 =
                         tr.GetObject(id1, OpenMode.ForRead) as AttributeDefinition;
-                        if (attr_def == null)
+                        if (ad2 == null)
                         {
                             continue;
                         }
-                        AttributeDefinition ad2 = attr_def;
                         if (ad2.Constant)
                         {
                             continue;
@@ -475,13 +474,12 @@ namespace OldLib
                     // check whether the tag is exisited already
                     foreach (ObjectId Obj in blkTblRec)
                     {
-                        AttributeDefinition attDef = tr.GetObject(Obj, OpenMode.ForRead) as AttributeDefinition;
-                        if (attDef == null)
+                        AttributeDefinition ad = tr.GetObject(Obj, OpenMode.ForRead) as AttributeDefinition;
+                        if (ad == null)
                         {
                             continue;
                         }
 
-                        AttributeDefinition ad = attDef;
                         if (ad.Tag.ToUpper().Trim() == tagName.ToUpper().Trim()) throw new ArgumentNullException("tag is existed in block rec");
 
                     }
@@ -545,13 +543,12 @@ namespace OldLib
                     if (blkTblRec == null) throw new ArgumentNullException("block rec is null");
                     foreach (ObjectId Obj in blkTblRec)
                     {
-                        AttributeDefinition attDef = tr.GetObject(Obj, OpenMode.ForRead) as AttributeDefinition;
-                        if (attDef == null)
+                        AttributeDefinition ad = tr.GetObject(Obj, OpenMode.ForRead) as AttributeDefinition;
+                        if (ad == null)
                         {
                             continue;
                         }
 
-                        AttributeDefinition ad = attDef;
                         if (ad.Tag.ToUpper().Trim() == tagName.ToUpper().Trim())
                         {
                             blkTblRec.UpgradeOpen();
