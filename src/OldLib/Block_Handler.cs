@@ -618,8 +618,7 @@ namespace OldLib
             }
 
 
-            var newmat = Matrix_Handler.BuildMatrix(newx, newy, newz, new Point3d(0, 0, 0));
-            matrix = newmat;
+            matrix = Matrix_Handler.BuildMatrix(newx, newy, newz, new Point3d(0, 0, 0));
             return matrix;
         }
 
@@ -1187,8 +1186,7 @@ namespace OldLib
                         var sc0 = blkRef.ScaleFactors;
                         error_msg = blkRef.Name;
                         blkRef.UpgradeOpen();
-                        var sc1 = new Scale3d(1, 1, 1);
-                        blkRef.ScaleFactors = sc1;
+                        blkRef.ScaleFactors = new Scale3d(1, 1, 1);
                         BlockTableRecord btr = tr.GetObject(blkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
                         foreach (ObjectId id2 in btr)
                         {
@@ -1311,8 +1309,7 @@ namespace OldLib
                 BlockReference br = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
                 if (br != null)
                 {
-                    var handle = br.Handle;
-                    output = handle.ToString();
+                    output = br.Handle.ToString();
                 }
                 tr.Commit();
             }
@@ -1502,7 +1499,7 @@ namespace OldLib
                             Entity ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                             if (ent == null) continue;
 
-                            if ((ent) is AttributeDefinition)
+                            if (ent is AttributeDefinition)
                             {
                                 continue;
                             }
