@@ -26,8 +26,6 @@ namespace Acad_Tool
                 ObjectId[] ids = res.Value.GetObjectIds();
                 using (var tr = doc.Database.TransactionManager.StartTransaction())
                 {
-                    int cnt = 0;
-
                     foreach (ObjectId id in ids)
                     {
                         //Check is Object is block
@@ -68,7 +66,6 @@ namespace Acad_Tool
                                 
                             }
                             ed.WriteMessage("\n" + selBlk.Name);
-                            cnt++;
                         }
                     }
                     tr.Commit();

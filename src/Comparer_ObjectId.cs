@@ -13,7 +13,7 @@ namespace Acad_Tool
         }
         public int CompareDistance(ObjectId id1, ObjectId id2)
         {
-            int ivar = 0;
+            int result = 0;
             try
             {
                 using(Transaction tr = HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
@@ -28,11 +28,11 @@ namespace Acad_Tool
                     double d2 = pt_test2.DistanceTo(pt_center);
                     if (d1 > d2)
                     {
-                        ivar = 1;
+                        result = 1;
                     }
                     else if (d1 < d2)
                     {
-                        ivar = -1;
+                        result = -1;
                     }
                     if(test1 == null || test2 == null || center == null)
                     {
@@ -46,7 +46,7 @@ namespace Acad_Tool
             {
                 
             }
-            return ivar;
+            return result;
         }
     }
 }

@@ -23,8 +23,8 @@ namespace OldLib
         //Note: at least one entity is needed in order for the method to work
         public static ObjectId CreateBlockTableRecord(Database db, string name, Entity[] entities,UnitsValue unit)
         {
-            ObjectId new_blkref_id = ObjectId.Null;
-            if (entities.Length == 0) return new_blkref_id;
+            ObjectId new_btr_id = ObjectId.Null;
+            if (entities.Length == 0) return new_btr_id;
             using (Transaction tr=db.TransactionManager.StartTransaction())
             {
                 BlockTable bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;    //Open the Block table for read
@@ -32,7 +32,7 @@ namespace OldLib
                 if (bt.Has(name))               // this Block already there
                 {
                     BlockTableRecord btr = (tr.GetObject(bt[name], OpenMode.ForRead) as BlockTableRecord);
-                    new_blkref_id = btr.ObjectId;
+                    new_btr_id = btr.ObjectId;
                 }
                 else
                 {
@@ -40,7 +40,7 @@ namespace OldLib
                     btr.Name = name;
                     btr.Units = unit;
                     bt.UpgradeOpen();                               //Upgrade the Block table for write
-                    new_blkref_id = bt.Add(btr);                   //Add the new block to the block table, get the id 
+                    new_btr_id = bt.Add(btr);                   //Add the new block to the block table, get the id 
                     tr.AddNewlyCreatedDBObject(btr, true);           //Add the new block table record to the transaction 
 
                     //Create and add new entities to the block table record
@@ -51,7 +51,7 @@ namespace OldLib
                     }
                 }
                 tr.Commit();
-                return new_blkref_id;
+                return new_btr_id;
             }
         }
 
@@ -60,8 +60,8 @@ namespace OldLib
 
         public static ObjectId CreateBlockTableRecord(Database db, string name, Entity[] entities, string[] attributes, int text_height = 5)
         {
-            ObjectId new_blkref_id = ObjectId.Null;
-            if (entities.Length == 0) return new_blkref_id;
+            ObjectId new_btr_id = ObjectId.Null;
+            if (entities.Length == 0) return new_btr_id;
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 BlockTable bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;    //Open the Block table for read
@@ -75,7 +75,7 @@ namespace OldLib
                 BlockTableRecord block = new BlockTableRecord();    //Create new block table record
                 block.Name = name;
                 bt.UpgradeOpen();                               //Upgrade the Block table for write
-                new_blkref_id = bt.Add(block);                   //Add the new block to the block table, get the id 
+                new_btr_id = bt.Add(block);                   //Add the new block to the block table, get the id 
                 tr.AddNewlyCreatedDBObject(block, true);           //Add the new block table record to the transaction 
 
                 //Create and add new entities to the block table record
@@ -96,7 +96,7 @@ namespace OldLib
                     tr.AddNewlyCreatedDBObject(attrDefn, true);
                 }
                 tr.Commit();
-                return new_blkref_id;
+                return new_btr_id;
             }
         }
 
@@ -195,7 +195,6 @@ namespace OldLib
         private static void OverWriteAttDict(ObjectId id, Dictionary<string, string> attDict)
         {
             Database db = id.Database;
-            Dictionary<string, string> output = new Dictionary<string, string>();
             if (id.ObjectClass.DxfName != "INSERT") { return; }
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
@@ -601,7 +600,6 @@ namespace OldLib
             if (!oldmat.HasValue) return matrix;
             Vector3d oldx = oldmat.Value.CoordinateSystem3d.Xaxis;
             Vector3d oldy = oldmat.Value.CoordinateSystem3d.Yaxis;
-            Vector3d oldz = oldmat.Value.CoordinateSystem3d.Yaxis;
 
             double tol = 0.0001;
             Vector3d newx, newy, newz = new Vector3d(0, 0, 1);
@@ -723,11 +721,11 @@ namespace OldLib
                 var p1 = tuple.Item1;
                 var tvctor = tuple.Item2; // get the unit tangent vector of curve for the given paraed
 
-                var oldx = new Vector3d(0, 0, 1);
-                var oldz = tvctor;
-                var oldy = oldx.CrossProduct(oldz);
+                var oldz = new Vector3d(0, 0, 1);
+                var oldx = tvctor;
+                var oldy = oldz.CrossProduct(oldx);
 
-                Matrix3d transMat = Matrix_Handler.BuildMatrix(oldz, oldy, oldx, p1);
+                Matrix3d transMat = Matrix_Handler.BuildMatrix(oldx, oldy, oldz, p1);
 
                 ObjectId id1 = InsertBlockReference(id, transMat);
                 objlist.Add(id1);
@@ -749,17 +747,17 @@ namespace OldLib
                         string blkName = Path.GetFileNameWithoutExtension(file.FullName);
 
                         BlockTable bt = trans.GetObject(destDb.BlockTableId, OpenMode.ForRead) as BlockTable;
-                        ObjectId blkDedId;
+                        ObjectId blkDefId;
                         if (bt.Has(blkName))        // the block rec has already been imported to the memory 
                         {
-                            blkDedId = bt[blkName];
+                            blkDefId = bt[blkName];
                         }
                         else
                         {
                             sourceDb.ReadDwgFile(file.FullName, FileShare.Read, true, null);
-                            blkDedId = destDb.Insert(Path.GetFileNameWithoutExtension(file.FullName), sourceDb, true);
+                            blkDefId = destDb.Insert(Path.GetFileNameWithoutExtension(file.FullName), sourceDb, true);
                         }
-                        blkRefId = InsertBlockReference(blkDedId, transMat);
+                        blkRefId = InsertBlockReference(blkDefId, transMat);
                         trans.Commit();
                     }
                 }
