@@ -203,7 +203,6 @@ namespace Acad_Tool
             {
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
-                    Xrecord xRecord = null;
                     Entity entity = trans.GetObject(id, OpenMode.ForRead) as Entity;
                     if (entity == null) { return false; }
                     ObjectId extId = entity.ExtensionDictionary;
