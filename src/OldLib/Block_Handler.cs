@@ -928,7 +928,7 @@ namespace OldLib
                     explodedBlockRecs.Add(btr.ObjectId);
 
                     // Always delete the invisable entities firs
-                    delete_invisable_entity_from_btr(btr.ObjectId);
+                    delete_invisible_entity_from_btr(btr.ObjectId);
 
                     foreach (ObjectId refId in btr)
                     {
@@ -968,7 +968,7 @@ namespace OldLib
             Database db = id.Database;
             BlockReference blkRef = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
             if (blkRef == null) return;
-            delete_invisable_entity_from_btr(blkRef.BlockTableRecord);
+            delete_invisible_entity_from_btr(blkRef.BlockTableRecord);
 
             ObjectIdCollection toExplode = new ObjectIdCollection();
             ObjectEventHandler handler1 = (s, e) => { toExplode.Add(e.DBObject.ObjectId); };
@@ -1081,7 +1081,7 @@ namespace OldLib
 
 
         // anoymous block always has "*" 
-        public static bool is_anoymous_block(string blockname)
+        public static bool is_anonymous_block(string blockname)
         {
             Regex pattern = new Regex(@"\*.*");
             return pattern.IsMatch(blockname);
@@ -1124,7 +1124,7 @@ namespace OldLib
                     if (id.ObjectClass.DxfName != "INSERT") continue;
 
                     BlockReference blkRef = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
-                    string blkRefName = is_anoymous_block(blkRef.Name) ? "" : blkRef.Name;
+                    string blkRefName = is_anonymous_block(blkRef.Name) ? "" : blkRef.Name;
                     if (blkRef == null)
                     {
                         continue;
@@ -1154,7 +1154,7 @@ namespace OldLib
         // 1. check whether there are blocks in block during this operation 
         // 2. perform the block creation and saving scaling factors 
         // 3. rename the block 
-        public static bool fix_isolated_irregualr_blocks(Database db, List<ObjectId> ids, out string error_msg)
+        public static bool fix_isolated_irregular_blocks(Database db, List<ObjectId> ids, out string error_msg)
         {
             error_msg = string.Empty;
             var b = true;
@@ -1315,7 +1315,7 @@ namespace OldLib
         }
 
 
-        public static void delete_invisable_entity_from_btr(ObjectId btr_id)
+        public static void delete_invisible_entity_from_btr(ObjectId btr_id)
         {
             if (btr_id == ObjectId.Null) return;
             if (btr_id.Database == null) return;
@@ -1360,7 +1360,7 @@ namespace OldLib
                         blkRef.ConvertToStaticBlock(new_block_name);
                         // btr is unique within the database and belongs to the block_ref, the check can be skipped 
 
-                        delete_invisable_entity_from_btr(blkRef.BlockTableRecord);
+                        delete_invisible_entity_from_btr(blkRef.BlockTableRecord);
 
                     }
                 }
