@@ -441,7 +441,7 @@ namespace Acad_Tool
             HashSet<string> invisibleLayer = Layer_Functions.Layer_Handler.GetInvisibleLayers(db);
 
             Entity_Functions.Entity_Handler.UnhighlightEntity(Block_Functions.Block_Handler.GetBlocksInModelSpace().ToArray());
-            Dictionary<string, int> countdic = new Dictionary<string, int>();
+            Dictionary<string, int> countDict = new Dictionary<string, int>();
             foreach (ObjectId id in Block_Functions.Block_Handler.GetBlocksInModelSpace())
             {
                 var blockName = Block_Functions.Block_Handler.GetBlockName(id, true);
@@ -461,16 +461,16 @@ namespace Acad_Tool
                 List<XrecordLevelItem> levels = rds.XrecordLevels;
                 if (levels.Count() < 4 && !invisibleLayer.Contains(layer))
                 {
-                    countdic[blockName] = countdic.ContainsKey(blockName) ? countdic[blockName] + 1 : 1;
+                    countDict[blockName] = countDict.ContainsKey(blockName) ? countDict[blockName] + 1 : 1;
                     selectedObjects.Add(id);
                 }
             }
 
             User_Functions.User_Handler.WriteLine(String.Format("{0,-35}{1,-10}", "block name", "count"));
 
-            foreach (string blacname in countdic.Keys)
+            foreach (string blockName in countDict.Keys)
             {
-                User_Functions.User_Handler.WriteLine(String.Format("{0,-35}{1,-10}", blacname, countdic[blacname]));
+                User_Functions.User_Handler.WriteLine(String.Format("{0,-35}{1,-10}", blockName, countDict[blockName]));
             }
 
             Utils.SelectObjects(selectedObjects.ToArray());

@@ -82,7 +82,7 @@ namespace Acad_Tool
             }
         }
 
-        public void ResetHander()
+        public void ResetHandler()
         {
             Collects = new Serializable_Entity_Collection();
         }

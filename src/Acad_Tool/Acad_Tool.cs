@@ -148,9 +148,9 @@ namespace Acad_Tool
 
                 Vector3d direction = sp.GetVectorTo(ref_p).GetNormal();
                 Vector3d normal = new Vector3d(0, 0, 1);
-                Vector3d perpedic = normal.CrossProduct(direction).GetNormal();
+                Vector3d perpendicular = normal.CrossProduct(direction).GetNormal();
 
-                Matrix3d rotation = Matrix_Handler.BuildMatrix(direction, perpedic, normal, sp);
+                Matrix3d rotation = Matrix_Handler.BuildMatrix(direction, perpendicular, normal, sp);
 
                 box.TransformBy(displace);
                 box.TransformBy(rotation);
@@ -349,9 +349,9 @@ namespace Acad_Tool
                 var bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
                 var ms = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
 
-                var merk = Layer_Handler.GetLayer(db, "BGH_BLK_DET_INCLINE-MARK");
+                var markLayer = Layer_Handler.GetLayer(db, "BGH_BLK_DET_INCLINE-MARK");
                 var lt = tr.GetObject(db.LayerTableId, OpenMode.ForRead) as LayerTable;
-                var ltr = tr.GetObject(lt[merk], OpenMode.ForWrite) as LayerTableRecord;
+                var ltr = tr.GetObject(lt[markLayer], OpenMode.ForWrite) as LayerTableRecord;
 
                 ltr.Color = Color.FromRgb(91, 91, 91);
 
@@ -467,8 +467,8 @@ namespace Acad_Tool
                     var l1 = new Line(left, mid);
                     var l2 = new Line(right, mid);
 
-                    l1.Layer = merk;
-                    l2.Layer = merk;
+                    l1.Layer = markLayer;
+                    l2.Layer = markLayer;
 
                     var br = tr.GetObject(bref.BlockTableRecord, OpenMode.ForWrite) as BlockTableRecord;
 

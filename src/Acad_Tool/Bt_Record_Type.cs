@@ -24,7 +24,7 @@ namespace Acad_Tool
             get;
         } = new bt_record_type("dynamic block table record");
 
-        public static bt_record_type anoymous_btr
+        public static bt_record_type anonymous_btr
         {
             get;
         } = new bt_record_type("anoymous block table record");

@@ -88,7 +88,7 @@ namespace Acad_Tool
             }
         }
 
-        public void ResetHander()
+        public void ResetHandler()
         {
 
         }

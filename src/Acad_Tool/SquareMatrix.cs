@@ -15,7 +15,7 @@ namespace Acad_Tool
             return (System.Math.Abs(determinate) < 1e-5);
         }
 
-        public void scalling(double factor)
+        public void scaling(double factor)
         {
             for (int i = 0; i < 2; ++ i)
             {
@@ -35,7 +35,7 @@ namespace Acad_Tool
             matrix = new SquareMatrix();
             matrix.add_row(0, this.values[1, 1], - this.values[0, 1]);
             matrix.add_row(1, - this.values[1, 0], this.values[0, 0]);
-            matrix.scalling(1.0 / determinate);
+            matrix.scaling(1.0 / determinate);
             return true;
         }
 

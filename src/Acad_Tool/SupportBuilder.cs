@@ -630,7 +630,7 @@ namespace Acad_Tool
             }
         }
 
-        private ObjectId load_defintion_from_file(string filename)
+        private ObjectId load_definition_from_file(string filename)
         {
             return (File.Exists(filename) == true) ? Block_Functions.Block_Handler.LoadBlockDefinition(new FileInfo(filename)) : ObjectId.Null;
         }
@@ -640,7 +640,7 @@ namespace Acad_Tool
         {
             var e = new List<Entity>();
             filename = Path.Combine(std_dir, string.Format("{0}.dwg", filename));
-            ObjectId block_def_id = load_defintion_from_file(filename);
+            ObjectId block_def_id = load_definition_from_file(filename);
 
             if (block_def_id == ObjectId.Null) return false;
 

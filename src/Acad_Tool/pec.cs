@@ -120,8 +120,8 @@ namespace Acad_Tool
                 foreach (double i in eval_dist_list)
                 {
                     Matrix3d mat = Matrix3d.Displacement(new Vector3d(i, 0, 0));
-                    IEnumerable<Entity> l_entites = pec_entities.Select(e => e.GetTransformedCopy(mat));
-                    foreach (Entity ent in l_entites)
+                    IEnumerable<Entity> l_entities = pec_entities.Select(e => e.GetTransformedCopy(mat));
+                    foreach (Entity ent in l_entities)
                     {
                         btr.AppendEntity(ent);
                         tr.AddNewlyCreatedDBObject(ent, true);

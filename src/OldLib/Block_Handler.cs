@@ -1404,7 +1404,7 @@ namespace OldLib
                 if (blkRef != null)
                 {
                     if (btype == bt_record_type.btr) id = blkRef.BlockTableRecord;
-                    else if (btype == bt_record_type.anoymous_btr) id = blkRef.AnonymousBlockTableRecord;
+                    else if (btype == bt_record_type.anonymous_btr) id = blkRef.AnonymousBlockTableRecord;
                     else if (btype == bt_record_type.dynamic_btr) id = blkRef.DynamicBlockTableRecord;
 
                 }

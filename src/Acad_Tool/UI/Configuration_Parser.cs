@@ -12,14 +12,14 @@ namespace Acad_Tool
         private string comment_string = "//";
         private Regex legalmatch = new Regex(@"^[a-zA-Z0-9-]*$");
         private char delimiter,
-                     inner_seprator,
-                     outer_seprator;
+                     inner_separator,
+                     outer_separator;
         private List<string> legal_commands = new List<string>();
         private List<string> legal_options = new List<string>();
         public Configuration_Parser() 
         {
-            inner_seprator = ',';
-            outer_seprator = ':';
+            inner_separator = ',';
+            outer_separator = ':';
             delimiter = '=';
 
             legal_commands.Add("prefix");
@@ -51,21 +51,21 @@ namespace Acad_Tool
         /// Separators are not allowed to be a-z, or a digit, or the same
         /// </summary>
         /// <param name="inner_s"></param>
-        /// <param name="outter_s"></param>
+        /// <param name="outer_s"></param>
         /// <exception cref="ArgumentException"></exception>
-        public void SetSeparator(char inner_s, char outter_s)
+        public void SetSeparator(char inner_s, char outer_s)
         {
-            string chars = inner_s.ToString() + outter_s.ToString();
+            string chars = inner_s.ToString() + outer_s.ToString();
             if (chars.Any(ch => legalmatch.IsMatch(ch.ToString())))
             {
                 throw new ArgumentException();
             }
-            if (inner_s == outter_s)
+            if (inner_s == outer_s)
             {
                 throw new ArgumentException();
             }
-             inner_seprator = inner_s;
-             outer_seprator = outter_s;
+             inner_separator = inner_s;
+             outer_separator = outer_s;
         }
         public string Parse_File(FileInfo f)
         {
@@ -100,7 +100,7 @@ namespace Acad_Tool
                            option = cm_op[1].Trim(),
                            value = option_value[1].Trim();
                
-                    if (!legalmatch.IsMatch(command) || !legalmatch.IsMatch(option) || value.IndexOfAny(new[] { inner_seprator, outer_seprator }) >= 0)
+                    if (!legalmatch.IsMatch(command) || !legalmatch.IsMatch(option) || value.IndexOfAny(new[] { inner_separator, outer_separator }) >= 0)
                     {
                         throw new ArgumentNullException("\nInvalid Character in Configuration file");
                     }
@@ -108,8 +108,8 @@ namespace Acad_Tool
                     {
                         throw new ArgumentNullException("\nOption cannot be null in Configuration file");
                     }
-                    string so_far = command + inner_seprator + option + inner_seprator + value;
-                    output = output == null? so_far : output + outer_seprator + so_far;
+                    string so_far = command + inner_separator + option + inner_separator + value;
+                    output = output == null? so_far : output + outer_separator + so_far;
                 }
             }
             return output;
@@ -125,10 +125,10 @@ namespace Acad_Tool
         public Dictionary<string, Dictionary<string, string>> Parse_Setting_String(string settings)
         {
             var dict = new Dictionary<string, Dictionary<string, string>>();
-            string[] settingPerLine = settings.Split(outer_seprator);
+            string[] settingPerLine = settings.Split(outer_separator);
             foreach (var line in settingPerLine)
             {
-                string[] arr = line.Split(inner_seprator);
+                string[] arr = line.Split(inner_separator);
                 string c = arr[0],
                        o = arr[1],
                        v = arr[2];

@@ -70,7 +70,7 @@ namespace Acad_Tool
                 db.SaveAs(file.FullName, DwgVersion.Current); // save to another path if you need
             }
         }
-        public void ResetHander()
+        public void ResetHandler()
         {
         }
     }
