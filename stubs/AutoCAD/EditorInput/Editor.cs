@@ -223,7 +223,7 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 return "Model";
             }
-            return owner.Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) ? owner.Name : null;
+            return owner.Name.StartsWith(BlockTableRecord.PaperSpace, StringComparison.OrdinalIgnoreCase) ? owner.Name : null;
         }
 
         private static bool IsOnLockedLayer(Transaction tr, Entity entity)
@@ -317,7 +317,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 {
                     var block = (BlockTableRecord)tr.GetObject(blockId, OpenMode.ForRead);
                     if (!block.Name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase)
-                        && !block.Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase))
+                        && !block.Name.StartsWith(BlockTableRecord.PaperSpace, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -367,24 +367,24 @@ namespace Autodesk.AutoCAD.EditorInput
             foreach (var value in filter.GetFilter())
             {
                 bool ok;
-                switch (value.TypeCode)
+                switch ((DxfCode)value.TypeCode)
                 {
-                    case 0:
+                    case DxfCode.Start:
                         ok = Utils.WcMatchEx(entity.ObjectId.ObjectClass.DxfName, (string)value.Value, true);
                         break;
-                    case 2:
+                    case DxfCode.BlockName:
                         ok = entity is BlockReference reference && Utils.WcMatchEx(reference.Name, (string)value.Value, true);
                         break;
-                    case 8:
+                    case DxfCode.LayerName:
                         ok = Utils.WcMatchEx(entity.Layer, (string)value.Value, true);
                         break;
-                    case 60:
+                    case DxfCode.Visibility:
                         ok = Convert.ToInt32(value.Value) == (entity.Visible ? 0 : 1);
                         break;
-                    case 62:
+                    case DxfCode.Color:
                         ok = entity.ColorIndex == Convert.ToInt32(value.Value);
                         break;
-                    case 410:
+                    case DxfCode.LayoutName:
                         var layout = LayoutName(tr, entity);
                         var wanted = (string)value.Value;
                         ok = layout == "Model"
