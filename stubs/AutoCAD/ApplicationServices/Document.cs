@@ -61,8 +61,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Document CurrentDocument => active;
 
-        public int Count => documents.Count;
-
         public Document Add(string templateFileName)
         {
             Database db;

@@ -72,8 +72,6 @@ namespace Autodesk.AutoCAD.Colors
             return new Color(ColorMethod.ByColor, NearestAci(red, green, blue), red, green, blue);
         }
 
-        public ColorMethod ColorMethod => method;
-
         public short ColorIndex => index;
 
         public bool IsByLayer => method == ColorMethod.ByLayer;

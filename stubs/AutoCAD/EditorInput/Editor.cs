@@ -125,11 +125,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return true;
         }
 
-        public PromptEntityResult GetEntity(string message)
-        {
-            return GetEntity(new PromptEntityOptions(message));
-        }
-
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
             var line = Ask(options.FullMessage());
@@ -236,16 +231,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return layer != null && layer.IsLocked;
         }
 
-        public PromptSelectionResult GetSelection()
-        {
-            return GetSelection(new PromptSelectionOptions(), null);
-        }
-
-        public PromptSelectionResult GetSelection(SelectionFilter filter)
-        {
-            return GetSelection(new PromptSelectionOptions(), filter);
-        }
-
         public PromptSelectionResult GetSelection(PromptSelectionOptions options)
         {
             return GetSelection(options, null);
@@ -301,11 +286,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return Result(kept);
         }
 
-        public PromptSelectionResult SelectAll()
-        {
-            return SelectAll(null);
-        }
-
         public PromptSelectionResult SelectAll(SelectionFilter filter)
         {
             var kept = new List<ObjectId>();
@@ -347,11 +327,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void SetImpliedSelection(ObjectId[] selectedObjects)
         {
             pickFirst = selectedObjects?.ToArray() ?? new ObjectId[0];
-        }
-
-        public void SetImpliedSelection(SelectionSet selectionSet)
-        {
-            SetImpliedSelection(selectionSet?.GetObjectIds());
         }
 
         private static PromptSelectionResult Result(List<ObjectId> ids)
@@ -402,20 +377,10 @@ namespace Autodesk.AutoCAD.EditorInput
             return true;
         }
 
-        public PromptDoubleResult GetDouble(string message)
-        {
-            return GetDouble(new PromptDoubleOptions(message));
-        }
-
         public PromptDoubleResult GetDouble(PromptDoubleOptions options)
         {
             var result = AskNumber(options, false, options.DefaultValue);
             return new PromptDoubleResult(result.Item1, result.Item2, result.Item3);
-        }
-
-        public PromptIntegerResult GetInteger(string message)
-        {
-            return GetInteger(new PromptIntegerOptions(message));
         }
 
         public PromptIntegerResult GetInteger(PromptIntegerOptions options)
@@ -487,11 +452,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptResult GetString(string message)
-        {
-            return GetString(new PromptStringOptions(message));
-        }
-
         // As in AutoCAD, Enter at a string prompt is an empty (or the default) string with status OK.
         public PromptResult GetString(PromptStringOptions options)
         {
@@ -509,16 +469,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 line = line.Substring(0, line.IndexOf(' '));
             }
             return new PromptResult(PromptStatus.OK, line);
-        }
-
-        public PromptResult GetKeywords(string message, params string[] globalKeywords)
-        {
-            var options = new PromptKeywordOptions(message);
-            foreach (var keyword in globalKeywords)
-            {
-                options.Keywords.Add(keyword);
-            }
-            return GetKeywords(options);
         }
 
         public PromptResult GetKeywords(PromptKeywordOptions options)
@@ -547,11 +497,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 Write("Invalid option keyword.\n");
             }
-        }
-
-        public PromptFileNameResult GetFileNameForOpen(string message)
-        {
-            return GetFileNameForOpen(new PromptOpenFileOptions(message));
         }
 
         public PromptFileNameResult GetFileNameForOpen(PromptOpenFileOptions options)

@@ -41,25 +41,11 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly List<Keyword> keywords = new List<Keyword>();
 
-        public int Count => keywords.Count;
-
-        public Keyword this[int index] => keywords[index];
-
         public string Default { get; set; }
 
         public void Add(string globalName)
         {
             Add(globalName, globalName, globalName, true, true);
-        }
-
-        public void Add(string globalName, string localName)
-        {
-            Add(globalName, localName, localName, true, true);
-        }
-
-        public void Add(string globalName, string localName, string displayName)
-        {
-            Add(globalName, localName, displayName, true, true);
         }
 
         public void Add(string globalName, string localName, string displayName, bool visible, bool enabled)
@@ -127,17 +113,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public bool AppendKeywordsToMessage { get; set; } = true;
 
-        public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
-        {
-            var open = messageAndKeywords.IndexOf('[');
-            Message = open >= 0 ? messageAndKeywords.Substring(0, open).TrimEnd() : messageAndKeywords;
-            Keywords.Clear();
-            foreach (var name in globalKeywords.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                Keywords.Add(name);
-            }
-        }
-
         internal virtual string DefaultText => null;
 
         // The text shown at the prompt: message, keywords and default as AutoCAD appends them.
@@ -167,12 +142,6 @@ namespace Autodesk.AutoCAD.EditorInput
         {
         }
 
-        public PromptPointOptions(string messageAndKeywords, string globalKeywords)
-            : base(messageAndKeywords)
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
-        }
-
         public bool AllowNone { get; set; }
         public bool AllowArbitraryInput { get; set; }
         public Point3d BasePoint { get; set; }
@@ -185,12 +154,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptEntityOptions(string message)
             : base(message)
         {
-        }
-
-        public PromptEntityOptions(string messageAndKeywords, string globalKeywords)
-            : base(messageAndKeywords)
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
         }
 
         public bool AllowNone { get; set; }
@@ -233,12 +196,6 @@ namespace Autodesk.AutoCAD.EditorInput
         {
         }
 
-        public PromptDoubleOptions(string messageAndKeywords, string globalKeywords)
-            : base(messageAndKeywords)
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
-        }
-
         public double DefaultValue { get; set; }
 
         internal override string DefaultText =>
@@ -250,12 +207,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptIntegerOptions(string message)
             : base(message)
         {
-        }
-
-        public PromptIntegerOptions(string messageAndKeywords, string globalKeywords)
-            : base(messageAndKeywords)
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
         }
 
         public int DefaultValue { get; set; }
@@ -284,12 +235,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptKeywordOptions(string message)
             : base(message)
         {
-        }
-
-        public PromptKeywordOptions(string messageAndKeywords, string globalKeywords)
-            : base(messageAndKeywords)
-        {
-            SetMessageAndKeywords(messageAndKeywords, globalKeywords);
         }
 
         public bool AllowNone { get; set; }
@@ -383,8 +328,6 @@ namespace Autodesk.AutoCAD.EditorInput
             : base(status, stringResult)
         {
         }
-
-        public bool ReadOnly => false;
     }
 
     public partial class PromptSelectionResult

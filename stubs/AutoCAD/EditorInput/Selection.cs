@@ -33,8 +33,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public int Count => items.Count;
 
-        public SelectedObject this[int index] => items[index];
-
         public ObjectId[] GetObjectIds()
         {
             return items.Select(i => i.ObjectId).ToArray();

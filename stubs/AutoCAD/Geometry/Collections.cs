@@ -12,18 +12,6 @@ namespace Autodesk.AutoCAD.Geometry
         {
         }
 
-        protected GeometryCollection(IEnumerable<T> items)
-            : base(new List<T>(items))
-        {
-        }
-
-        public T[] ToArray()
-        {
-            T[] a = new T[Count];
-            CopyTo(a, 0);
-            return a;
-        }
-
         public void Dispose()
         {
         }
@@ -33,11 +21,6 @@ namespace Autodesk.AutoCAD.Geometry
     public partial class Point3dCollection : GeometryCollection<Point3d>
     {
         public Point3dCollection()
-        {
-        }
-
-        public Point3dCollection(Point3d[] points)
-            : base(points)
         {
         }
     }

@@ -11,11 +11,6 @@ namespace Autodesk.AutoCAD.Geometry
         private readonly Vector3d _yAxis;
         private readonly Vector3d _zAxis;
 
-        public CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis)
-            : this(origin, xAxis, yAxis, xAxis.CrossProduct(yAxis))
-        {
-        }
-
         internal CoordinateSystem3d(Point3d origin, Vector3d xAxis, Vector3d yAxis, Vector3d zAxis)
         {
             _origin = origin;

@@ -4,7 +4,7 @@ using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    // Mutable like AutoCAD's: AddPoint/AddExtents/TransformBy change the value. A default value is
+    // Mutable like AutoCAD's: AddPoint/AddExtents change the value. A default value is
     // empty: the first point added sets both corners.
     [Serializable]
     public partial struct Extents3d
@@ -50,29 +50,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             AddPoint(other.MinPoint);
             AddPoint(other.MaxPoint);
-        }
-
-        public void TransformBy(Matrix3d m)
-        {
-            if (!_set)
-            {
-                return;
-            }
-            Point3d a = _min;
-            Point3d b = _max;
-            _set = false;
-            for (int i = 0; i < 8; i++)
-            {
-                Point3d corner = new Point3d((i & 1) == 0 ? a.X : b.X, (i & 2) == 0 ? a.Y : b.Y, (i & 4) == 0 ? a.Z : b.Z);
-                AddPoint(corner.TransformBy(m));
-            }
-        }
-
-        public bool IsEqualTo(Extents3d other) => IsEqualTo(other, Tolerance.Global);
-
-        public bool IsEqualTo(Extents3d other, Tolerance tol)
-        {
-            return _min.IsEqualTo(other.MinPoint, tol) && _max.IsEqualTo(other.MaxPoint, tol);
         }
 
         public override string ToString() => "(" + _min + "," + _max + ")";

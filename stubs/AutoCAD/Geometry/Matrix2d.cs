@@ -17,14 +17,7 @@ namespace Autodesk.AutoCAD.Geometry
             _m = (double[])data.Clone();
         }
 
-        public static Matrix2d Identity => new Matrix2d(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 });
-
         public double this[int row, int column] => _m == null ? 0.0 : _m[row * 3 + column];
-
-        public static Matrix2d Displacement(Vector2d v)
-        {
-            return new Matrix2d(new double[] { 1, 0, v.X, 0, 1, v.Y, 0, 0, 1 });
-        }
 
         public static Matrix2d Rotation(double angle, Point2d center)
         {
@@ -36,19 +29,6 @@ namespace Autodesk.AutoCAD.Geometry
                 s, c, center.Y - (s * center.X + c * center.Y),
                 0, 0, 1
             });
-        }
-
-        public static Matrix2d operator *(Matrix2d a, Matrix2d b)
-        {
-            double[] m = new double[9];
-            for (int r = 0; r < 3; r++)
-            {
-                for (int c = 0; c < 3; c++)
-                {
-                    m[r * 3 + c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c];
-                }
-            }
-            return new Matrix2d(m);
         }
     }
 }

@@ -32,14 +32,6 @@ namespace Autodesk.AutoCAD.Geometry
             _vAxis = _normal.CrossProduct(_uAxis);
         }
 
-        public Plane(Point3d origin, Vector3d uAxis, Vector3d vAxis)
-        {
-            _origin = origin;
-            _uAxis = uAxis;
-            _vAxis = vAxis;
-            _normal = uAxis.CrossProduct(vAxis).GetNormal();
-        }
-
         public override Vector3d Normal => _normal;
 
         public Point3d PointOnPlane => _origin;
@@ -47,11 +39,6 @@ namespace Autodesk.AutoCAD.Geometry
         public override CoordinateSystem3d GetCoordinateSystem()
         {
             return new CoordinateSystem3d(_origin, _uAxis, _vAxis, _normal);
-        }
-
-        public double DistanceTo(Point3d point)
-        {
-            return Math.Abs(_origin.GetVectorTo(point).DotProduct(_normal));
         }
     }
 }

@@ -17,11 +17,6 @@ namespace Autodesk.AutoCAD.Geometry
             _z = z;
         }
 
-        public Point3d(double[] xyz)
-            : this(xyz[0], xyz[1], xyz[2])
-        {
-        }
-
         public static Point3d Origin => new Point3d(0, 0, 0);
 
         public double X => _x;
@@ -30,15 +25,9 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double Z => _z;
 
-        public double this[int i] => i == 0 ? _x : i == 1 ? _y : i == 2 ? _z : throw new IndexOutOfRangeException();
-
         public Point3d Add(Vector3d v) => new Point3d(_x + v.X, _y + v.Y, _z + v.Z);
 
         public Point3d Subtract(Vector3d v) => new Point3d(_x - v.X, _y - v.Y, _z - v.Z);
-
-        public Point3d MultiplyBy(double s) => new Point3d(_x * s, _y * s, _z * s);
-
-        public Point3d DivideBy(double s) => new Point3d(_x / s, _y / s, _z / s);
 
         public Vector3d GetVectorTo(Point3d p) => new Vector3d(p.X - _x, p.Y - _y, p.Z - _z);
 
@@ -63,25 +52,11 @@ namespace Autodesk.AutoCAD.Geometry
 
         public bool IsEqualTo(Point3d p, Tolerance tol) => DistanceTo(p) <= tol.EqualPoint;
 
-        public double[] ToArray() => new[] { _x, _y, _z };
-
         public static Point3d operator +(Point3d p, Vector3d v) => p.Add(v);
 
         public static Point3d operator -(Point3d p, Vector3d v) => p.Subtract(v);
 
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-
-        public static Point3d operator *(Point3d p, double s) => p.MultiplyBy(s);
-
-        public static Point3d operator *(double s, Point3d p) => p.MultiplyBy(s);
-
-        public static Point3d operator /(Point3d p, double s) => p.DivideBy(s);
-
-        public static Point3d operator *(Matrix3d m, Point3d p) => p.TransformBy(m);
-
-        public static bool operator ==(Point3d a, Point3d b) => a.IsEqualTo(b);
-
-        public static bool operator !=(Point3d a, Point3d b) => !a.IsEqualTo(b);
 
         public bool Equals(Point3d p) => _x == p.X && _y == p.Y && _z == p.Z;
 

@@ -28,17 +28,11 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double Z => _z;
 
-        public bool IsEqualTo(Scale3d s) => IsEqualTo(s, Tolerance.Global);
-
         public bool IsEqualTo(Scale3d s, Tolerance tol)
         {
             return Math.Abs(_x - s.X) <= tol.EqualVector && Math.Abs(_y - s.Y) <= tol.EqualVector
                 && Math.Abs(_z - s.Z) <= tol.EqualVector;
         }
-
-        public static bool operator ==(Scale3d a, Scale3d b) => a.IsEqualTo(b);
-
-        public static bool operator !=(Scale3d a, Scale3d b) => !a.IsEqualTo(b);
 
         public bool Equals(Scale3d s) => _x == s.X && _y == s.Y && _z == s.Z;
 

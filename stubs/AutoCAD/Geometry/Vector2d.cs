@@ -15,29 +15,11 @@ namespace Autodesk.AutoCAD.Geometry
             _y = y;
         }
 
-        public Vector2d(double[] xy)
-            : this(xy[0], xy[1])
-        {
-        }
-
-        public static Vector2d XAxis => new Vector2d(1, 0);
-
-        public static Vector2d YAxis => new Vector2d(0, 1);
-
         public double X => _x;
 
         public double Y => _y;
 
         public double Length => Math.Sqrt(_x * _x + _y * _y);
-
-        public double Angle
-        {
-            get
-            {
-                double a = Math.Atan2(_y, _x);
-                return a < 0.0 ? a + 2.0 * Math.PI : a;
-            }
-        }
 
         public Vector2d GetNormal() => GetNormal(Tolerance.Global);
 
@@ -49,49 +31,24 @@ namespace Autodesk.AutoCAD.Geometry
 
         public Vector2d Negate() => new Vector2d(-_x, -_y);
 
-        public Vector2d Add(Vector2d v) => new Vector2d(_x + v.X, _y + v.Y);
-
         public Vector2d Subtract(Vector2d v) => new Vector2d(_x - v.X, _y - v.Y);
 
         public Vector2d MultiplyBy(double s) => new Vector2d(_x * s, _y * s);
 
         public Vector2d DivideBy(double s) => new Vector2d(_x / s, _y / s);
 
-        public double DotProduct(Vector2d v) => _x * v.X + _y * v.Y;
-
-        public double GetAngleTo(Vector2d v)
-        {
-            return Math.Abs(Math.Atan2(_x * v.Y - _y * v.X, DotProduct(v)));
-        }
-
         public Vector2d TransformBy(Matrix2d m)
         {
             return new Vector2d(m[0, 0] * _x + m[0, 1] * _y, m[1, 0] * _x + m[1, 1] * _y);
         }
 
-        public bool IsEqualTo(Vector2d v) => IsEqualTo(v, Tolerance.Global);
-
         public bool IsEqualTo(Vector2d v, Tolerance tol) => Subtract(v).Length <= tol.EqualVector;
-
-        public double[] ToArray() => new[] { _x, _y };
-
-        public static Vector2d operator +(Vector2d a, Vector2d b) => a.Add(b);
-
-        public static Vector2d operator -(Vector2d a, Vector2d b) => a.Subtract(b);
 
         public static Vector2d operator -(Vector2d v) => v.Negate();
 
         public static Vector2d operator *(Vector2d v, double s) => v.MultiplyBy(s);
 
-        public static Vector2d operator *(double s, Vector2d v) => v.MultiplyBy(s);
-
         public static Vector2d operator /(Vector2d v, double s) => v.DivideBy(s);
-
-        public static Vector2d operator *(Matrix2d m, Vector2d v) => v.TransformBy(m);
-
-        public static bool operator ==(Vector2d a, Vector2d b) => a.IsEqualTo(b);
-
-        public static bool operator !=(Vector2d a, Vector2d b) => !a.IsEqualTo(b);
 
         public bool Equals(Vector2d v) => _x == v.X && _y == v.Y;
 

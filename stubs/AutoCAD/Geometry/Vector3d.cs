@@ -17,11 +17,6 @@ namespace Autodesk.AutoCAD.Geometry
             _z = z;
         }
 
-        public Vector3d(double[] xyz)
-            : this(xyz[0], xyz[1], xyz[2])
-        {
-        }
-
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
 
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
@@ -105,21 +100,13 @@ namespace Autodesk.AutoCAD.Geometry
 
         public bool IsEqualTo(Vector3d v, Tolerance tol) => Subtract(v).Length <= tol.EqualVector;
 
-        public double[] ToArray() => new[] { _x, _y, _z };
-
         public static Vector3d operator +(Vector3d a, Vector3d b) => a.Add(b);
-
-        public static Vector3d operator -(Vector3d a, Vector3d b) => a.Subtract(b);
 
         public static Vector3d operator -(Vector3d v) => v.Negate();
 
         public static Vector3d operator *(Vector3d v, double s) => v.MultiplyBy(s);
 
-        public static Vector3d operator *(double s, Vector3d v) => v.MultiplyBy(s);
-
         public static Vector3d operator /(Vector3d v, double s) => v.DivideBy(s);
-
-        public static Vector3d operator *(Matrix3d m, Vector3d v) => v.TransformBy(m);
 
         public static bool operator ==(Vector3d a, Vector3d b) => a.IsEqualTo(b);
 

@@ -42,11 +42,6 @@ namespace Autodesk.AutoCAD.Runtime
         {
         }
 
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags)
-            : this(groupName, globalName, null, flags)
-        {
-        }
-
         public CommandMethodAttribute(string groupName, string globalName, string localizedNameId, CommandFlags flags)
         {
             GlobalName = globalName;

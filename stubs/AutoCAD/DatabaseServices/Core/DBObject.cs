@@ -27,8 +27,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId ObjectId => slot == null ? ObjectId.Null : new ObjectId(slot);
 
-        public ObjectId Id => ObjectId;
-
         public Handle Handle => new Handle(slot == null ? 0 : slot.Handle);
 
         public Database Database => slot?.Database;
@@ -100,11 +98,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             DBDictionary dict = new DBDictionary();
             dict.OwnerId = ObjectId;
             extensionDictionary = slot.Database.AddDBObject(dict);
-        }
-
-        internal void SetExtensionDictionary(ObjectId id)
-        {
-            extensionDictionary = id;
         }
 
         public ResultBuffer XData

@@ -25,22 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<string> keys = new List<string>();
         private readonly List<ObjectId> values = new List<ObjectId>();
 
-        public int Count
-        {
-            get
-            {
-                int n = 0;
-                foreach (ObjectId id in values)
-                {
-                    if (!id.IsErased)
-                    {
-                        n++;
-                    }
-                }
-                return n;
-            }
-        }
-
         public bool Contains(string searchKey)
         {
             return IndexOf(searchKey) >= 0;
@@ -101,19 +85,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             RemoveStale(searchKey);
             keys.Add(searchKey);
             values.Add(id);
-            return id;
-        }
-
-        public ObjectId Remove(string key)
-        {
-            int i = IndexOf(key);
-            if (i < 0)
-            {
-                throw new Runtime.Exception(ErrorStatus.KeyNotFound);
-            }
-            ObjectId id = values[i];
-            keys.RemoveAt(i);
-            values.RemoveAt(i);
             return id;
         }
 

@@ -40,19 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<IdPair> pairs = new List<IdPair>();
         private readonly Dictionary<ObjectId, int> index = new Dictionary<ObjectId, int>();
 
-        public IdPair this[ObjectId key]
-        {
-            get
-            {
-                int i;
-                if (!index.TryGetValue(key, out i))
-                {
-                    throw new Runtime.Exception(ErrorStatus.KeyNotFound);
-                }
-                return pairs[i];
-            }
-        }
-
         public void Add(IdPair pair)
         {
             int i;
@@ -63,11 +50,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             index[pair.Key] = pairs.Count;
             pairs.Add(pair);
-        }
-
-        public bool Contains(ObjectId key)
-        {
-            return index.ContainsKey(key);
         }
 
         public IEnumerator<IdPair> GetEnumerator()

@@ -74,21 +74,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal DBObject DBObject => Slot?.Object;
 
-        public DBObject GetObject(OpenMode mode)
-        {
-            return GetObject(mode, false, false);
-        }
-
-        public DBObject GetObject(OpenMode mode, bool openErased)
-        {
-            return GetObject(mode, openErased, false);
-        }
-
-        public DBObject GetObject(OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
-        {
-            return TransactionManager.Open(this, mode, openErased, forceOpenOnLockedLayer);
-        }
-
         public bool Equals(ObjectId other)
         {
             return Slot == other.Slot;
@@ -117,16 +102,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static bool operator !=(ObjectId a, ObjectId b)
         {
             return a.Slot != b.Slot;
-        }
-
-        public static bool operator <(ObjectId a, ObjectId b)
-        {
-            return a.OldId < b.OldId;
-        }
-
-        public static bool operator >(ObjectId a, ObjectId b)
-        {
-            return a.OldId > b.OldId;
         }
 
         public override string ToString()
@@ -160,16 +135,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override int GetHashCode()
         {
             return value.GetHashCode();
-        }
-
-        public static bool operator ==(Handle a, Handle b)
-        {
-            return a.value == b.value;
-        }
-
-        public static bool operator !=(Handle a, Handle b)
-        {
-            return a.value != b.value;
         }
 
         public override string ToString()

@@ -99,11 +99,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.value = value;
         }
 
-        public TypedValue(int typeCode)
-            : this(typeCode, null)
-        {
-        }
-
         public short TypeCode => typeCode;
 
         public object Value => value;
@@ -121,16 +116,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override int GetHashCode()
         {
             return typeCode ^ (value == null ? 0 : value.GetHashCode());
-        }
-
-        public static bool operator ==(TypedValue a, TypedValue b)
-        {
-            return a.Equals(b);
-        }
-
-        public static bool operator !=(TypedValue a, TypedValue b)
-        {
-            return !a.Equals(b);
         }
 
         public override string ToString()

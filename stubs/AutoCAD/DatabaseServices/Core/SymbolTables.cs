@@ -31,11 +31,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return !Find(key).IsNull;
         }
 
-        public bool Has(ObjectId id)
-        {
-            return !id.IsErased && records.Contains(id);
-        }
-
         public ObjectId Add(SymbolTableRecord value)
         {
             if (value == null)
@@ -207,8 +202,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsLocked { get; set; }
 
         public ObjectId LinetypeObjectId { get; set; }
-
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
     }
 
     [Serializable]
@@ -234,22 +227,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     [Serializable]
     public sealed partial class UcsTableRecord : SymbolTableRecord
     {
-        public Point3d Origin { get; set; } = Point3d.Origin;
-
-        public Vector3d XAxis { get; set; } = Vector3d.XAxis;
-
-        public Vector3d YAxis { get; set; } = Vector3d.YAxis;
     }
 
     [Serializable]
     public abstract partial class AbstractViewTableRecord : SymbolTableRecord
     {
-        public Point2d CenterPoint { get; set; } = Point2d.Origin;
-
-        public double Height { get; set; } = 1.0;
-
-        public double Width { get; set; } = 1.0;
-
         public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
     }
 

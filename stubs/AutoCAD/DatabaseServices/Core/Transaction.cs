@@ -115,8 +115,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.database = database;
         }
 
-        internal Database Database => database;
-
         public Transaction TopTransaction
         {
             get
@@ -131,36 +129,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Transaction tr = new Transaction(this);
             database.Transactions.Add(tr);
             return tr;
-        }
-
-        public DBObject GetObject(ObjectId id, OpenMode mode)
-        {
-            return GetObject(id, mode, false, false);
-        }
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
-        {
-            return GetObject(id, mode, openErased, false);
-        }
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
-        {
-            Transaction top = TopTransaction;
-            if (top == null)
-            {
-                throw new Exception(ErrorStatus.NoActiveTransactions);
-            }
-            return top.GetObject(id, mode, openErased, forceOpenOnLockedLayer);
-        }
-
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add)
-        {
-            Transaction top = TopTransaction;
-            if (top == null)
-            {
-                throw new Exception(ErrorStatus.NoActiveTransactions);
-            }
-            top.AddNewlyCreatedDBObject(obj, add);
         }
 
         public void QueueForGraphicsFlush()

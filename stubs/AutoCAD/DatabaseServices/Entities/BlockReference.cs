@@ -37,12 +37,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => rotation = value;
         }
 
-        public Vector3d Normal
-        {
-            get => normal;
-            set => normal = value.GetNormal();
-        }
-
         public Scale3d ScaleFactors
         {
             get => scaleFactors;
@@ -273,8 +267,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         private List<ObjectId> Live => owner.AttributeIds.FindAll(id => !id.IsErased);
-
-        public int Count => Live.Count;
 
         public ObjectId this[int index] => Live[index];
 

@@ -266,11 +266,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return segs[i].DerivativeAt(t) / ParamPerPiece(i);
         }
 
-        public Vector3d GetFirstDerivative(Point3d point)
-        {
-            return GetFirstDerivative(GetParameterAtPoint(point));
-        }
-
         public override Extents3d GeometricExtents
         {
             get
@@ -295,8 +290,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private Point3d start;
         private Point3d end;
-        private Vector3d normal = Vector3d.ZAxis;
-        private double thickness;
 
         public Line()
         {
@@ -322,18 +315,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public double Length => start.DistanceTo(end);
 
-        public Vector3d Normal
-        {
-            get => normal;
-            set => normal = value.GetNormal();
-        }
-
-        public double Thickness
-        {
-            get => thickness;
-            set => thickness = value;
-        }
-
         internal override CurveSeg[] Segments() => new[] { CurveSeg.Straight(start, end) };
 
         internal override double ToParam(int i, double t) => t * Length;
@@ -350,8 +331,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             start = start.TransformBy(transform);
             end = end.TransformBy(transform);
-            thickness *= normal.TransformBy(transform).Length;
-            normal = EntGeom.TransformNormal(normal, transform);
         }
     }
 
@@ -361,7 +340,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private Point3d center;
         private Vector3d normal = Vector3d.ZAxis;
         private double radius;
-        private double thickness;
 
         public Circle()
         {
@@ -390,12 +368,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get => radius;
             set => radius = value;
-        }
-
-        public double Thickness
-        {
-            get => thickness;
-            set => thickness = value;
         }
 
         internal override bool IsClosedCurve => true;
@@ -432,14 +404,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private double radius;
         private double startAngle;
         private double endAngle;
-        private double thickness;
 
         public Arc()
-        {
-        }
-
-        public Arc(Point3d center, double radius, double startAngle, double endAngle)
-            : this(center, Vector3d.ZAxis, radius, startAngle, endAngle)
         {
         }
 
@@ -489,14 +455,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 double sweep = endAngle - startAngle;
                 return sweep <= 0 ? sweep + 2 * Math.PI : sweep;
             }
-        }
-
-        public double Length => radius * TotalAngle;
-
-        public double Thickness
-        {
-            get => thickness;
-            set => thickness = value;
         }
 
         private static double Normalize(double a)

@@ -1,4 +1,4 @@
-// Stand-in for AutoCAD's managed API (not Autodesk's code): Entity, the base of every drawable object, and LineWeight.
+// Stand-in for AutoCAD's managed API (not Autodesk's code): Entity, the base of every drawable object.
 using System;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
@@ -6,44 +6,12 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum LineWeight
-    {
-        ByLineWeightDefault = -3,
-        ByBlock = -2,
-        ByLayer = -1,
-        LineWeight000 = 0,
-        LineWeight005 = 5,
-        LineWeight009 = 9,
-        LineWeight013 = 13,
-        LineWeight015 = 15,
-        LineWeight018 = 18,
-        LineWeight020 = 20,
-        LineWeight025 = 25,
-        LineWeight030 = 30,
-        LineWeight035 = 35,
-        LineWeight040 = 40,
-        LineWeight050 = 50,
-        LineWeight053 = 53,
-        LineWeight060 = 60,
-        LineWeight070 = 70,
-        LineWeight080 = 80,
-        LineWeight090 = 90,
-        LineWeight100 = 100,
-        LineWeight106 = 106,
-        LineWeight120 = 120,
-        LineWeight140 = 140,
-        LineWeight158 = 158,
-        LineWeight200 = 200,
-        LineWeight211 = 211,
-    }
-
     [Serializable]
     public abstract partial class Entity : DBObject
     {
         private string layer = "0";
         private Color color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         private string linetype = "ByLayer";
-        private LineWeight lineWeight = LineWeight.ByLayer;
         private bool visible = true;
 
         [NonSerialized]
@@ -77,12 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get => linetype;
             set => linetype = value;
-        }
-
-        public LineWeight LineWeight
-        {
-            get => lineWeight;
-            set => lineWeight = value;
         }
 
         public bool Visible
@@ -123,7 +85,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             layer = clayer == null ? "0" : clayer.Name;
             color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
             linetype = "ByLayer";
-            lineWeight = LineWeight.ByLayer;
         }
 
         public virtual void TransformBy(Matrix3d transform)
@@ -178,7 +139,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             other.layer = layer;
             other.color = color;
             other.linetype = linetype;
-            other.lineWeight = lineWeight;
             other.visible = visible;
         }
     }

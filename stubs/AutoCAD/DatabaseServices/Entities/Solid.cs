@@ -155,10 +155,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public double Area => loop == null ? 0 : Math.Abs(loop.SignedArea());
 
-        public Vector3d Normal => loop == null ? Vector3d.ZAxis : loop.Normal;
-
-        public bool IsNull => loop == null;
-
         // One region for every closed loop the curves make, alone (closed curves) or joined end to end.
         public static DBObjectCollection CreateFromCurves(DBObjectCollection curveSegments)
         {
@@ -295,8 +291,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             get => recordHistory;
             set => recordHistory = value;
         }
-
-        public bool IsNull => profile == null;
 
         // A box of the given sizes centred on the origin, edges along the world axes.
         public void CreateBox(double xLen, double yLen, double zLen)

@@ -94,12 +94,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => position = value;
         }
 
-        public Vector3d Normal
-        {
-            get => normal;
-            set => normal = value.GetNormal();
-        }
-
         public double Rotation
         {
             get => rotation;
@@ -240,14 +234,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
         }
 
-        public AttributeReference(Point3d position, string text, string tag, ObjectId style)
-        {
-            Position = position;
-            TextString = text;
-            Tag = tag;
-            TextStyleId = style;
-        }
-
         public string Tag
         {
             get => tag;
@@ -296,36 +282,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             get => location;
             set => location = value;
-        }
-
-        public Vector3d Normal
-        {
-            get => normal;
-            set => normal = value.GetNormal();
-        }
-
-        public double Rotation
-        {
-            get => rotation;
-            set => rotation = value;
-        }
-
-        public double TextHeight
-        {
-            get => textHeight;
-            set => textHeight = value;
-        }
-
-        public double Width
-        {
-            get => width;
-            set => width = value;
-        }
-
-        public ObjectId TextStyleId
-        {
-            get => textStyleId;
-            set => textStyleId = value;
         }
 
         public override void SetDatabaseDefaults(Database db)
