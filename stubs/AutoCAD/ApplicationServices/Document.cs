@@ -10,18 +10,15 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public sealed partial class Document
     {
-        internal Document(Database database, string name)
+        internal Document(Database database)
         {
             Database = database;
-            Name = name;
             Editor = new Editor(this);
         }
 
         public Database Database { get; }
 
         public Editor Editor { get; }
-
-        public string Name { get; }
 
         public DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
 
@@ -47,7 +44,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private readonly List<Document> documents = new List<Document>();
         private Document active;
-        private int drawingCount;
 
         public Document MdiActiveDocument
         {
@@ -73,8 +69,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
                 db = new Database(false, false);
                 db.ReadDwgFile(templateFileName, FileShare.Read, true, null);
             }
-            drawingCount++;
-            return Activate(new Document(db, "Drawing" + drawingCount + ".dwg"));
+            return Activate(new Document(db));
         }
 
         public Document Open(string fileName)
@@ -86,7 +81,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             var db = new Database(false, false);
             db.ReadDwgFile(fileName, FileShare.Read, true, null);
-            return Activate(new Document(db, Path.GetFullPath(fileName)));
+            return Activate(new Document(db));
         }
 
         internal void Remove(Document document)

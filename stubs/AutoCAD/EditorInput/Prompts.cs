@@ -53,11 +53,6 @@ namespace Autodesk.AutoCAD.EditorInput
             keywords.Add(new Keyword(globalName, localName, displayName, visible, enabled));
         }
 
-        public void Clear()
-        {
-            keywords.Clear();
-        }
-
         public string GetDisplayString(bool showNoDefault)
         {
             var shown = keywords.Where(k => k.Visible && k.Enabled).Select(k => k.DisplayName).ToList();

@@ -30,8 +30,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double GetDistanceTo(Point2d p) => GetVectorTo(p).Length;
 
-        public bool IsEqualTo(Point2d p, Tolerance tol) => GetDistanceTo(p) <= tol.EqualPoint;
-
         public double[] ToArray() => new[] { _x, _y };
 
         public static Point2d operator +(Point2d p, Vector2d v) => p.Add(v);

@@ -28,12 +28,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public double Z => _z;
 
-        public bool IsEqualTo(Scale3d s, Tolerance tol)
-        {
-            return Math.Abs(_x - s.X) <= tol.EqualVector && Math.Abs(_y - s.Y) <= tol.EqualVector
-                && Math.Abs(_z - s.Z) <= tol.EqualVector;
-        }
-
         public bool Equals(Scale3d s) => _x == s.X && _y == s.Y && _z == s.Z;
 
         public override bool Equals(object obj) => obj is Scale3d s && Equals(s);

@@ -42,8 +42,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Vector2d(m[0, 0] * _x + m[0, 1] * _y, m[1, 0] * _x + m[1, 1] * _y);
         }
 
-        public bool IsEqualTo(Vector2d v, Tolerance tol) => Subtract(v).Length <= tol.EqualVector;
-
         public static Vector2d operator -(Vector2d v) => v.Negate();
 
         public static Vector2d operator *(Vector2d v, double s) => v.MultiplyBy(s);
