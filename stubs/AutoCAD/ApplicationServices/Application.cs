@@ -1,6 +1,5 @@
 // Stand-in for AutoCAD's managed API (not Autodesk's code): Application (both namespaces), system variables, main window.
 using System;
-using System.Collections.Generic;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Autodesk.AutoCAD.ApplicationServices
@@ -10,13 +9,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private static readonly DocumentCollection documents = new DocumentCollection();
         private static readonly Windows.Window mainWindow = new Windows.Window();
         private static readonly AcadApplication acadApplication = new AcadApplication();
-        private static readonly Dictionary<string, object> systemVariables =
-            new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["PICKFIRST"] = (short)1,
-                ["CMDECHO"] = (short)1,
-                ["FILEDIA"] = (short)1,
-            };
 
         public static DocumentCollection DocumentManager => documents;
 
@@ -24,16 +16,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public static AcadApplication AcadApplication => acadApplication;
 
-        // TILEMODE is the working drawing's current space (1 model space, 0 a paper space layout).
+        // Only TILEMODE is kept: the working drawing's current space (1 model space, 0 a paper space layout).
         public static void SetSystemVariable(string name, object value)
         {
             var db = HostApplicationServices.WorkingDatabase;
             if (name.Equals("TILEMODE", StringComparison.OrdinalIgnoreCase) && db != null)
             {
                 db.CurrentSpaceId = SpaceId(db, Convert.ToInt32(value) == 1 ? BlockTableRecord.ModelSpace : BlockTableRecord.PaperSpace);
-                return;
             }
-            systemVariables[name] = value;
         }
 
         internal static ObjectId SpaceId(Database db, string spaceName)
