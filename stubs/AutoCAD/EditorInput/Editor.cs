@@ -125,11 +125,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return true;
         }
 
-        public PromptEntityResult GetEntity(string message)
-        {
-            return GetEntity(new PromptEntityOptions(message));
-        }
-
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
             var line = Ask(options.FullMessage());
@@ -223,7 +218,7 @@ namespace Autodesk.AutoCAD.EditorInput
             {
                 return "Model";
             }
-            return owner.Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase) ? owner.Name : null;
+            return owner.Name.StartsWith(BlockTableRecord.PaperSpace, StringComparison.OrdinalIgnoreCase) ? owner.Name : null;
         }
 
         private static bool IsOnLockedLayer(Transaction tr, Entity entity)
@@ -234,16 +229,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
             var layer = tr.GetObject(entity.LayerId, OpenMode.ForRead) as LayerTableRecord;
             return layer != null && layer.IsLocked;
-        }
-
-        public PromptSelectionResult GetSelection()
-        {
-            return GetSelection(new PromptSelectionOptions(), null);
-        }
-
-        public PromptSelectionResult GetSelection(SelectionFilter filter)
-        {
-            return GetSelection(new PromptSelectionOptions(), filter);
         }
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions options)
@@ -301,11 +286,6 @@ namespace Autodesk.AutoCAD.EditorInput
             return Result(kept);
         }
 
-        public PromptSelectionResult SelectAll()
-        {
-            return SelectAll(null);
-        }
-
         public PromptSelectionResult SelectAll(SelectionFilter filter)
         {
             var kept = new List<ObjectId>();
@@ -317,7 +297,7 @@ namespace Autodesk.AutoCAD.EditorInput
                 {
                     var block = (BlockTableRecord)tr.GetObject(blockId, OpenMode.ForRead);
                     if (!block.Name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase)
-                        && !block.Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase))
+                        && !block.Name.StartsWith(BlockTableRecord.PaperSpace, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -349,11 +329,6 @@ namespace Autodesk.AutoCAD.EditorInput
             pickFirst = selectedObjects?.ToArray() ?? new ObjectId[0];
         }
 
-        public void SetImpliedSelection(SelectionSet selectionSet)
-        {
-            SetImpliedSelection(selectionSet?.GetObjectIds());
-        }
-
         private static PromptSelectionResult Result(List<ObjectId> ids)
         {
             return ids.Count > 0
@@ -367,24 +342,24 @@ namespace Autodesk.AutoCAD.EditorInput
             foreach (var value in filter.GetFilter())
             {
                 bool ok;
-                switch (value.TypeCode)
+                switch ((DxfCode)value.TypeCode)
                 {
-                    case 0:
+                    case DxfCode.Start:
                         ok = Utils.WcMatchEx(entity.ObjectId.ObjectClass.DxfName, (string)value.Value, true);
                         break;
-                    case 2:
+                    case DxfCode.BlockName:
                         ok = entity is BlockReference reference && Utils.WcMatchEx(reference.Name, (string)value.Value, true);
                         break;
-                    case 8:
+                    case DxfCode.LayerName:
                         ok = Utils.WcMatchEx(entity.Layer, (string)value.Value, true);
                         break;
-                    case 60:
+                    case DxfCode.Visibility:
                         ok = Convert.ToInt32(value.Value) == (entity.Visible ? 0 : 1);
                         break;
-                    case 62:
+                    case DxfCode.Color:
                         ok = entity.ColorIndex == Convert.ToInt32(value.Value);
                         break;
-                    case 410:
+                    case DxfCode.LayoutName:
                         var layout = LayoutName(tr, entity);
                         var wanted = (string)value.Value;
                         ok = layout == "Model"
@@ -402,20 +377,10 @@ namespace Autodesk.AutoCAD.EditorInput
             return true;
         }
 
-        public PromptDoubleResult GetDouble(string message)
-        {
-            return GetDouble(new PromptDoubleOptions(message));
-        }
-
         public PromptDoubleResult GetDouble(PromptDoubleOptions options)
         {
             var result = AskNumber(options, false, options.DefaultValue);
             return new PromptDoubleResult(result.Item1, result.Item2, result.Item3);
-        }
-
-        public PromptIntegerResult GetInteger(string message)
-        {
-            return GetInteger(new PromptIntegerOptions(message));
         }
 
         public PromptIntegerResult GetInteger(PromptIntegerOptions options)
@@ -487,11 +452,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptResult GetString(string message)
-        {
-            return GetString(new PromptStringOptions(message));
-        }
-
         // As in AutoCAD, Enter at a string prompt is an empty (or the default) string with status OK.
         public PromptResult GetString(PromptStringOptions options)
         {
@@ -509,16 +469,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 line = line.Substring(0, line.IndexOf(' '));
             }
             return new PromptResult(PromptStatus.OK, line);
-        }
-
-        public PromptResult GetKeywords(string message, params string[] globalKeywords)
-        {
-            var options = new PromptKeywordOptions(message);
-            foreach (var keyword in globalKeywords)
-            {
-                options.Keywords.Add(keyword);
-            }
-            return GetKeywords(options);
         }
 
         public PromptResult GetKeywords(PromptKeywordOptions options)
@@ -547,11 +497,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 }
                 Write("Invalid option keyword.\n");
             }
-        }
-
-        public PromptFileNameResult GetFileNameForOpen(string message)
-        {
-            return GetFileNameForOpen(new PromptOpenFileOptions(message));
         }
 
         public PromptFileNameResult GetFileNameForOpen(PromptOpenFileOptions options)
