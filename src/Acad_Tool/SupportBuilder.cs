@@ -52,7 +52,6 @@ namespace Acad_Tool
             else if (!bravitoParser.isNoseOver)
             {
                 int head = (bravitoParser.conType > 100) ? 300 : 350;
-                int tail = (bravitoParser.conType > 100) ? 50: 0;
                 int l = (int)Math.Round(bravitoParser.conLength);
 
                 if (bravitoParser.conType < 12)
@@ -61,7 +60,6 @@ namespace Acad_Tool
                 }
                 else
                 {
-                    int divider_x = (bravitoParser.conType > 100) ? 1000 : 1500;
                     result = calculate_mid_pts(new Point3d(), bravitoParser.driveInsertionPoint, head, head, 3000, true, true);
 
                     var v1 = bravitoParser.driveInsertionPoint + new Vector3d(bravitoParser.driveLength, 0, 0);

@@ -17,7 +17,7 @@ namespace Auto_Indexer
         public void cmd_autoindex()
         {
             int jump = Settings.Default.rindex_jump;
-            if (!User_Handler.TryGetInt("\nNumbers to Jump : ", out int? step, jump > 0 ? jump : (int?)null) || !(step > 0)) return;
+            if (!User_Handler.TryGetInt("\nNumbers to Jump : ", out int? step, jump > 0 ? jump : null) || !(step > 0)) return;
 
             List<ObjectId> conveyors = new List<ObjectId>();
             List<Point3d> cp4s = new List<Point3d>();

@@ -54,7 +54,6 @@ namespace Acad_Tool
         }
         public ObjectId LoadSupportDefinition(Point3d insertPoint)
         {
-            int heightDiff = (int)(insertPoint.Z - _ffl);
             string fileName = SelectConvSupport(insertPoint);
             string fileFullName = dir + fileName +".dwg";
             if (File.Exists(fileFullName))
