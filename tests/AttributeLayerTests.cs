@@ -193,7 +193,7 @@ namespace Acad_Tool.Tests
         [Fact]
         public void Attfill_fills_from_the_csv_with_default_row_and_skips_locked_layers()
         {
-            string csv = Path.Combine(Path.GetTempPath(), "attfill.csv");
+            string csv = Path.Combine(Path.GetTempPath(), "acad_tool_attfill.csv");
             File.WriteAllText(csv, "Name,Desc,Size\nP1,pump,10\n*,other,0\n");
             using (Session s = new Session())
             {

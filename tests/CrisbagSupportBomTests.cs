@@ -148,7 +148,7 @@ namespace Acad_Tool.Tests
         [Fact]
         public void Cploadsetting_accepts_an_existing_folder_only()
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "t6_cpload")).FullName;
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "acad_tool_cpload")).FullName;
             using (Session s = new Session())
             {
                 Assert.Contains("CPLOAD folder : " + folder, s.Run("CPLOADSETTING", folder));
@@ -159,7 +159,7 @@ namespace Acad_Tool.Tests
         [Fact]
         public void Cpload_inserts_a_drawing_of_the_folder()
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "t6_cpload")).FullName;
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "acad_tool_cpload")).FullName;
             using (Database part = new Database(true, true))
             {
                 Add(part, new Circle(new Point3d(0, 0, 0), Vector3d.ZAxis, 50));
@@ -181,7 +181,7 @@ namespace Acad_Tool.Tests
         [Fact]
         public void Cpextract_writes_one_row_per_block()
         {
-            string path = Path.Combine(Path.GetTempPath(), "t6_extract.csv");
+            string path = Path.Combine(Path.GetTempPath(), "acad_tool_extract.csv");
             using (Session s = new Session())
             {
                 ObjectId a = Insert(s.Database, "PUMP", new Point3d(0, 0, 0), 0, "TAG=P1", "NOTE=a,b");

@@ -207,7 +207,7 @@ namespace Acad_Tool.Tests
         [Fact]
         public void Cpbag_inserts_the_mapped_bag_box_on_each_crisbag_block()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "t7a_bags");
+            string folder = Path.Combine(Path.GetTempPath(), "acad_tool_bags");
             Directory.CreateDirectory(folder);
             using (Database bag = new Database(true, true))
             {

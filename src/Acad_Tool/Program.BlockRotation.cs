@@ -130,7 +130,7 @@ namespace Acad_Tool
                     if (objectId.ObjectClass.DxfName == "INSERT")
                     {
                         BlockReference blockReference = transaction.GetObject(objectId, OpenMode.ForRead, false) as BlockReference;
-                        if (!(blockReference == null))
+                        if (blockReference != null)
                         {
                             Matrix3d? transformationMatrix = Block_Handler.GetTransformationMatrix(objectId);
                             if (transformationMatrix != null)
