@@ -8,8 +8,8 @@ namespace Acad_Tool
         public static void colorEntityByIndex(Database db, Transaction tr, Func<ObjectId, Transaction, bool> p, int colorIndex)
         {
             BlockTable rec = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
-            BlockTableRecord dimsb = tr.GetObject(rec[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
-            foreach (ObjectId id in dimsb)
+            BlockTableRecord modelSpace = tr.GetObject(rec[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
+            foreach (ObjectId id in modelSpace)
             {
                 try
                 {

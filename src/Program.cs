@@ -466,17 +466,17 @@ namespace Acad_Tool
             }
 
             // 사용자 입력  -- 교체 대상
-            PromptSelectionOptions pp_0 =
+            PromptSelectionOptions pso =
                 new PromptSelectionOptions();
-            pp_0.MessageForAdding =
+            pso.MessageForAdding =
                 "\nPlease Select Entity to be replaced : ";
-            PromptSelectionResult psr_0 = ed.GetSelection(pp_0);
+            PromptSelectionResult psr = ed.GetSelection(pso);
 
 
-            if (psr_0.Status != PromptStatus.OK)
+            if (psr.Status != PromptStatus.OK)
                 return;
 
-            var orgIds = psr_0.Value.GetObjectIds();
+            var orgIds = psr.Value.GetObjectIds();
 
             // 사용자 입력 -- 대상 객체
             PromptEntityOptions peo_1 =
@@ -504,15 +504,15 @@ namespace Acad_Tool
                     if (targetId.ObjectClass.DxfName != "INSERT")
                     { continue; }
 
-                    BlockReference orgInsertEntInfo1 = (BlockReference)tr.GetObject(orgId, OpenMode.ForWrite);
+                    BlockReference orgBlkRef = (BlockReference)tr.GetObject(orgId, OpenMode.ForWrite);
                     BlockReference targetInsertEntInfo2 = (BlockReference)tr.GetObject(targetId, OpenMode.ForRead);
 
                     // 선택될 블럭 객체 생성
                     BlockReference repl = new BlockReference(new Point3d(), targetInsertEntInfo2.DynamicBlockTableRecord);
 
                     // 블럭 essential properties
-                    repl.TransformBy(orgInsertEntInfo1.BlockTransform);
-                    repl.Layer = orgInsertEntInfo1.Layer;
+                    repl.TransformBy(orgBlkRef.BlockTransform);
+                    repl.Layer = orgBlkRef.Layer;
 
                     //Adding the Block Reference in Model Space. This can also be added in any other user created Block.
                     {
@@ -528,7 +528,7 @@ namespace Acad_Tool
                     Dictionary<string, string> attribute_collections = new Dictionary<string, string>();
 
                     // 원본 블럭 속성 추출
-                    foreach (ObjectId id in orgInsertEntInfo1.AttributeCollection)
+                    foreach (ObjectId id in orgBlkRef.AttributeCollection)
                     {
                         AttributeReference atrf = (AttributeReference)tr.GetObject(id, OpenMode.ForWrite);
                         if (!attribute_collections.ContainsKey(atrf.Tag))
@@ -555,7 +555,7 @@ namespace Acad_Tool
                                 if (!ad.Constant)
                                 {
                                     AttributeReference ar = new AttributeReference();
-                                    ar.SetAttributeFromBlock(ad, orgInsertEntInfo1.BlockTransform);
+                                    ar.SetAttributeFromBlock(ad, orgBlkRef.BlockTransform);
                                     repl.AttributeCollection.AppendAttribute(ar);
 
                                     // add value
@@ -580,7 +580,7 @@ namespace Acad_Tool
                          targetInsertEntInfo2.ObjectId, repl.ObjectId, bravitoInfo.bravito_key);
 
                     // erase original block
-                    orgInsertEntInfo1.Erase();
+                    orgBlkRef.Erase();
                 }
 
                 tr.Commit();
@@ -819,8 +819,8 @@ namespace Acad_Tool
             }
 
             // 루트 플래너 초기화
-            var planner0 = new Route_Planner.Commands();
-            planner0.cmd_route();
+            var planner = new Route_Planner.Commands();
+            planner.cmd_route();
         }
 
 

@@ -460,22 +460,21 @@ namespace Acad_Tool
                         var attdef = trans.GetObject(AttDefId, OpenMode.ForRead) as AttributeDefinition;
                         if (attdef == null) { continue; } // Make sure it's not a null reference
 
-                        var attdefRef = attdef;
-                        if (attdefRef.Constant) continue;
+                        if (attdef.Constant) continue;
 
-                        if (attrsInAttrReference.Contains(attdefRef.Tag))
+                        if (attrsInAttrReference.Contains(attdef.Tag))
                         {
-                            attrsStatus.Add(attdefRef.Tag);
+                            attrsStatus.Add(attdef.Tag);
                             continue;
                         }
                         // end of synced existing value
 
                         // new attribute introduced
-                        attrsStatus.Add(attdefRef.Tag);
+                        attrsStatus.Add(attdef.Tag);
                         using (var blockAttRef = new AttributeReference())
                         {
-                            blockAttRef.SetAttributeFromBlock(attdefRef, br.BlockTransform);
-                            blockAttRef.TextString = attdefRef.TextString;
+                            blockAttRef.SetAttributeFromBlock(attdef, br.BlockTransform);
+                            blockAttRef.TextString = attdef.TextString;
 
                             br.UpgradeOpen();
                             br.AttributeCollection.AppendAttribute(blockAttRef);
