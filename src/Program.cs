@@ -479,17 +479,17 @@ namespace Acad_Tool
             var orgIds = psr.Value.GetObjectIds();
 
             // 사용자 입력 -- 대상 객체
-            PromptEntityOptions peo_1 =
+            PromptEntityOptions peo =
                 new PromptEntityOptions(
                     "\nPlease Select Entity to Replace the orginal Entity : ");
 
-            PromptEntityResult per_1 = ed.GetEntity(peo_1);
+            PromptEntityResult per = ed.GetEntity(peo);
 
             // 선택에 실패하면 종료
-            if (per_1.Status != PromptStatus.OK)
+            if (per.Status != PromptStatus.OK)
                 return;
 
-            ObjectId targetId = per_1.ObjectId;
+            ObjectId targetId = per.ObjectId;
 
 
             // 객체 교체
@@ -505,10 +505,10 @@ namespace Acad_Tool
                     { continue; }
 
                     BlockReference orgBlkRef = (BlockReference)tr.GetObject(orgId, OpenMode.ForWrite);
-                    BlockReference targetInsertEntInfo2 = (BlockReference)tr.GetObject(targetId, OpenMode.ForRead);
+                    BlockReference targetBlkRef = (BlockReference)tr.GetObject(targetId, OpenMode.ForRead);
 
                     // 선택될 블럭 객체 생성
-                    BlockReference repl = new BlockReference(new Point3d(), targetInsertEntInfo2.DynamicBlockTableRecord);
+                    BlockReference repl = new BlockReference(new Point3d(), targetBlkRef.DynamicBlockTableRecord);
 
                     // 블럭 essential properties
                     repl.TransformBy(orgBlkRef.BlockTransform);
@@ -540,12 +540,12 @@ namespace Acad_Tool
 
                     // 대상 블럭 속성 정의 확인
                     var isAttDef = RXObject.GetClass(typeof(AttributeDefinition));
-                    BlockTableRecord targetTblRec1 = tr.GetObject(targetInsertEntInfo2.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                    BlockTableRecord targetTblRec = tr.GetObject(targetBlkRef.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
 
-                    if (targetTblRec1.HasAttributeDefinitions)
+                    if (targetTblRec.HasAttributeDefinitions)
                     {
 
-                        foreach (ObjectId aid in targetTblRec1)
+                        foreach (ObjectId aid in targetTblRec)
                         {
                             if (aid.ObjectClass.IsDerivedFrom(isAttDef))
                             {
@@ -577,7 +577,7 @@ namespace Acad_Tool
 
                     // sync xrecord 
                     Xrecord_Functions.Xrecord_Handler.CopyXrecord(
-                         targetInsertEntInfo2.ObjectId, repl.ObjectId, bravitoInfo.bravito_key);
+                         targetBlkRef.ObjectId, repl.ObjectId, bravitoInfo.bravito_key);
 
                     // erase original block
                     orgBlkRef.Erase();
@@ -736,9 +736,9 @@ namespace Acad_Tool
         [CommandMethod("REFC")]
         public void CmdREFC()
         {
-            string qst_01 = "\nPlease Select XREF : ";
+            string qst = "\nPlease Select XREF : ";
             bool selected = USR.TrySelectXREF(
-                qst_01, out ObjectId selId);
+                qst, out ObjectId selId);
             if (!selected) return;
             string blkName = Block_Handler.GetBlockName(selId, true);
 

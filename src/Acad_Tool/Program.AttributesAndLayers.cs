@@ -206,10 +206,10 @@ namespace Acad_Tool
             optc1.SetRejectMessage("\nBlock Reference Only.");
             optc1.AddAllowedClass(typeof(BlockReference), true);
 
-            PromptEntityResult peo1 = ed.GetEntity(optc1);
-            if (peo1.Status != PromptStatus.OK) return;
+            PromptEntityResult peo = ed.GetEntity(optc1);
+            if (peo.Status != PromptStatus.OK) return;
 
-            Entity_Handler.HightlightEntity(new ObjectId[] { peo1.ObjectId});
+            Entity_Handler.HightlightEntity(new ObjectId[] { peo.ObjectId});
 
             // Prompt for the BlockReference object to be modified
 
@@ -227,17 +227,17 @@ namespace Acad_Tool
 
             if (result.Status != PromptStatus.OK)  
             {
-                Entity_Handler.UnhighlightEntity(new ObjectId[] { peo1.ObjectId });
+                Entity_Handler.UnhighlightEntity(new ObjectId[] { peo.ObjectId });
                 return;
             }
 
             ObjectId[] selectees = result.Value.GetObjectIds();
             foreach (var tempId in selectees)
             {
-                Block_Handler.CopyAttributeValue(peo1.ObjectId, tempId);
+                Block_Handler.CopyAttributeValue(peo.ObjectId, tempId);
             }
 
-            Entity_Handler.UnhighlightEntity(new ObjectId[] { peo1.ObjectId });
+            Entity_Handler.UnhighlightEntity(new ObjectId[] { peo.ObjectId });
 
 
             ed.WriteMessage("\nAttributes Copied Completed");

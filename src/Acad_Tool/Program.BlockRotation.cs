@@ -212,9 +212,9 @@ namespace Acad_Tool
         [CommandMethod("SR", CommandFlags.UsePickSet)]
         public void cmdSR()
         {
-            string msg_1 = "\nPlease Select Blocks to Rotate : ";
+            string msg = "\nPlease Select Blocks to Rotate : ";
             ObjectId[] ids = null;
-            if (!User_Handler.TrySelectEntities(msg_1, out ids) || ids == null || ids.Count() == 0)
+            if (!User_Handler.TrySelectEntities(msg, out ids) || ids == null || ids.Count() == 0)
             {
                 User_Handler.WriteLine("invalid selection");
                 return;

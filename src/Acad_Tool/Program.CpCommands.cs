@@ -542,10 +542,10 @@ namespace Acad_Tool
                 return;
             }
 
-            PromptEntityOptions peo_1 = new PromptEntityOptions("Please select First Block Reference : ");
-            peo_1.SetRejectMessage("Please Select Block Reference Only.");
-            peo_1.AddAllowedClass(typeof(BlockReference), true);
-            peo_1.AllowNone = false;
+            PromptEntityOptions peo = new PromptEntityOptions("Please select First Block Reference : ");
+            peo.SetRejectMessage("Please Select Block Reference Only.");
+            peo.AddAllowedClass(typeof(BlockReference), true);
+            peo.AllowNone = false;
             using (Transaction T = HostApplicationServices.WorkingDatabase.TransactionManager.StartTransaction())
             {
                 BlockReference brfirst = null;
@@ -554,7 +554,7 @@ namespace Acad_Tool
                 try
                 {
                     //First Block
-                    PromptEntityResult res_1 = ed.GetEntity(peo_1);
+                    PromptEntityResult res_1 = ed.GetEntity(peo);
 
                     if (res_1.Status != PromptStatus.OK) throw new InvalidDataException();
 
@@ -564,8 +564,8 @@ namespace Acad_Tool
                     ed.UpdateScreen();
 
                     //Second Block
-                    peo_1.Message = "Please select Second Block Reference : ";
-                    PromptEntityResult res_2 = ed.GetEntity(peo_1);
+                    peo.Message = "Please select Second Block Reference : ";
+                    PromptEntityResult res_2 = ed.GetEntity(peo);
 
                     if (res_2.Status != PromptStatus.OK) throw new InvalidDataException();
 

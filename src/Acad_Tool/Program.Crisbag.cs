@@ -475,23 +475,23 @@ namespace Acad_Tool
             //Select Block to Move : string
             state = User_Functions.User_Handler.TryGetEntity("Please select block to move : ", typeof(BlockReference), out ObjectId objMove);
 
-            List<ObjectId> group1 = new List<ObjectId>();
+            List<ObjectId> selected = new List<ObjectId>();
 
             if (!state || objMove == ObjectId.Null)
                 return;
 
-            group1.Add(objMove);
-            Entity_Functions.Entity_Handler.HightlightEntity(group1.ToArray());
+            selected.Add(objMove);
+            Entity_Functions.Entity_Handler.HightlightEntity(selected.ToArray());
 
             //Select Attaching Block
             state = User_Functions.User_Handler.TryGetEntity("Please select block to attach to : ", typeof(BlockReference), out ObjectId objRef);
 
-            group1.Add(objRef);
-            Entity_Functions.Entity_Handler.HightlightEntity(group1.ToArray());
+            selected.Add(objRef);
+            Entity_Functions.Entity_Handler.HightlightEntity(selected.ToArray());
 
             if (!state || objRef == ObjectId.Null)
             {
-                Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
+                Entity_Functions.Entity_Handler.UnhighlightEntity(selected.ToArray());
                 return;
             }
 
@@ -508,7 +508,7 @@ namespace Acad_Tool
 
                 tm.Commit();
             }
-            Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
+            Entity_Functions.Entity_Handler.UnhighlightEntity(selected.ToArray());
         }
 
         [CommandMethod("CPREFCOPY")]
@@ -519,31 +519,31 @@ namespace Acad_Tool
             //Select Block to Move : string
             state = User_Functions.User_Handler.TryGetEntity("Please select block to move : ", typeof(BlockReference), out ObjectId objMove);
 
-            List<ObjectId> group1 = new List<ObjectId>();
+            List<ObjectId> selected = new List<ObjectId>();
 
             if (!state || objMove == ObjectId.Null)
                 return;
 
-            group1.Add(objMove);
-            Entity_Functions.Entity_Handler.HightlightEntity(group1.ToArray());
+            selected.Add(objMove);
+            Entity_Functions.Entity_Handler.HightlightEntity(selected.ToArray());
 
             state = User_Functions.User_Handler.TryGetEntity("Please select block to copy from : ", typeof(BlockReference), out ObjectId objBaseRef);
 
             if (!state || objBaseRef == ObjectId.Null)
             {
-                Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
+                Entity_Functions.Entity_Handler.UnhighlightEntity(selected.ToArray());
                 return;
             }
 
-            group1.Add(objBaseRef);
-            Entity_Functions.Entity_Handler.HightlightEntity(group1.ToArray());
+            selected.Add(objBaseRef);
+            Entity_Functions.Entity_Handler.HightlightEntity(selected.ToArray());
 
             //Select Block to Copy : Multiple Selection
             state = User_Functions.User_Handler.TrySelectEntities("Please select block to copy to : ", out ObjectId[] objAttachs);
 
             if (!state || objAttachs == null || objAttachs.Count() == 0)
             {
-                Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
+                Entity_Functions.Entity_Handler.UnhighlightEntity(selected.ToArray());
                 return;
             }
 
@@ -558,7 +558,7 @@ namespace Acad_Tool
 
                 Block_Functions.Block_Handler.CloneBlockReferencesInSpace(objMove, ms);
             }
-            Entity_Functions.Entity_Handler.UnhighlightEntity(group1.ToArray());
+            Entity_Functions.Entity_Handler.UnhighlightEntity(selected.ToArray());
         }
         #endregion
 

@@ -134,8 +134,8 @@ namespace Acad_Tool
                             }
                         }
 
-                        string layerName_2 = Layer_Handler.GetLayer(acCurDb, "TELROLOR_DET_FEN_ACCESS");
-                        arc.Layer = layerName_2;
+                        string layerName = Layer_Handler.GetLayer(acCurDb, "TELROLOR_DET_FEN_ACCESS");
+                        arc.Layer = layerName;
 
                         
                         arc.Color = Color.FromColorIndex(ColorMethod.ByAci, 256);

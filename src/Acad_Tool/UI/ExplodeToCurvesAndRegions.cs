@@ -24,8 +24,8 @@ namespace Acad_Tool
 
                 using (Transaction trans = db.TransactionManager.StartTransaction())
                 {
-                    BlockTable acBlkTbl1 = trans.GetObject(db.BlockTableId,OpenMode.ForRead) as BlockTable;
-                    BlockTableRecord modelSpace = trans.GetObject(acBlkTbl1[BlockTableRecord.ModelSpace],
+                    BlockTable acBlkTbl = trans.GetObject(db.BlockTableId,OpenMode.ForRead) as BlockTable;
+                    BlockTableRecord modelSpace = trans.GetObject(acBlkTbl[BlockTableRecord.ModelSpace],
                                                 OpenMode.ForWrite) as BlockTableRecord;
                     List<Entity> entities = new List<Entity>(); 
                     foreach (ObjectId id in modelSpace)
